@@ -1,0 +1,16 @@
+namespace FlightDeck;
+
+/// <summary>
+/// Outcome of one cache preparation attempt.
+/// </summary>
+public enum FenixCacheStatus
+{
+    NoGateway,
+    Superseded,
+    AlreadyPrepared,
+    AlreadyAttempted,
+    RedirectNotReady,
+    Success,
+    Rejected,
+    Failed
+}

@@ -1,0 +1,4 @@
+namespace FlightDeck;
+
+/// <summary>Result of the startup check for the host.</summary>
+public sealed record HostStartupCheck(bool Allowed, string Message);

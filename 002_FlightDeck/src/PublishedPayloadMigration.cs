@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Text.Json;
+
+namespace FlightDeck;
+
+/// <summary>
+/// Migration outcome for caller logging; BackupDirectory may be null.
+/// </summary>
+public sealed record PublishedPayloadMigration(
+    JsonElement Plan,
+    IReadOnlyList<string> ChangedFields,
+    bool SyncedLastOfp,
+    string? BackupDirectory);
