@@ -30,7 +30,7 @@ public static class AppPackageManager
         // host.
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
         {
-            BaseAddress = PlatformSession.Current?.BaseUri ?? PlatformClient.DefaultAddress,
+            BaseAddress = PlatformSession.Current?.BaseUri ?? PlatformClient.Address,
             Timeout = TimeSpan.FromSeconds(20)
         };
         using var result = await http.GetAsync("/api/v1/store/catalog", HttpCompletionOption.ResponseHeadersRead, ct);

@@ -8,6 +8,11 @@ namespace FlightDeck;
 public sealed record AutoDiagnosticReport(string ClientId,DateTimeOffset Time,string Level,string Area,string Message,string? Exception,string HostVersion);
 public sealed record SubmittedReport(string ClientId,string Code);
 public sealed record SubmittedReports(SubmittedReport[] Reports);
+/// <summary>
+/// The body of POST /api/v1/diagnostics/reports: the value travels as "reports", the same name
+/// the reply uses.
+/// </summary>
+public sealed record Envelope<T>(T Reports);
 
 /// Durable, privacy-bounded automatic diagnostics. Pending bytes are limited
 /// and only the final server code is accepted as a receipt.

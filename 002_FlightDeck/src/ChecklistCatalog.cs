@@ -66,14 +66,14 @@ public static class ChecklistCatalog {
                 : [Path.Combine(root, Package), Path.Combine(root, "Community", Package), Path.Combine(root, "Community2024", Package)]) {
                 var file = Path.Combine(candidate, "config", "a32nx", "a320-251n", "checklists.json5");
                 // The first existing file wins, in root order then candidate order.
-                if (ChecklistSources.SafeLocalFile(file) && File.Exists(file)) return file;
+                if (PluginInventory.SafeLocalPath(file) && File.Exists(file)) return file;
             }
         return null;
     }
     internal static IReadOnlyList<string> PackageRoots(string? selectedFolder) {
         // An explicit folder replaces discovery entirely; if it fails the path check, nothing is
         // searched.
-        if (!string.IsNullOrWhiteSpace(selectedFolder)) return ChecklistSources.SafeLocalFile(selectedFolder) ? [selectedFolder] : [];
+        if (!string.IsNullOrWhiteSpace(selectedFolder)) return PluginInventory.SafeLocalPath(selectedFolder) ? [selectedFolder] : [];
         // Case-insensitive set, because both option files may name the same install path with
         // different casing.
         var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -85,20 +85,20 @@ public static class ChecklistCatalog {
         {
             try {
                 // Option files over 1 MiB are skipped rather than scanned.
-                if (!ChecklistSources.SafeLocalFile(user) || !File.Exists(user) || new FileInfo(user).Length > 1024 * 1024) continue;
+                if (!PluginInventory.SafeLocalPath(user) || !File.Exists(user) || new FileInfo(user).Length > 1024 * 1024) continue;
                 foreach (var line in File.ReadLines(user)) {
                     var match = System.Text.RegularExpressions.Regex.Match(line,
                         "^\\s*InstalledPackagesPath\\s+\"([^\"]+)\"\\s*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
                     // Only a line consisting entirely of InstalledPackagesPath followed by a
                     // quoted path is accepted.
-                    if (match.Success && ChecklistSources.SafeLocalFile(match.Groups[1].Value)) roots.Add(match.Groups[1].Value);
+                    if (match.Success && PluginInventory.SafeLocalPath(match.Groups[1].Value)) roots.Add(match.Groups[1].Value);
                 }
             } catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException) { }
         }
         return [.. roots];
     }
     public static ChecklistPack ReadA32nx(string path) {
-        if (!ChecklistSources.SafeLocalFile(path)) throw new InvalidDataException("检查单来源路径无效。");
+        if (!PluginInventory.SafeLocalPath(path)) throw new InvalidDataException("检查单来源路径无效。");
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         // The size check runs before allocation, so the int cast below cannot overflow and a huge
         // file is never read into memory.

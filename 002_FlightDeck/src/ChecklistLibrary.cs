@@ -1,7 +1,7 @@
 namespace FlightDeck;
 
-public sealed record ChecklistItem(string Key, string Text, string Action, string Result,
-    string Kind, string Signal)
+public sealed record ChecklistItem(string Key, string Text, string Action, string Result = "",
+    string Kind = "ITEM", string? Signal = null)
 {
     /// <summary>
     /// Only these two kinds get a tick box; other kinds are shown without one.

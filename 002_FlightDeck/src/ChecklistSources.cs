@@ -47,7 +47,7 @@ public static partial class ChecklistSources
         {
             var airplane = Path.Combine(package, "SimObjects", "Airplanes", a340 ? "inibuilds-a340" : "A350");
             var presets = Path.Combine(airplane, "presets", "inibuilds");
-            if (!Directory.Exists(presets) || !SafeLocalFile(presets)) continue;
+            if (!Directory.Exists(presets) || !PluginInventory.SafeLocalPath(presets)) continue;
             var exact = FindMatchingPreset(presets, title);
             // Without a preset whose title matches, a package is skipped unless this is a preview
             // or the developer is explicitly iniBuilds.
@@ -71,7 +71,7 @@ public static partial class ChecklistSources
         foreach (var directory in Directory.EnumerateDirectories(presets).Take(32))
         {
             var cfg = Path.Combine(directory, "config", "aircraft.cfg");
-            if (!File.Exists(cfg) || !SafeLocalFile(cfg)) continue;
+            if (!File.Exists(cfg) || !PluginInventory.SafeLocalPath(cfg)) continue;
             var text = Encoding.UTF8.GetString(ReadFile(cfg, 262144));
             // Any title line in the cfg can match, after normalization on both sides, so one
             // preset may serve several liveries.
@@ -88,13 +88,13 @@ public static partial class ChecklistSources
             // not probed.
             if (Path.GetFileName(Path.TrimEndingDirectorySeparator(root)).Equals(packageId, StringComparison.OrdinalIgnoreCase))
             {
-                if (SafeLocalFile(root) && Directory.Exists(root)) yield return root;
+                if (PluginInventory.SafeLocalPath(root) && Directory.Exists(root)) yield return root;
                 continue;
             }
             foreach (var raw in new[] { root, Path.Combine(root, "Community"), Path.Combine(root, "Community2024"), Path.Combine(root, "StreamedPackages"), Path.Combine(root, "Official2020"), Path.Combine(root, "Official2024") })
             {
                 var package = Path.Combine(raw, packageId);
-                if (Directory.Exists(package) && SafeLocalFile(package)) yield return package;
+                if (Directory.Exists(package) && PluginInventory.SafeLocalPath(package)) yield return package;
             }
         }
     }
@@ -213,7 +213,7 @@ public static partial class ChecklistSources
     }
     private static byte[] ReadFile(string path, int limit)
     {
-        if (!SafeLocalFile(path)) throw new InvalidDataException("检查单来源路径无效。");
+        if (!PluginInventory.SafeLocalPath(path)) throw new InvalidDataException("检查单来源路径无效。");
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         // Files that are empty or larger than the limit are rejected, and the cast to int is safe
         // because the limit is an int.

@@ -7,6 +7,33 @@ using System;
 
 public sealed record EdgeInformationData(bool Live=false,double Altitude=0,double Airspeed=0,double Heading=0,double GroundSpeed=0,double VerticalSpeed=0,double Agl=0,double Pitch=0,double Bank=0,string Phase="—",string Eta="—",string Takeoff="—",string Duration="—",DateTimeOffset? PlannedArrival=null,DateTimeOffset? PlannedTakeoff=null,TimeSpan Runtime=default,string Location="—",string PhaseSource="");
 
+/// <summary>
+/// What the edge strip shows; a record, so an unchanged snapshot skips the repaint.
+/// </summary>
+public sealed record EdgeStripSnapshot(EdgeInformationData Information,string Departure,string Arrival,double? Progress);
+
+/// <summary>
+/// A drop target in the strip: the side and the insertion index that EdgeInformation.Move takes.
+/// </summary>
+public sealed record EdgeDropSlot(bool Right,int Position);
+
+public static class EdgeStripMetrics
+{
+    /// <summary>
+    /// The strip's size across, in DIPs: padding of 10·scale on both sides and cells about 31·font
+    /// tall (horizontal) or 76·font wide (vertical, where the progress band runs along the strip),
+    /// plus the 20·scale progress band across a horizontal strip, all scaled by DensityPercent.
+    /// A disabled strip is a 6-DIP line.
+    /// </summary>
+    public static double Thickness(EdgeInformationPreferences prefs,bool vertical)
+    {
+        if(!prefs.Enabled)return 6;
+        var scale=prefs.ScalePercent/100.0;var font=prefs.FontPercent/100.0*scale;
+        var band=!vertical&&prefs.ShowFlightProgress?20*scale:0;
+        return (20*scale+(vertical?76:31)*font+band)*prefs.DensityPercent/100.0;
+    }
+}
+
 public static class EdgeInformation
 {
     /// <summary>
@@ -29,7 +56,8 @@ public static class EdgeInformation
             ScalePercent=Math.Clamp(value.ScalePercent,80,150),
             FontPercent=Math.Clamp(value.FontPercent,80,150),
             DensityPercent=Math.Clamp(value.DensityPercent,80,150),
-            LocationLevels=FlightLocation.Normalize(value.LocationLevels).ToList()
+            LocationLevels=FlightLocation.Normalize(value.LocationLevels).ToList(),
+            ManualPhase=value.ManualPhase??"auto"
         };
         return normalized;
 
@@ -42,10 +70,12 @@ public static class EdgeInformation
     {
         // Unknown fields are refused and the layout is left unchanged.
         if(!Fields.ContainsKey(field))return false;
-        // Removing from both sides first keeps a field in only one list, even when moved within
-        // the same side.
-        prefs.Left.Remove(field);prefs.Right.Remove(field);
         var target=right?prefs.Right:prefs.Left;
+        // The position is counted with the field still in place (EdgeInformationStripView.DropSlot),
+        // so a move later within the same side shifts down by one once the field is taken out.
+        var from=target.IndexOf(field);if(from>=0&&from<position)position--;
+        // Removing from both sides first keeps a field in only one list.
+        prefs.Left.Remove(field);prefs.Right.Remove(field);
         // Out-of-range positions clamp, so a large value appends at the end.
         target.Insert(Math.Clamp(position,0,target.Count),field);
         return true;

@@ -10,7 +10,7 @@ public enum FenixCacheStatus
     AlreadyPrepared,
     AlreadyAttempted,
     RedirectNotReady,
-    Success,
+    Prepared,
     Rejected,
     Failed
 }

@@ -16,8 +16,8 @@ public static class FlightServices
         Timeout = TimeSpan.FromSeconds(12),
         MaxResponseContentBufferSize = 2 * 1024 * 1024
     };
-    private static readonly Services.AirportWeatherService weatherService = new(http);
-    public static Task<Services.AirportWeatherReport> AirportWeather(string icao, bool force = false) => weatherService.Query(icao, force);
+    private static readonly AirportWeatherService weatherService = new(http);
+    public static Task<AirportWeatherReport> AirportWeather(string icao, bool force = false) => weatherService.Query(icao, force);
     /// <summary>
     /// Same report as AirportWeather, returned as object for callers that only pass it on.
     /// </summary>

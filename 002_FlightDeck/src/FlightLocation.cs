@@ -88,7 +88,7 @@ public sealed class FlightLocationResolver : IDisposable
         catch (Exception exception) { var reason = exception.Message; lock (sync) address = new Dictionary<string, string>(); Failed?.Invoke(string.IsNullOrWhiteSpace(reason) ? "详细位置暂不可用" : reason); changed(); }
         finally { lock (sync) pending = false; }
     }
-    static double Distance(double lat, double lon, double otherLat, double otherLon)
+    internal static double Distance(double lat, double lon, double otherLat, double otherLon)
     {
         static double R(double value) => value * Math.PI / 180;
         double a = Math.Pow(Math.Sin(R(otherLat - lat) / 2), 2) + Math.Cos(R(lat)) * Math.Cos(R(otherLat)) * Math.Pow(Math.Sin(R(otherLon - lon) / 2), 2);

@@ -14,7 +14,7 @@ public static class HostUpdateService {
 	public static ReleaseInfo? RequiredUpdate { get; private set; }
 	public static UpdateManifest? TrustedHostManifest { get; private set; }
 	private static string Preferences => Path.Combine(InstallLocations.DataFor(AppContext.BaseDirectory), "update-channel.json");
-	private static Uri Address => PlatformSession.Current?.BaseUri ?? PlatformClient.DefaultAddress;
+	private static Uri Address => PlatformSession.Current?.BaseUri ?? PlatformClient.Address;
 
 	private static string ReadChannel() {
 		// With no saved or valid preference, builds whose version contains a hyphen default to the
@@ -135,7 +135,7 @@ public static class HostUpdateService {
 			// Startup fails closed if the service key differs from the embedded key or if no key
 			// is embedded.
 			if (platformRoot.GetProperty("signingPublicKey").GetString() !=
-				PlatformTrust.PublicKey || PlatformTrust.PublicKey.Length == 0)
+				PlatformTrust.PinnedSpki || PlatformTrust.PinnedSpki.Length == 0)
 				return new HostStartupCheck(false, "服务信任信息尚未配置，请使用官方发行包。");
 			string minimum = platformRoot.GetProperty("minHostVersion").GetString() ?? "";
 			ReleaseInfo? latest = await CheckAsync(ct);
@@ -224,7 +224,7 @@ public static class HostUpdateService {
 		string ready = Path.Combine(staged.Directory, ".quavano-updater-ready");
 		// ArgumentList passes each value as a separate argument, so paths containing spaces need
 		// no quoting.
-		foreach (string argument in ["--apply", staged.Directory, Path.GetFullPath(AppContext.BaseDirectory), Environment.ProcessId.ToString(), "--ready-file", ready])
+		foreach (string argument in new[] { "--apply", staged.Directory, Path.GetFullPath(AppContext.BaseDirectory), Environment.ProcessId.ToString(), "--ready-file", ready })
 			start.ArgumentList.Add(argument);
 		using Process process = Process.Start(start) ?? throw new InvalidOperationException("无法启动独立更新器。");
 		using CancellationTokenSource readyDeadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -270,30 +270,5 @@ public static class HostUpdateService {
 		return JsonDocument.Parse(data.ToArray());
 	}
 
-	public static int Compare(string first, string second) {
-		if (!VerifiedPackageClient.ValidVersion(first) || !VerifiedPackageClient.ValidVersion(second))
-			throw new InvalidDataException("版本格式无效。");
-		// Only the first hyphen splits the version, so any later hyphens stay inside the suffix
-		// part.
-		string[] leftParts = first.Split('-', 2), rightParts = second.Split('-', 2);
-		int result = Version.Parse(leftParts[0]).CompareTo(Version.Parse(rightParts[0]));
-		if (result != 0) return result;
-		// A release without a suffix ranks above any suffixed build of the same numeric version,
-		// so 1.2.0 compares greater than 1.2.0-beta.1, and two unsuffixed equal versions compare
-		// equal.
-		if (leftParts.Length == 1 || rightParts.Length == 1) return leftParts.Length == rightParts.Length ? 0 : leftParts.Length == 1 ? 1 : -1;
-		string[] left = leftParts[1].Split('.'), right = rightParts[1].Split('.');
-		for (int i = 0; i < Math.Min(left.Length, right.Length); i++) {
-			bool leftNumber = left[i].All(char.IsAsciiDigit), rightNumber = right[i].All(char.IsAsciiDigit);
-			// All-digit identifiers compare by length first and then by ordinal, so "10" beats "9"
-			// without parsing and without overflow on very long digit runs. A numeric identifier
-			// ranks below an alphanumeric one, and two alphanumeric identifiers compare ordinally.
-			result = leftNumber && rightNumber ? left[i].Length != right[i].Length ? left[i].Length.CompareTo(right[i].Length) : string.CompareOrdinal(left[i], right[i])
-				: leftNumber != rightNumber ? leftNumber ? -1 : 1 : string.CompareOrdinal(left[i], right[i]);
-			if (result != 0) return result;
-		}
-		// When every shared identifier is equal, the longer list wins, so beta.1.1 compares
-		// greater than beta.1.
-		return left.Length.CompareTo(right.Length);
-	}
+	public static int Compare(string first, string second) => VerifiedPackageClient.CompareVersions(first, second);
 }

@@ -92,4 +92,22 @@ public sealed partial class LauncherLayout
         if (!Home.Any(x => !x.Folder && x.Apps.Contains(app))) Home.Add(App(app)); if (folder.Apps.Count == 0) { Home.Remove(folder); Dock.Remove(folder); }
     }
 
+    /// <summary>
+    /// Repairs a loaded layout: empty lists for null ones, no null items, every id used once
+    /// across Home and Dock. Apps outside Catalog stay, since web packages add apps.
+    /// </summary>
+    public void Normalize()
+    {
+        Home = (Home ?? new()).Where(x => x is not null).ToList();
+        Dock = (Dock ?? new()).Where(x => x is not null).ToList();
+        var ids = new HashSet<string>();
+        foreach (var item in Home.Concat(Dock))
+        {
+            item.Name ??= "";
+            item.Apps = (item.Apps ?? new()).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToList();
+            if (string.IsNullOrWhiteSpace(item.Id) || !ids.Add(item.Id)) { item.Id = Guid.NewGuid().ToString("N"); ids.Add(item.Id); }
+        }
+        Desktop ??= new();
+        Desktop.Normalize();
+    }
 }

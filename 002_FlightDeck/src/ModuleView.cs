@@ -280,3 +280,14 @@ public sealed class ModuleView : WebView2
     }
     protected override void Dispose(bool disposing) { disposed = true; base.Dispose(disposing); }
 }
+
+/// <summary>
+/// The state the shell sends to a web app as {type:"state", value}, in camelCase JSON.
+/// Beside the shell's own Flight, Night and SidebarHidden it carries what the main window keeps for
+/// the apps: the planner's snapshot, the flight phase, alerts, the last landing and its score, the
+/// turbulence reading, the runway alert, the checklist in use with its ticks, and the preview apps
+/// the run grant includes.
+/// </summary>
+public sealed record AppModuleState(FlightSnapshot Flight, bool Night, bool SidebarHidden, object Plan, FlightPhaseResult Phase,
+    IReadOnlyList<FlightAlert> Alerts, object? Landing, int? LandingScore, object Turbulence, object? RunwayAlert,
+    ChecklistPack? Checklist, IReadOnlyDictionary<string, bool> ChecklistTicks, string[] PreviewApps);

@@ -45,3 +45,13 @@ public sealed class PlatformException : Exception
     /// </summary>
     public HttpStatusCode? Status { get; }
 }
+
+public sealed partial class PlatformClient
+{
+    /// <summary>
+    /// The platform address: QUAVANO_PLATFORM_ADDRESS when it holds an absolute https address,
+    /// otherwise DefaultAddress.
+    /// </summary>
+    public static Uri Address => Uri.TryCreate(Environment.GetEnvironmentVariable("QUAVANO_PLATFORM_ADDRESS"), UriKind.Absolute, out var setting) && setting.Scheme == "https" ? setting : DefaultAddress;
+    public PlatformClient() : this(new HttpClient { BaseAddress = Address, Timeout = TimeSpan.FromSeconds(20) }) { }
+}

@@ -401,6 +401,15 @@ internal static partial class PluginInventory
         return JsonDocument.Parse(data, new JsonDocumentOptions { MaxDepth = 24, AllowTrailingCommas = true });
     }
 
+    /// <summary>
+    /// True only for a fully qualified local path, file or folder, free of control characters;
+    /// network and device paths (\\server, \\?\, \\.\, or the same with forward slashes) are
+    /// refused. It never throws and does not check that the path exists.
+    /// </summary>
+    internal static bool SafeLocalPath(string? path) =>
+        !string.IsNullOrWhiteSpace(path) && !path.Any(char.IsControl) && Path.IsPathFullyQualified(path)
+        && !(path.Length > 1 && path[0] is '\\' or '/' && path[1] is '\\' or '/');
+
     private static byte[] ReadSmallFile(string path, int maxLength)
     {
         if (!SafeLocalPath(path)) throw new InvalidDataException("Unsafe file location");

@@ -108,3 +108,23 @@ public sealed partial class RelayTransportLog : ILoggerProvider
         return text;
     }
 }
+
+public sealed partial class RelayTransportLog
+{
+    /// <summary>
+    /// Lets a failure of kind 1 (authentication failed) or 2 (timed out) through at most once per
+    /// FailureIntervalMilliseconds. A stamp still at long.MinValue has never passed, so it is not
+    /// subtracted from and nothing can overflow.
+    /// </summary>
+    bool PermitFailure(int eventId)
+    {
+        lock (gate)
+        {
+            long now = milliseconds();
+            ref long last = ref eventId == 1 ? ref failedAt : ref timedOutAt;
+            if (last != long.MinValue && now - last < FailureIntervalMilliseconds) return false;
+            last = now;
+            return true;
+        }
+    }
+}

@@ -112,3 +112,19 @@ public sealed class ReverseGeocoder
         finally { pending = false; }
     }
 }
+
+internal static class GeoLookup
+{
+    /// <summary>
+    /// The same great-circle distance, in the same unit, as FlightLocationResolver uses for its
+    /// gates of 0.3 and 20.
+    /// </summary>
+    public static double Distance(double lat, double lon, double otherLat, double otherLon)
+        => FlightLocationResolver.Distance(lat, lon, otherLat, otherLon);
+
+    /// <summary>
+    /// The offline label for a position: its hemispheres and whole degrees, e.g. "北纬 31° 东经 121°".
+    /// </summary>
+    public static string Region(double lat, double lon)
+        => $"{(lat >= 0 ? "北纬" : "南纬")} {Math.Abs(lat):F0}° {(lon >= 0 ? "东经" : "西经")} {Math.Abs(lon):F0}°";
+}

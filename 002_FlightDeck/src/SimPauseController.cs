@@ -1,7 +1,7 @@
 namespace FlightDeck;
 
 using System.Windows.Interop;
-using Microsoft.FlightSimulator;
+using SimConnect = Microsoft.FlightSimulator.SimConnect;
 
 /// <summary>
 /// Pauses and resumes the simulator through SimConnect on the window's dispatcher thread. A request

@@ -274,6 +274,31 @@ internal sealed class StoreLensPlate : Grid
 
     internal bool ShaderActive => sample.Effect is StoreRefractionEffect;
 
+    internal StoreLensPlate()
+    {
+        IsHitTestVisible = false;
+        shadow = new Border();
+        sample = new Border();
+        tint = new Border();
+        rim = new Border { BorderThickness = new Thickness(1) };
+        inside = new Border { BorderThickness = new Thickness(1), Margin = new Thickness(1) };
+        // Bottom to top: the shadow, the sampled scene, the tint, then the rim and its inner line.
+        foreach (var border in new[] { shadow, sample, tint, rim, inside }) Children.Add(border);
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+        SizeChanged += OnSizeChanged;
+    }
+
+    /// <summary>
+    /// The pointer over the lens, or null when it leaves: a brighter rim while it is over. Nothing
+    /// changes in solid mode or with reduced motion.
+    /// </summary>
+    internal void Hover(Point? point)
+    {
+        if (StoreGlass.SolidMode || Context?.Reduced == true) return;
+        rim.BorderBrush = StoreGlass.Rim(point is not null);
+    }
+
     internal void Attach(StoreLensContext context)
     {
         Context = context;

@@ -48,7 +48,7 @@ public static class SupportReport
         // Flush is attempted only when logs are requested; a timeout does not abort the package
         // but is recorded as bothDiagnosticSources = false.
         bool flushed = !request.IncludeApplicationLogs || diagnostics.Flush(TimeSpan.FromSeconds(2));
-        var logs = request.IncludeApplicationLogs ? diagnostics.Read(includeRaw: false) : [];
+        var logs = request.IncludeApplicationLogs ? diagnostics.Read(flush: false) : [];
         try
         {
             // CreateNew fails if a leftover file with this name exists, so a stray temporary is

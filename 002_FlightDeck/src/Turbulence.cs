@@ -80,3 +80,13 @@ internal sealed class TurbulenceObservation
         return Current = new(status, load);
     }
 }
+
+/// <summary>
+/// One per-second sample for TurbulenceObservation, taken one to one from a FlightSnapshot.
+/// </summary>
+internal sealed record TurbulenceSample(bool Live, DateTimeOffset? Time, string Aircraft, bool Paused,
+    double? LoadG, bool OnGround, double Pitch, double Bank)
+{
+    public static TurbulenceSample From(FlightSnapshot snapshot) => new(snapshot.Live, snapshot.Updated,
+        snapshot.Aircraft, snapshot.Paused == true, snapshot.GForce, snapshot.OnGround, snapshot.Pitch, snapshot.Bank);
+}

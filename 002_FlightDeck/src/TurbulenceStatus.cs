@@ -7,8 +7,8 @@ internal enum TurbulenceStatus
 {
     Disconnected,
     Paused,
-    Ground,
-    MissingLoad,
+    GroundMotion,
+    Unsupported,
     Maneuver,
     Gathering,
     Smooth,

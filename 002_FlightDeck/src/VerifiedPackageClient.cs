@@ -149,6 +149,32 @@ public sealed class VerifiedPackageClient(Uri origin, Func<CancellationToken,Tas
         for(var current=Path.GetFullPath(path);current!=null;current=Path.GetDirectoryName(current))
             if((File.GetAttributes(current )&FileAttributes.ReparsePoint)!=0)throw new IOException("不接受链接目录或文件。");
     }
+    public static int CompareVersions(string first, string second) {
+        if (!ValidVersion(first) || !ValidVersion(second))
+            throw new InvalidDataException("版本格式无效。");
+        // Only the first hyphen splits the version, so any later hyphens stay inside the suffix
+        // part.
+        string[] leftParts = first.Split('-', 2), rightParts = second.Split('-', 2);
+        int result = Version.Parse(leftParts[0]).CompareTo(Version.Parse(rightParts[0]));
+        if (result != 0) return result;
+        // A release without a suffix ranks above any suffixed build of the same numeric version,
+        // so 1.2.0 compares greater than 1.2.0-beta.1, and two unsuffixed equal versions compare
+        // equal.
+        if (leftParts.Length == 1 || rightParts.Length == 1) return leftParts.Length == rightParts.Length ? 0 : leftParts.Length == 1 ? 1 : -1;
+        string[] left = leftParts[1].Split('.'), right = rightParts[1].Split('.');
+        for (int i = 0; i < Math.Min(left.Length, right.Length); i++) {
+            bool leftNumber = left[i].All(char.IsAsciiDigit), rightNumber = right[i].All(char.IsAsciiDigit);
+            // All-digit identifiers compare by length first and then by ordinal, so "10" beats "9"
+            // without parsing and without overflow on very long digit runs. A numeric identifier
+            // ranks below an alphanumeric one, and two alphanumeric identifiers compare ordinally.
+            result = leftNumber && rightNumber ? left[i].Length != right[i].Length ? left[i].Length.CompareTo(right[i].Length) : string.CompareOrdinal(left[i], right[i])
+                : leftNumber != rightNumber ? leftNumber ? -1 : 1 : string.CompareOrdinal(left[i], right[i]);
+            if (result != 0) return result;
+        }
+        // When every shared identifier is equal, the longer list wins, so beta.1.1 compares
+        // greater than beta.1.
+        return left.Length.CompareTo(right.Length);
+    }
     public static void DeleteOwned(string path,string parent)
     {
         var full=Path.GetFullPath(path);var boundary=Path.TrimEndingDirectorySeparator(Path.GetFullPath(parent));
