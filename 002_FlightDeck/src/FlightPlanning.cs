@@ -200,8 +200,9 @@ public sealed class FlightPlanning
 				if (D(draft, key).Length > 0 && Airport(db, D(draft, key)) is null) errors.Add("备降机场不存在：" + D(draft, key));
 			}
 			if (!int.TryParse(D(draft, "cruise"), out var cruise) || cruise is < 1000 or > 60000) errors.Add("巡航高度应为 1000–60000 ft。");
-			double speed = double.TryParse(D(draft, "speedKts"), out var sp) && sp is >= 100 and <= 600 ? sp : 450;
-			if (D(draft, "speedKts").Length > 0 && speed == 450 && D(draft, "speedKts") != "450") errors.Add("计划真空速应为 100–600 kt。");
+			bool speedValid = double.TryParse(D(draft, "speedKts"), out var sp) && sp is >= 100 and <= 600;
+			double speed = speedValid ? sp : 450;
+			if (D(draft, "speedKts").Length > 0 && !speedValid) errors.Add("计划真空速应为 100–600 kt。");
 
 			void CheckProc(string key, string table, string airport)
 			{
@@ -569,10 +570,11 @@ public sealed class FlightPlanning
 		catch (Exception x) { note = "公开航路查询不可用：" + x.GetType().Name + "。已使用本机导航库生成模拟建议。"; }
 		if (generation != routeGeneration) return;
 		using var db = new SqliteRead(Database);
-		var da = Airport(db, dep); var aa = Airport(db, arr);
+		var da = Airport(db, dep) ?? throw new InvalidOperationException("出发机场不在当前导航库。");
+		var aa = Airport(db, arr) ?? throw new InvalidOperationException("到达机场不在当前导航库。");
 		for (int i = 0; i < 3 && candidates.Count < 3; i++)
 		{
-			string r = AirwayRoute(db, da!, aa!, i, candidates);
+			string r = AirwayRoute(db, da, aa, i, candidates);
 			if (r.Length > 0) Add(r, i == 0 ? "导航库 · 最短航路" : "导航库 · 备选走向", "QUAVANO EFB 模拟建议 · AIRAC " + Cycle, "", true);
 		}
 		if (candidates.Count < 3) Add("DCT", "直接航段", "QUAVANO EFB 模拟建议 · 不代表管制许可", "", true);

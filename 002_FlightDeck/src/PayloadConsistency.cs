@@ -115,7 +115,7 @@ public static class PayloadConsistency
         // throws and leaves every file untouched.
         if (existingXml is not null) AssertSamePlan(source.RootElement, existingXml);
         var normalized = Normalize(source.RootElement);
-        if (!normalized.Managed) return new PublishedPayloadMigration(normalized.Plan, [], false, "");
+        if (!normalized.Managed) return new PublishedPayloadMigration(normalized.Plan, [], false, null);
         var newXml = XmlForRelay(normalized.Plan);
         var changed = normalized.Plan.GetRawText();
         var lastPath = Path.Combine(dataRoot, "last-ofp.json");
@@ -130,7 +130,7 @@ public static class PayloadConsistency
         // Nothing is backed up or written when normalization changed no field and the regenerated
         // XML is byte-identical.
         if (normalized.ChangedFields.Count == 0 && existingXml == newXml)
-            return new PublishedPayloadMigration(normalized.Plan, normalized.ChangedFields, false, "");
+            return new PublishedPayloadMigration(normalized.Plan, normalized.ChangedFields, false, null);
         Directory.CreateDirectory(backupRoot);
         // File.Copy is called without overwrite, so it throws if backupRoot already holds an
         // active-plan.json. Each migration therefore needs a fresh backup folder. The throw comes
