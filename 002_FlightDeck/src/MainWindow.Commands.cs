@@ -49,7 +49,7 @@ public sealed partial class MainWindow
             case "plan-preview":
                 {
                     var plan = Draft(message);
-                    Reply(FlightPlanning.LocalOfpDocument(planning.BuildOfpJson(plan), planning.CheckDetached(plan), plan));
+                    Reply(FlightPlanning.LocalOfpDocument(planning.SimBriefPayload(plan), planning.CheckDetached(plan), plan));
                     break;
                 }
             case "map-data": Reply(await MapDataSources.Query(Text(message, "request"))); break;
@@ -89,7 +89,7 @@ public sealed partial class MainWindow
             case "plan-apply":
                 {
                     var edited = Draft(message);
-                    ofp = ofp is { } original ? ImportedFlightPlan.Apply(original, edited, () => planning.BuildOfpJson(edited)) : planning.BuildOfpJson(edited);
+                    ofp = ofp is { } original ? ImportedFlightPlan.Apply(original, edited, () => planning.SimBriefPayload(edited)) : planning.SimBriefPayload(edited);
                     draft = edited;
                     Reply(ofp);
                     break;
