@@ -18,13 +18,13 @@ public static class ChecklistAircraftCatalog
 {
     /// <summary>
     /// Pairs a model with its search aliases; each ICAO code in a " / " list also becomes an alias,
-    /// e.g. "A338 / A339" adds "A338" and "A339". The six listed ids share one ICAO code with a
+    /// e.g. "A338 / A339" adds "A338" and "A339". The seven listed ids share one ICAO code with a
     /// sibling, so their codes are left out, leaving the shared code to the combined entry such as
     /// "crj7" or "c525-family".
     /// </summary>
     private static (ChecklistAircraft Model, string[] Aliases) Model(string id, string name, string icao, params string[] aliases) =>
         (new ChecklistAircraft(id, name, icao), aliases
-            .Concat(id is "crj550" or "crj700" or "b77f" or "b77l" or "citationm2" or "c525" ? [] : icao.Split(" / ", StringSplitOptions.RemoveEmptyEntries))
+            .Concat(id is "crj550" or "crj700" or "b77f" or "b77l" or "citationm2" or "c525" or "a359ulr" ? [] : icao.Split(" / ", StringSplitOptions.RemoveEmptyEntries))
             .Distinct()
             .ToArray());
 

@@ -51,6 +51,8 @@ public sealed class FlightPhaseTracker
             if (f.PushbackActive == true) return new("pushback", "推离", false, "模拟器明确提供推离状态。");
             // Post-landing phases apply only after a landing was observed on this aircraft; a
             // stationary aircraft without parking brake falls through.
+            // Releasing the parking brake after the post-landing park starts the next flight.
+            if (landed is not null && current.Key == "parked" && !f.ParkingBrake) landed = null;
             if (landed is not null) { if (f.GroundSpeed > 40) return beg("landing", "已观察到离地后接地，且仍处于高速滑跑"); if (f.GroundSpeed > 2) return beg("taxiIn", "已观察到接地并减速后继续地面移动"); if (f.ParkingBrake) return beg("parked", "已观察到接地，现地面静止且停机刹车接通"); }
             if (f.Engine && f.GroundSpeed > 55 && f.Airspeed > 45 && f.LandingLights && !f.ParkingBrake) return beg("takeoff", "地面高速、发动机运行且着陆灯开启");
             // Hysteresis: once taxiing, taxi holds down to 0.5 kt instead of needing over 2 kt.
