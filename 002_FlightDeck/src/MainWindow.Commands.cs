@@ -31,8 +31,7 @@ public sealed partial class MainWindow
             view.SendMessage(new { type = "error", message = "此预览应用未包含在当前运行许可中。" });
             return;
         }
-        if ((action.StartsWith("plan-", StringComparison.Ordinal) || action is "nav-search" or "nav-airports" or "nav-procedures" or "procedure-preview" or "map-nav")
-            && session?.Has(PlatformSession.PlanningSku) != true)
+        if (action.StartsWith("plan-", StringComparison.Ordinal) && session?.Has(PlatformSession.PlanningSku) != true)
         {
             view.SendMessage(new { type = "error", message = "飞行计划功能未包含在当前运行许可中。" });
             return;

@@ -439,12 +439,12 @@ public sealed partial class MainWindow : Window
         if (name is "设置" or "应用商店" or "诊断中心") { Show(null); ShowNative(name); return; }
         var manifest = catalog.Find(name);
         if (manifest is { Kind: "web" } && catalog.Installed(name)) { OpenModule(manifest); return; }
-        if (EntertainmentApps.Sites.TryGetValue(name, out var site) && catalog.Installed(name)) { OpenBrowser(name, site); return; }
+        if (EntertainmentApps.IsBrowser(name) && EntertainmentApps.Sites.TryGetValue(name, out var site) && catalog.Installed(name)) { OpenBrowser(name, site); return; }
         Show(null);
         page.Children.Clear();
         page.Children.Add(new TextBlock
         {
-            Text = catalog.Installed(name) || manifest is null ? $"“{name}”暂不可用。" : $"“{name}”尚未安装，请从应用商店安装。",
+            Text = $"“{name}”需从应用商店安装。",
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, FontSize = 16
         });
     }
