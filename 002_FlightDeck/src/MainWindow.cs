@@ -70,6 +70,7 @@ public sealed partial class MainWindow : Window
     readonly List<StatusActionButton> buttons = [];
     readonly List<GlobalPillSwitch> switches = [];
     readonly DispatcherTimer dockTimer = new();
+    readonly List<(TextBlock Text, DesktopWidget Widget)> clocks = [];
     DockEdge edge = DockEdge.None;
     bool hidden;
     string current = "主页";
@@ -132,8 +133,10 @@ public sealed partial class MainWindow : Window
             telemetry?.Dispose(); pauser?.Dispose(); places.Dispose();
             foreach (var view in modules.Values) view.Dispose();
         };
+        var clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        clockTimer.Tick += (_, _) => { foreach (var (text, widget) in clocks) text.Text = ClockText(widget); };
+        clockTimer.Start();
         ApplyTheme();
-        ShowHome();
     }
 
     /// <summary>Lets the window close: on a fatal error, when Windows ends the session, or on quit.</summary>
@@ -304,6 +307,7 @@ public sealed partial class MainWindow : Window
     {
         current = "主页";
         Show(null);
+        clocks.Clear();
         var columns = DesktopGrid.ColumnsFor(Math.Max(480, ActualWidth > 0 ? ActualWidth : Width));
         var cells = DesktopGrid.Resolve(layout, columns);
         var rows = cells.Count == 0 ? 4 : cells.Max(cell => cell.Y + cell.Size);
@@ -412,10 +416,8 @@ public sealed partial class MainWindow : Window
         switch (widget.Kind)
         {
             case "clock":
-                var zone = "UTC";
-                text.Text = DisplayTime.Now(zone).ToString(widget.ShowSeconds ? "HH:mm:ss" : "HH:mm") + " " + DisplayTime.Label(zone)
-                    + "\n" + DisplayTime.Now("Asia/Shanghai").ToString("HH:mm") + " " + DisplayTime.Label("Asia/Shanghai")
-                    + (widget.ShowDate ? "\n" + DateTimeOffset.Now.ToString("yyyy-MM-dd ddd") : "");
+                text.Text = ClockText(widget);
+                clocks.Add((text, widget));
                 break;
             case "weather":
                 var weather = WidgetWeather.FromPlan(ofp, widget.WeatherAirport == "arrival" ? "destination" : "origin");
@@ -429,6 +431,14 @@ public sealed partial class MainWindow : Window
         }
         return new Border { Child = text, CornerRadius = new CornerRadius(16), Background = TabletUi.Brush(prefs.Night ? "#1A2630" : "#FFFFFF"),
             ToolTip = WidgetCatalog.Packages.FirstOrDefault(p => p.Id == widget.Kind)?.Description };
+    }
+
+    static string ClockText(DesktopWidget widget)
+    {
+        var format = widget.ShowSeconds ? "HH:mm:ss" : "HH:mm";
+        return DisplayTime.Now("UTC").ToString(format) + " " + DisplayTime.Label("UTC")
+            + "\n" + DisplayTime.Now("Asia/Shanghai").ToString(format) + " " + DisplayTime.Label("Asia/Shanghai")
+            + (widget.ShowDate ? "\n" + DateTimeOffset.Now.ToString("yyyy-MM-dd ddd") : "");
     }
 
     // ---- Apps ----
