@@ -35,9 +35,11 @@ public sealed partial class MainWindow
     static TextBlock Note(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap, Opacity = .8, Margin = new Thickness(0, 2, 0, 2) };
 
     /// <summary>A button whose action runs with the button disabled; failures are shown, not thrown.</summary>
-    static Button Run(string text, Func<Task> action)
+    static Button Run(string text, Func<Task> action) =>
+        Guard(new Button { Content = text, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 4, 8, 4), HorizontalAlignment = HorizontalAlignment.Left }, action);
+
+    static T Guard<T>(T button, Func<Task> action) where T : Button
     {
-        var button = new Button { Content = text, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 4, 8, 4), HorizontalAlignment = HorizontalAlignment.Left };
         button.Click += async (_, _) =>
         {
             button.IsEnabled = false;
@@ -331,17 +333,7 @@ public sealed partial class MainWindow
     {
         var button = new StoreLensButton(store!) { Content = text, Padding = new Thickness(14, 6, 14, 6), Optical = true, PreferWhite = true, Margin = new Thickness(8, 0, 0, 0) };
         store!.TrackControl(button);
-        button.Click += async (_, _) =>
-        {
-            button.IsEnabled = false;
-            try { await action(); }
-            catch (Exception ex) when (ex is PlatformException or InvalidOperationException or InvalidDataException or IOException or HttpRequestException or System.Security.Cryptography.CryptographicException)
-            {
-                MessageBox.Show(ex.Message, QuavanoBrand.WindowTitle);
-            }
-            finally { button.IsEnabled = true; }
-        };
-        return button;
+        return Guard(button, action);
     }
 
     // ---- 诊断中心 ----

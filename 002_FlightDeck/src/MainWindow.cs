@@ -278,8 +278,18 @@ public sealed partial class MainWindow : Window
         runwayAlert = snapshot.Live && snapshot.Latitude is { } lat && snapshot.Longitude is { } lon
             ? RunwayAdvisory.Observe(runways, lat, lon, snapshot.Heading, snapshot.GroundSpeed) : null;
         sensing.Observe(snapshot.Aircraft, snapshot.Live, snapshot.Updated, snapshot.Seatbelt, snapshot.Beacon);
+        ShowPlace(snapshot);
+        foreach (var view in modules.Values) view.PushTelemetry(snapshot);
+    }
+
+    /// <summary>
+    /// The place name, route progress and edge strip; a resolved place name redraws only these, so
+    /// the flight services are not fed the same snapshot again.
+    /// </summary>
+    void ShowPlace(FlightSnapshot snapshot)
+    {
         if (snapshot.Latitude is { } latitude && snapshot.Longitude is { } longitude)
-            place = places.Resolve(latitude, longitude, prefs.Edge.LocationLevels, () => Dispatcher.BeginInvoke(() => Changed(flight)));
+            place = places.Resolve(latitude, longitude, prefs.Edge.LocationLevels, () => Dispatcher.BeginInvoke(() => ShowPlace(flight)));
         var progress = RouteProgress.Fraction(planning.Result, snapshot.Latitude, snapshot.Longitude);
         progressView.Progress = progress;
         progressView.Place = place.Length > 0 ? place : "等待飞机定位";
@@ -289,7 +299,6 @@ public sealed partial class MainWindow : Window
         strip.Snapshot = new EdgeStripSnapshot(new EdgeInformationData(snapshot.Live, snapshot.Altitude, snapshot.Airspeed, snapshot.Heading,
             snapshot.GroundSpeed, snapshot.VerticalSpeed, snapshot.Agl, snapshot.Pitch, snapshot.Bank, phase.Label, snapshot.Eta, snapshot.Takeoff,
             snapshot.Duration, null, null, TimeSpan.Zero, place.Length > 0 ? place : "—", phase.Source), Code(snapshot.Departure), Code(snapshot.Arrival), progress);
-        foreach (var view in modules.Values) view.PushTelemetry(snapshot);
     }
 
     static string Code(string value) => string.IsNullOrWhiteSpace(value) ? "—" : value;
