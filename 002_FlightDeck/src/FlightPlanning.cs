@@ -509,8 +509,10 @@ public sealed class FlightPlanning
 		if (dep.Ident == arr.Ident) throw new InvalidOperationException("出发与到达机场不能相同。");
 		double distance = Distance(dep, arr) * 1.08;
 		bool detailedRoute = false;
-		if (d.GetValueOrDefault("route", "").Length > 0) { var route = CheckDetached(d); if (route.Valid) { distance = route.DistanceNm; detailedRoute = true; } }
-		var estimate = AircraftLoadPlanner.Complete(d, profile, distance, Bearing(dep, arr), China(dep.Ident) && China(arr.Ident), DateTimeOffset.UtcNow);
+		Dictionary<string, string> Estimate(double nm) => AircraftLoadPlanner.Complete(d, profile, nm, Bearing(dep, arr), China(dep.Ident) && China(arr.Ident), DateTimeOffset.UtcNow);
+		var estimate = Estimate(distance);
+		// A typed route is checked once cruise and speed are filled, then the loads follow its distance.
+		if (d.GetValueOrDefault("route", "").Length > 0) { var route = CheckDetached(estimate); if (route.Valid) { distance = route.DistanceNm; detailedRoute = true; estimate = Estimate(distance); } }
 		var auto = estimate["autoFields"].Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
 		var manual = estimate["manualFields"].Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
 		if (estimate.GetValueOrDefault("alternate", "").Length == 0 || auto.Contains("alternate") && !manual.Contains("alternate"))

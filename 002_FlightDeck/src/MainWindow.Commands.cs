@@ -7,8 +7,10 @@ namespace FlightDeck;
 
 /// <summary>
 /// What a web app posts as {action, …}: each action is routed to the existing flight service and
-/// the result goes back as {type: action, requestId, data}. Preview apps run only with their SKU in
-/// the session's run grant, and the flight plan only with the planning SKU.
+/// the result goes back as {type: action, requestId, data}, with data null for an action that has no
+/// result. Preview apps and the preview tools' actions run only with their SKU in the session's run
+/// grant, the flight plan only with the planning SKU, and the simulator pause only with the
+/// companion SKU and the user's consent.
 /// </summary>
 public sealed partial class MainWindow
 {
@@ -16,6 +18,7 @@ public sealed partial class MainWindow
     Dictionary<string, string> draft = new();
     JsonElement? ofp;
     ChecklistPack? checklist;
+    PluginScan? plugins;
 
     JsonElement? CurrentPlan() => ofp;
 
@@ -26,7 +29,8 @@ public sealed partial class MainWindow
     async Task Command(ModuleView view, AppManifest manifest, string action, JsonElement message)
     {
         var session = App.Session;
-        if (PreviewAppProducts.Sku(manifest.Name) is { } sku && session?.Has(sku) != true)
+        if (PreviewAppProducts.Sku(manifest.Name) is { } sku && session?.Has(sku) != true
+            || PreviewAppProducts.ActionSku(action) is { } toolSku && session?.Has(toolSku) != true)
         {
             view.SendMessage(new { type = "error", message = "此预览应用未包含在当前运行许可中。" });
             return;
@@ -36,8 +40,14 @@ public sealed partial class MainWindow
             view.SendMessage(new { type = "error", message = "飞行计划功能未包含在当前运行许可中。" });
             return;
         }
-        var requestId = Text(message, "requestId");
-        void Reply(object? data) => view.SendMessage(new { type = action, requestId, data });
+        if (action == "sim-pause" && (session?.Has(PlatformSession.CompanionSku) != true || !prefs.Companion.PauseEnabled))
+        {
+            view.SendMessage(new { type = "error", message = "暂停模拟器需要多端伴随许可，并在设置中允许暂停。" });
+            return;
+        }
+        object? requestId = message.TryGetProperty("requestId", out var id) ? id.Clone() : null;
+        var replied = false;
+        void Reply(object? data) { replied = true; view.SendMessage(new { type = action, requestId, data }); }
         switch (action)
         {
             case "nav-search": Reply(planning.Search(Text(message, "term"))); break;
@@ -58,18 +68,21 @@ public sealed partial class MainWindow
                 {
                     "weather" => await FlightServices.Weather(Text(query, "icao"), query.TryGetProperty("force", out var force) && force.ValueKind == JsonValueKind.True),
                     "performance" => await FlightServices.Performance(query),
-                    _ => await WaypointWeather.Query(query, planning.Database)
+                    "runway" => planning.RunwayInfo(Text(query, "airport"), Text(query, "runway")),
+                    "aircraft" => AircraftProfiles.Catalog(),
+                    "waypoint-weather" => await WaypointWeather.Query(query, planning.Database),
+                    var kind => throw new InvalidDataException("未知的飞行服务：" + kind)
                 });
                 break;
             case "map-error": App.Log.Write("WARN", "Map", Text(message, "message")); break;
             case "audio-log": App.Log.Write("INFO", "Announcer", Text(message, "message")); break;
 
-            case "plan-database": planning.SelectDatabase(Text(message, "path")); Reply(planning.Cycle); break;
+            case "plan-database": planning.SelectDatabase(Text(message, "path")); runwaysFor = ""; Reply(planning.Cycle); break;
             case "plan-check": Reply(planning.Check(Draft(message))); break;
             case "plan-complete": draft = planning.Complete(Draft(message)); Reply(draft); break;
             case "plan-routes": await planning.GenerateRoutes(Draft(message), ofp); Reply(planning.Candidates); break;
             case "plan-save": Reply(planning.Save(Draft(message))); break;
-            case "plan-load": draft = planning.Load(Text(message, "id")); Reply(draft); break;
+            case "plan-load": draft = planning.Load(Text(message, "id")); ofp = null; Reply(draft); break;
             case "plan-library": Reply(planning.Library()); break;
             case "plan-export":
                 {
@@ -146,13 +159,24 @@ public sealed partial class MainWindow
             case "plugins-scan":
                 {
                     var selected = Text(message, "folder");
-                    Reply(await Task.Run(() => PluginInventory.Scan(PluginInventory.Discover(selected.Length > 0 ? selected : null))));
+                    var scan = plugins = await Task.Run(() => PluginInventory.Scan(PluginInventory.Discover(selected.Length > 0 ? selected : null)));
+                    Reply(new { scan.Roots, scan.Packages, scan.Conflicts, scan.Notices, scan.LayoutsRead, scan.LayoutsOmitted,
+                        Order = PluginInventory.PreviewOrder(scan), Held = PluginPackageState.Held(scan.Roots) });
                     break;
                 }
             case "plugin-move":
-                PluginPackageState.Move(Text(message, "community"), Text(message, "folder"), message.GetProperty("enable").GetBoolean());
-                Reply(PluginPackageState.Held([Text(message, "community")]));
-                break;
+                {
+                    // Holding an add-on that others depend on is answered with those dependents
+                    // first; the app asks again with "confirm" to hold it anyway.
+                    var community = Text(message, "community");
+                    var enable = message.GetProperty("enable").GetBoolean();
+                    var selection = plugins?.Packages.FirstOrDefault(p => string.Equals(p.Path, Path.Combine(community, Text(message, "folder")), StringComparison.OrdinalIgnoreCase));
+                    IReadOnlyList<CommunityPlugin> dependents = enable || plugins is null || selection is null ? [] : PluginInventory.PreviewDependents(plugins, selection);
+                    var moving = dependents.Count == 0 || message.TryGetProperty("confirm", out var confirm) && confirm.ValueKind == JsonValueKind.True;
+                    if (moving) PluginPackageState.Move(community, Text(message, "folder"), enable);
+                    Reply(new { Moved = moving, Dependents = dependents, Held = PluginPackageState.Held([community]) });
+                    break;
+                }
             case "approach-start":
             case "approach-deviation":
                 {
@@ -168,6 +192,7 @@ public sealed partial class MainWindow
                 App.Log.Write("WARN", "AppBridge", $"Unknown app action: {manifest.Id}/{action}");
                 break;
         }
+        if (!replied) Reply(null);
     }
 
     static string Text(JsonElement message, string name) =>

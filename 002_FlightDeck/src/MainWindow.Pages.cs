@@ -228,6 +228,7 @@ public sealed partial class MainWindow
             ("空速范围", () => companion.SpeedEnabled, v => companion.SpeedEnabled = v),
             ("姿态限制", () => companion.AttitudeEnabled, v => companion.AttitudeEnabled = v),
             ("偏离航路", () => companion.RouteEnabled, v => companion.RouteEnabled = v),
+            ("允许应用暂停模拟器", () => companion.PauseEnabled, v => companion.PauseEnabled = v),
         };
         foreach (var (label, get, set) in boxes)
         {

@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
     readonly List<(TextBlock Text, DesktopWidget Widget)> clocks = [];
     DockEdge edge = DockEdge.None;
     bool hidden;
-    string current = "主页";
+    string current = "主页", tool = "";
 
     public MainWindow()
     {
@@ -258,6 +258,8 @@ public sealed partial class MainWindow : Window
     {
         flight = snapshot;
         var now = DateTimeOffset.UtcNow;
+        var before = (phase, alerts, landing, turbulence.Current, runwayAlert);
+        if (snapshot.Live && pauser is { Available: false }) pauser.Connect();
         instrument.Update(snapshot, prefs.ReducedMotion);
         phase = phaseTracker.Update(new FlightPhaseInput(snapshot.Aircraft, snapshot.Live, snapshot.OnGround, snapshot.Altitude, snapshot.Agl,
             snapshot.Airspeed, snapshot.GroundSpeed, snapshot.VerticalSpeed, snapshot.Engine, snapshot.ParkingBrake, snapshot.LandingLights), now, prefs.Edge.ManualPhase);
@@ -277,9 +279,16 @@ public sealed partial class MainWindow : Window
         }
         runwayAlert = snapshot.Live && snapshot.Latitude is { } lat && snapshot.Longitude is { } lon
             ? RunwayAdvisory.Observe(runways, lat, lon, snapshot.Heading, snapshot.GroundSpeed) : null;
-        sensing.Observe(snapshot.Aircraft, snapshot.Live, snapshot.Updated, snapshot.Seatbelt, snapshot.Beacon);
+        var ticked = sensing.Observe(snapshot.Aircraft, snapshot.Live, snapshot.Updated, snapshot.Seatbelt, snapshot.Beacon);
+        // The flight services' results travel in the full state, so it goes out whenever one changed.
+        var changed = ticked || before.phase != phase || !before.alerts.SequenceEqual(alerts) || before.landing != landing
+            || before.Item4 != turbulence.Current || before.runwayAlert != runwayAlert;
         ShowPlace(snapshot);
-        foreach (var view in modules.Values) view.PushTelemetry(snapshot);
+        foreach (var view in modules.Values)
+        {
+            view.PushTelemetry(snapshot);
+            if (changed) view.Push(full: true);
+        }
     }
 
     /// <summary>
@@ -306,9 +315,15 @@ public sealed partial class MainWindow : Window
     IReadOnlyList<CompanionPoint>? RoutePoints() =>
         planning.Result?.Legs.Select(leg => new CompanionPoint(leg.Point.Ident, leg.Point.Latitude, leg.Point.Longitude)).ToList();
 
-    AppModuleState State() => new(flight, prefs.Night, prefs.SidebarHidden, planning.Snapshot(), phase, alerts, landing,
-        landing?.EstimateScore().Score, turbulence.Current, runwayAlert, checklist, ChecklistTicks(),
-        LauncherLayout.Catalog.Where(name => PreviewAppProducts.Sku(name) is { } sku && App.Session?.Has(sku) == true).ToArray());
+    /// <summary>The landing, turbulence and runway values belong to their preview tools and are filled only with its SKU.</summary>
+    AppModuleState State()
+    {
+        static bool Has(string tool) => App.Session?.Has(PreviewAppProducts.Sku(tool)) == true;
+        var landed = Has("着陆分析") ? landing : null;
+        return new(flight, prefs.Night, prefs.SidebarHidden, planning.Snapshot(), phase, alerts, landed,
+            landed?.EstimateScore().Score, Has("湍流观测") ? turbulence.Current : null, Has("跑道提醒") ? runwayAlert : null, checklist, ChecklistTicks(),
+            LauncherLayout.Catalog.Where(Has).ToArray(), tool);
+    }
 
     // ---- Home ----
 
@@ -457,8 +472,12 @@ public sealed partial class MainWindow : Window
         current = name;
         if (name is "设置" or "应用商店" or "诊断中心") { Show(null); ShowNative(name); return; }
         var manifest = catalog.Find(name);
+        tool = name;
         if (manifest is { Kind: "web" } && catalog.Installed(name)) { OpenModule(manifest); return; }
-        if (EntertainmentApps.IsBrowser(name) && EntertainmentApps.Sites.TryGetValue(name, out var site) && catalog.Installed(name)) { OpenBrowser(name, site); return; }
+        // A built-in flight tool is a page of the installed 飞行 package, which the state tells which tool was asked for.
+        if (manifest is { Kind: "builtin", Category: "飞行工具" } && catalog.Installed(name) && catalog.Find("飞行") is { Kind: "web" } flightApp && catalog.Installed("飞行"))
+        { OpenModule(flightApp); return; }
+        if (EntertainmentApps.Sites.TryGetValue(name, out var site) && catalog.Installed(name)) { OpenBrowser(name, site); return; }
         Show(null);
         page.Children.Clear();
         page.Children.Add(new TextBlock
@@ -483,11 +502,11 @@ public sealed partial class MainWindow : Window
                 OpenModule(manifest);
             });
             modules[manifest.Id] = view;
-            page.Children.Add(view);
         }
         page.Children.Clear();
         foreach (var item in modules.Values) page.Children.Add(item);
         Show(view);
+        view.Push(full: true);
     }
 
     /// <summary>Shows one app view (or none) and hides the others; hidden views stop receiving.</summary>

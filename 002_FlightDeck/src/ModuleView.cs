@@ -285,9 +285,10 @@ public sealed class ModuleView : WebView2
 /// The state the shell sends to a web app as {type:"state", value}, in camelCase JSON.
 /// Beside the shell's own Flight, Night and SidebarHidden it carries what the main window keeps for
 /// the apps: the planner's snapshot, the flight phase, alerts, the last landing and its score, the
-/// turbulence reading, the runway alert, the checklist in use with its ticks, and the preview apps
-/// the run grant includes.
+/// turbulence reading, the runway alert, the checklist in use with its ticks, the preview apps the
+/// run grant includes, and the tool the user opened the app for. A preview tool's values are null
+/// without its SKU.
 /// </summary>
 public sealed record AppModuleState(FlightSnapshot Flight, bool Night, bool SidebarHidden, object Plan, FlightPhaseResult Phase,
-    IReadOnlyList<FlightAlert> Alerts, object? Landing, int? LandingScore, object Turbulence, object? RunwayAlert,
-    ChecklistPack? Checklist, IReadOnlyDictionary<string, bool> ChecklistTicks, string[] PreviewApps);
+    IReadOnlyList<FlightAlert> Alerts, object? Landing, int? LandingScore, object? Turbulence, object? RunwayAlert,
+    ChecklistPack? Checklist, IReadOnlyDictionary<string, bool> ChecklistTicks, string[] PreviewApps, string Tool);

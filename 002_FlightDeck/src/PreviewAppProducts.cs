@@ -20,6 +20,20 @@ static class PreviewAppProducts
         ["滑行导航"] = "quavano.preview.taxi-navigation",
     };
 
+    /// Actions that the flight package serves for a preview tool, keyed to that tool: whichever
+    /// app page sends one, it runs only with the tool's SKU in the run grant.
+    static readonly Dictionary<string, string> Actions = new(StringComparer.Ordinal)
+    {
+        ["plugins-scan"] = "插件管理",
+        ["plugin-move"] = "插件管理",
+        ["weather-preset"] = "天气预设",
+        ["approach-start"] = "五边训练",
+        ["approach-deviation"] = "五边训练",
+    };
+
+    /// The SKU an app action needs, or null for an action that belongs to no preview tool.
+    internal static string? ActionSku(string action) => Actions.TryGetValue(action, out var tool) ? Sku(tool) : null;
+
     /// Exact display name → update SKU.
     internal static string Sku(string name) => Products.GetValueOrDefault(name);
 

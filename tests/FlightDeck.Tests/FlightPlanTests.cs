@@ -95,6 +95,20 @@ public class FlightPlanTests
     }
 
     [Fact]
+    public void FirstCompletionUsesTheTypedRouteBeforeCruiseIsKnown()
+    {
+        var planning = Planner();
+        var draft = Draft();
+        draft.Remove("cruise");
+
+        var completed = planning.Complete(draft);
+
+        Assert.Equal("已校验航路", completed["distanceBasis"]);
+        Assert.Equal(planning.CheckDetached(completed).DistanceNm.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), completed["estimatedDistanceNm"]);
+        Assert.Equal(completed["estimatedDistanceNm"], planning.Complete(completed)["estimatedDistanceNm"]);
+    }
+
+    [Fact]
     public void RunwayAndProcedureOptionsAndPreviews()
     {
         var planning = Planner();

@@ -391,5 +391,8 @@ public class ShellRulesTests
         Assert.Null(PreviewAppProducts.Sku("检查单"));
         Assert.True(PreviewAppProducts.Known("quavano.preview.turbulence"));
         Assert.False(PreviewAppProducts.Known(PlatformSession.PlanningSku));
+        Assert.Equal(PreviewAppProducts.Sku("插件管理"), PreviewAppProducts.ActionSku("plugin-move"));
+        Assert.Equal(PreviewAppProducts.Sku("五边训练"), PreviewAppProducts.ActionSku("approach-deviation"));
+        Assert.Null(PreviewAppProducts.ActionSku("plan-check"));
     }
 }
