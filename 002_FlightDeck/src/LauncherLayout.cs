@@ -93,13 +93,15 @@ public sealed partial class LauncherLayout
     }
 
     /// <summary>
-    /// Repairs a loaded layout: empty lists for null ones, no null items, every id used once
-    /// across Home and Dock. Apps outside Catalog stay, since web packages add apps.
+    /// Repairs a loaded layout: empty lists for null ones, no null items and no item with neither a
+    /// name nor apps, every id used once across Home and Dock. Apps outside Catalog stay, since web
+    /// packages add apps.
     /// </summary>
     public void Normalize()
     {
-        Home = (Home ?? new()).Where(x => x is not null).ToList();
-        Dock = (Dock ?? new()).Where(x => x is not null).ToList();
+        static bool Shown(LauncherItem x) => x is not null && (!string.IsNullOrWhiteSpace(x.Name) || x.Apps?.Any(a => !string.IsNullOrWhiteSpace(a)) == true);
+        Home = (Home ?? new()).Where(Shown).ToList();
+        Dock = (Dock ?? new()).Where(Shown).ToList();
         var ids = new HashSet<string>();
         foreach (var item in Home.Concat(Dock))
         {

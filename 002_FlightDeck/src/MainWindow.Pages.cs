@@ -8,25 +8,27 @@ namespace FlightDeck;
 
 /// <summary>
 /// The shell's own pages: 设置 (account, updates, edge strip, theme, alerts, announcer), 应用商店
-/// (store packages and installed apps) and 诊断中心 (log, export, feedback).
+/// (store packages and installed apps), 诊断中心 (log, export, feedback) and 全部应用 (every
+/// installed app, recently used or by type).
 /// </summary>
 public sealed partial class MainWindow
 {
     StoreLensContext? store;
     int sceneGeneration;
+    string appOrder = "最近使用";
 
     void ShowNative(string name)
     {
         var panel = new StackPanel { Margin = new Thickness(32, 16, 32, 32), MaxWidth = 880 };
         panel.Children.Add(new TextBlock { Text = name, FontSize = 24, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 12) });
         var scroll = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        TabletDragScroll.Attach(scroll);
         page.Children.Clear();
         page.Children.Add(scroll);
         switch (name)
         {
             case "设置": Settings(panel); break;
             case "应用商店": _ = Store(panel, scroll); break;
+            case "全部应用": AllApps(panel); break;
             default: DiagnosticsPage(panel); break;
         }
     }
@@ -109,8 +111,8 @@ public sealed partial class MainWindow
         panel.Children.Add(updateStatus);
 
         panel.Children.Add(Heading("显示"));
-        panel.Children.Add(Labelled("夜间模式", Switch(() => prefs.Night, () => prefs.Night = !prefs.Night, theme: true)));
-        panel.Children.Add(Labelled("减弱动态效果", Switch(() => prefs.ReducedMotion, () => prefs.ReducedMotion = !prefs.ReducedMotion)));
+        panel.Children.Add(Labelled("夜间模式", Switch(() => prefs.Night, () => prefs.Night = !prefs.Night, theme: true, own: false)));
+        panel.Children.Add(Labelled("减弱动态效果", Switch(() => prefs.ReducedMotion, () => prefs.ReducedMotion = !prefs.ReducedMotion, own: false)));
 
         EdgeSettings(panel);
         CompanionSettings(panel);
@@ -337,12 +339,24 @@ public sealed partial class MainWindow
         return Guard(button, action);
     }
 
+    // ---- 全部应用 ----
+
+    void AllApps(StackPanel panel)
+    {
+        var order = new ComboBox { Width = 160, ItemsSource = new[] { "最近使用", "按类型" }, SelectedItem = appOrder, HorizontalAlignment = HorizontalAlignment.Left };
+        order.SelectionChanged += (_, _) => { appOrder = (string)order.SelectedItem; ShowNative("全部应用"); };
+        panel.Children.Add(order);
+        var apps = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+        foreach (var name in catalog.Sorted(appOrder, prefs.Recent)) apps.Children.Add(Tile(LauncherLayout.App(name)));
+        panel.Children.Add(apps);
+    }
+
     // ---- 诊断中心 ----
 
     void DiagnosticsPage(StackPanel panel)
     {
         var log = App.Log;
-        panel.Children.Add(Labelled("详细诊断记录", Switch(() => log.DetailedEnabled, () => log.SetDetailed(!log.DetailedEnabled))));
+        panel.Children.Add(Labelled("详细诊断记录", Switch(() => log.DetailedEnabled, () => log.SetDetailed(!log.DetailedEnabled), own: false)));
         panel.Children.Add(Note($"最近一次自动错误报告编号：{(App.AutoReports?.LastCode is { Length: > 0 } code ? code : "—")}"));
         if (store is not null) panel.Children.Add(Note("商店渲染统计：" + System.Text.Json.JsonSerializer.Serialize(store.Diagnostics)));
         panel.Children.Add(Run("导出诊断包", () =>

@@ -12,23 +12,6 @@ using Microsoft.Web.WebView2.Wpf;
 namespace FlightDeck;
 
 /// <summary>
-/// Preferences that have no other home, kept as preferences.json under App.UserDataRoot. The dock
-/// defaults are the ones RemoteState carries: on, with a 2-second delay.
-/// </summary>
-public sealed class ShellPreferences
-{
-    public bool Night { get; set; }
-    public bool ReducedMotion { get; set; }
-    public bool Topmost { get; set; }
-    public bool SidebarHidden { get; set; }
-    public bool DockEnabled { get; set; } = true;
-    public double DockDelay { get; set; } = 2;
-    public EdgeInformationPreferences Edge { get; set; } = new();
-    public CompanionPreferences Companion { get; set; } = new();
-    public ChecklistPreferences Checklist { get; set; } = new();
-}
-
-/// <summary>
 /// The program's shell: a tablet-like desktop that hosts the apps, feeds the flight services from
 /// the simulator and docks to a screen edge. Closing is guarded until PermitApplicationShutdown is
 /// called or the user quits from the status bar.
@@ -49,6 +32,8 @@ public sealed partial class MainWindow : Window
     readonly ChecklistSensing sensing = new();
     readonly FlightLocationResolver places = new();
     readonly Dictionary<string, ModuleView> modules = new();
+    readonly List<ModuleView> occluded = [];
+    readonly System.Diagnostics.Stopwatch running = System.Diagnostics.Stopwatch.StartNew();
     FlightTelemetry? telemetry;
     SimPauseController? pauser;
     FlightSnapshot flight = new();
@@ -78,17 +63,17 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         prefs = ReadPreferences();
-        layout = LauncherLayout.Load(launcherFile);
+        layout = ReadLayout();
         Title = QuavanoBrand.WindowTitle;
         Width = 1280; Height = 800; MinWidth = 640; MinHeight = 480;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Topmost = prefs.Topmost;
-        planning.Message = "";
 
         var status = new DockPanel { LastChildFill = false, Height = 40, Margin = new Thickness(8, 0, 8, 0) };
         var left = new StackPanel { Orientation = Orientation.Horizontal };
         var right = new StackPanel { Orientation = Orientation.Horizontal };
         left.Children.Add(Button("home", ShowHome, "主页"));
+        left.Children.Add(Button("menu", () => Open("全部应用"), "全部应用"));
         left.Children.Add(Button("control", () => controlCentre.IsOpen = !controlCentre.IsOpen, "控制中心"));
         left.Children.Add(instrument);
         left.Children.Add(progressView);
@@ -104,8 +89,7 @@ public sealed partial class MainWindow : Window
         status.Children.Add(right);
         controlCentre.PlacementTarget = left;
         controlCentre.Child = ControlCentre();
-        controlCentre.Opened += (_, _) => { RaisePopup(controlCentre); Occlude(true); };
-        controlCentre.Closed += (_, _) => Occlude(false);
+        controlCentre.Opened += (_, _) => RaisePopup(controlCentre);
 
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition());
@@ -113,6 +97,7 @@ public sealed partial class MainWindow : Window
         root.Children.Add(status);
         Grid.SetRow(page, 1);
         root.Children.Add(page);
+        TabletDragScroll.Attach(page);
         Grid.SetRow(indicator, 2);
         indicator.MouseLeftButtonUp += (_, _) => ShowHome();
         root.Children.Add(indicator);
@@ -159,6 +144,7 @@ public sealed partial class MainWindow : Window
                 saved.Edge = EdgeInformation.Normalize(saved.Edge);
                 saved.Companion = CompanionPreferences.Normalize(saved.Companion ?? new());
                 saved.Checklist ??= new();
+                saved.Recent ??= [];
                 return saved;
             }
         }
@@ -167,6 +153,17 @@ public sealed partial class MainWindow : Window
             App.Log.Write("WARN", "Shell", "Preferences could not be read; defaults used", ex);
         }
         return new ShellPreferences();
+    }
+
+    /// <summary>A damaged launcher.json is logged and the default layout used, as preferences are.</summary>
+    LauncherLayout ReadLayout()
+    {
+        try { return LauncherLayout.Load(launcherFile); }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        {
+            App.Log.Write("WARN", "Shell", "Launcher layout could not be read; default used", ex);
+            return LauncherLayout.Default();
+        }
     }
 
     void SavePreferences()
@@ -183,19 +180,23 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    StatusActionButton Button(string symbol, Action click, string tip)
+    /// <summary>
+    /// The window's own buttons and switches are kept for theme changes; a page's (own: false) are
+    /// left to go with their page.
+    /// </summary>
+    StatusActionButton Button(string symbol, Action click, string tip, bool own = true)
     {
-        var button = new StatusActionButton(symbol, () => prefs.Night, () => prefs.ReducedMotion) { ToolTip = tip };
+        var button = new StatusActionButton(symbol, () => prefs.Night, () => prefs.ReducedMotion) { ToolTip = tip, Foreground = Foreground };
         button.Click += (_, _) => click();
-        buttons.Add(button);
+        if (own) buttons.Add(button);
         return button;
     }
 
-    GlobalPillSwitch Switch(Func<bool> value, Action toggle, bool theme = false)
+    GlobalPillSwitch Switch(Func<bool> value, Action toggle, bool theme = false, bool own = true)
     {
         var item = new GlobalPillSwitch(value, () => prefs.Night, () => prefs.ReducedMotion, theme);
-        item.Click += (_, _) => { toggle(); SavePreferences(); ApplyTheme(); };
-        switches.Add(item);
+        item.Click += (_, _) => { toggle(); SavePreferences(); ApplyTheme(); if (!own) item.Refresh(!prefs.ReducedMotion); };
+        if (own) switches.Add(item);
         return item;
     }
 
@@ -213,7 +214,7 @@ public sealed partial class MainWindow : Window
         var panel = new StackPanel { Width = 260 };
         panel.Children.Add(Labelled("夜间模式", Switch(() => prefs.Night, () => prefs.Night = !prefs.Night, theme: true)));
         panel.Children.Add(Labelled("减弱动态效果", Switch(() => prefs.ReducedMotion, () => prefs.ReducedMotion = !prefs.ReducedMotion)));
-        panel.Children.Add(Labelled("窗口置顶", Switch(() => prefs.Topmost, () => Topmost = prefs.Topmost = !prefs.Topmost)));
+        panel.Children.Add(Labelled("窗口置顶", Switch(() => prefs.Topmost, () => { Topmost = prefs.Topmost = !prefs.Topmost; RecoverPopup(controlCentre); })));
         panel.Children.Add(Labelled("贴边自动隐藏", Switch(() => prefs.DockEnabled, () => prefs.DockEnabled = !prefs.DockEnabled)));
         panel.Children.Add(Labelled("隐藏应用侧栏", Switch(() => prefs.SidebarHidden, () => prefs.SidebarHidden = !prefs.SidebarHidden)));
         return new Border { Child = panel, Padding = new Thickness(16), CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1) };
@@ -232,7 +233,7 @@ public sealed partial class MainWindow : Window
             centre.BorderBrush = TabletUi.Brush(night ? "#31434B" : "#DCE6E7");
             System.Windows.Documents.TextElement.SetForeground(centre, Foreground);
         }
-        foreach (var button in buttons) button.InvalidateVisual();
+        foreach (var button in buttons) { button.Foreground = Foreground; button.InvalidateVisual(); }
         foreach (var item in switches) item.Refresh(!prefs.ReducedMotion);
         instrument.InvalidateVisual();
         progressView.Night = strip.Night = night;
@@ -297,8 +298,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     void ShowPlace(FlightSnapshot snapshot)
     {
-        if (snapshot.Latitude is { } latitude && snapshot.Longitude is { } longitude)
-            place = places.Resolve(latitude, longitude, prefs.Edge.LocationLevels, () => Dispatcher.BeginInvoke(() => ShowPlace(flight)));
+        place = snapshot.Latitude is { } latitude && snapshot.Longitude is { } longitude
+            ? places.Resolve(latitude, longitude, prefs.Edge.LocationLevels, () => Dispatcher.BeginInvoke(() => ShowPlace(flight))) : "";
         var progress = RouteProgress.Fraction(planning.Result, snapshot.Latitude, snapshot.Longitude);
         progressView.Progress = progress;
         progressView.Place = place.Length > 0 ? place : "等待飞机定位";
@@ -307,7 +308,7 @@ public sealed partial class MainWindow : Window
         progressView.InvalidateVisual();
         strip.Snapshot = new EdgeStripSnapshot(new EdgeInformationData(snapshot.Live, snapshot.Altitude, snapshot.Airspeed, snapshot.Heading,
             snapshot.GroundSpeed, snapshot.VerticalSpeed, snapshot.Agl, snapshot.Pitch, snapshot.Bank, phase.Label, snapshot.Eta, snapshot.Takeoff,
-            snapshot.Duration, null, null, TimeSpan.Zero, place.Length > 0 ? place : "—", phase.Source), Code(snapshot.Departure), Code(snapshot.Arrival), progress);
+            snapshot.Duration, WidgetContent.PlannedTime(ofp, "est_on"), WidgetContent.PlannedTime(ofp, "est_off"), running.Elapsed, place.Length > 0 ? place : "—", phase.Source), Code(snapshot.Departure), Code(snapshot.Arrival), progress);
     }
 
     static string Code(string value) => string.IsNullOrWhiteSpace(value) ? "—" : value;
@@ -340,7 +341,7 @@ public sealed partial class MainWindow : Window
             canvas.Children.Add(new DesktopLayoutGuides { Columns = columns, Rows = Math.Max(4, rows), Night = prefs.Night, Width = canvas.Width, Height = canvas.Height, ViewHeight = canvas.Height });
         foreach (var cell in cells)
         {
-            var element = cell.Widget ? Widget(layout.Desktop.Widgets.First(w => w.Id == cell.Id)) : Tile(layout.Home.First(i => i.Id == cell.Id), cell.Size);
+            var element = cell.Widget ? Widget(layout.Desktop.Widgets.First(w => w.Id == cell.Id)) : Tile(layout.Home.First(i => i.Id == cell.Id));
             element.Width = element.Height = cell.Size * DesktopGrid.CellPitch - DesktopGrid.Gap;
             Canvas.SetLeft(element, cell.X * DesktopGrid.CellPitch);
             Canvas.SetTop(element, cell.Y * DesktopGrid.CellPitch);
@@ -348,23 +349,35 @@ public sealed partial class MainWindow : Window
             canvas.Children.Add(element);
         }
         var dock = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 8), AllowDrop = true };
-        foreach (var item in layout.Dock) dock.Children.Add(Tile(item, 1));
+        foreach (var item in layout.Dock) dock.Children.Add(Tile(item));
         dock.Drop += (_, e) =>
         {
-            if (e.Data.GetData(typeof(string)) is not string app) return;
+            if (e.Data.GetData(typeof(string)) is not string id || Item(id) is not { } app) return;
             var zone = (int)Math.Clamp(e.GetPosition(dock).X / Math.Max(1, dock.ActualWidth) * 3, 0, 2);
-            var names = DockDropLayout.Arrange(layout.Dock.Where(x => !x.Folder).Select(x => x.Name).ToList(), current, app, zone);
-            layout.Dock = names.Select(name => layout.Dock.FirstOrDefault(x => x.Name == name) ?? LauncherLayout.App(name)).ToList();
+            var names = DockDropLayout.Arrange(layout.Dock.Where(x => !x.Folder).Select(x => x.Name).ToList(), current, app.Name, zone);
+            // The row arranges the dock's apps; its folders stay after them.
+            layout.Dock = names.Select(name => layout.Dock.FirstOrDefault(x => !x.Folder && x.Name == name) ?? LauncherLayout.App(name))
+                .Concat(layout.Dock.Where(x => x.Folder)).ToList();
             SaveLayout(); ShowHome();
         };
-        var edit = new Button { Content = editing ? "完成" : "编辑主屏幕", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 24, 0), Padding = new Thickness(10, 4, 10, 4) };
+        var bar = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 24, 0) };
+        if (editing)
+            foreach (var package in WidgetCatalog.Packages)
+                foreach (var size in package.Sizes)
+                {
+                    var add = new Button { Content = $"添加{package.Name} {size}×{size}", ToolTip = package.Description, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(10, 4, 10, 4) };
+                    // Resolve places the new widget in the first free cell and keeps that cell.
+                    add.Click += (_, _) => { layout.Desktop.Widgets.Add(new DesktopWidget { Kind = package.Id, Size = size }); layout.Desktop.Normalize(); SaveLayout(); ShowHome(); };
+                    bar.Children.Add(add);
+                }
+        var edit = new Button { Content = editing ? "完成" : "编辑主屏幕", Padding = new Thickness(10, 4, 10, 4) };
         edit.Click += (_, _) => { editing = !editing; ShowHome(); };
+        bar.Children.Add(edit);
         var scroll = new ScrollViewer { Content = canvas, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        TabletDragScroll.Attach(scroll);
         var home = new DockPanel();
-        DockPanel.SetDock(edit, Dock.Top);
+        DockPanel.SetDock(bar, Dock.Top);
         DockPanel.SetDock(dock, Dock.Bottom);
-        home.Children.Add(edit);
+        home.Children.Add(bar);
         home.Children.Add(dock);
         home.Children.Add(scroll);
         page.Children.Clear();
@@ -374,7 +387,7 @@ public sealed partial class MainWindow : Window
     void Draggable(FrameworkElement element, Canvas canvas, DesktopCell cell, int columns)
     {
         Point? start = null;
-        element.PreviewMouseLeftButtonDown += (_, e) => { start = e.GetPosition(canvas); element.CaptureMouse(); e.Handled = true; };
+        element.PreviewMouseLeftButtonDown += (_, e) => { if (e.Source is ButtonBase) return; start = e.GetPosition(canvas); element.CaptureMouse(); e.Handled = true; };
         element.PreviewMouseLeftButtonUp += (_, e) =>
         {
             element.ReleaseMouseCapture();
@@ -383,7 +396,12 @@ public sealed partial class MainWindow : Window
             start = null;
             var x = (int)Math.Floor(end.X / DesktopGrid.CellPitch);
             var y = (int)Math.Floor(end.Y / DesktopGrid.CellPitch);
-            if (DesktopGrid.Move(layout, cell.Id, cell.Widget, x, y, columns)) SaveLayout();
+            // Responsive mode re-flows apps, so there a dropped app takes the place of the app under it
+            // (or goes last); cells are kept for widgets and for free placement.
+            var moved = cell.Widget || layout.Desktop.FreePlacement
+                ? DesktopGrid.Move(layout, cell.Id, cell.Widget, x, y, columns)
+                : layout.Move(layout.Home, cell.Id, layout.Home, DesktopGrid.Resolve(layout, columns).FirstOrDefault(c => !c.Widget && c.X == x && c.Y == y)?.Id ?? "", merge: false);
+            if (moved) SaveLayout();
             ShowHome();
         };
     }
@@ -394,7 +412,10 @@ public sealed partial class MainWindow : Window
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { App.Log.Write("WARN", "Shell", "Launcher layout could not be saved", ex); }
     }
 
-    FrameworkElement Tile(LauncherItem item, int size)
+    /// <summary>A plain app item of Home or the dock, by the id a tile's drag carries.</summary>
+    LauncherItem? Item(string id) => layout.Home.Concat(layout.Dock).FirstOrDefault(x => !x.Folder && x.Id == id);
+
+    FrameworkElement Tile(LauncherItem item)
     {
         var icon = item.Folder ? AviationVisuals.Icon("全部应用", 56) : AviationVisuals.Icon(item.Name, 56);
         var panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6) };
@@ -402,13 +423,20 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(new TextBlock { Text = item.Name, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 0) });
         var tile = new Border { Child = panel, Background = Brushes.Transparent, Cursor = Cursors.Hand, ToolTip = string.Join("、", item.Apps) };
         tile.MouseLeftButtonUp += (_, _) => { if (!editing) { if (item.Folder) ShowFolder(item); else Open(item.Name); } };
-        tile.MouseMove += (_, e) => { if (!editing && e.LeftButton == MouseButtonState.Pressed && !item.Folder) DragDrop.DoDragDrop(tile, item.Name, DragDropEffects.Move); };
+        Point? pressed = null;
+        tile.PreviewMouseLeftButtonDown += (_, e) => pressed = e.GetPosition(tile);
+        tile.MouseMove += (_, e) =>
+        {
+            if (editing || item.Folder || e.LeftButton != MouseButtonState.Pressed || pressed is not { } from) return;
+            var moved = e.GetPosition(tile) - from;
+            if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+            pressed = null;
+            DragDrop.DoDragDrop(tile, item.Id, DragDropEffects.Move);
+        };
         tile.AllowDrop = true;
         tile.Drop += (_, e) =>
         {
-            if (e.Data.GetData(typeof(string)) is not string app || app == item.Name) return;
-            var source = layout.Home.Concat(layout.Dock).FirstOrDefault(x => !x.Folder && x.Name == app);
-            if (source is null) return;
+            if (e.Data.GetData(typeof(string)) is not string id || id == item.Id || Item(id) is not { } source) return;
             var list = layout.Home.Contains(source) ? layout.Home : layout.Dock;
             if (layout.Move(list, source.Id, layout.Home.Contains(item) ? layout.Home : layout.Dock, item.Id, merge: true)) { SaveLayout(); ShowHome(); }
             e.Handled = true;
@@ -421,7 +449,7 @@ public sealed partial class MainWindow : Window
         var panel = new WrapPanel { Margin = new Thickness(24) };
         foreach (var app in folder.Apps.ToList())
         {
-            var tile = Tile(LauncherLayout.App(app), 1);
+            var tile = Tile(LauncherLayout.App(app));
             var extract = new Button { Content = "移出", Margin = new Thickness(4) };
             extract.Click += (_, _) => { layout.Extract(folder, app); SaveLayout(); ShowHome(); };
             var cell = new StackPanel();
@@ -453,7 +481,16 @@ public sealed partial class MainWindow : Window
                     + (widget.ShowFlightDetails ? $"\n计划起飞 {WidgetContent.PlannedClock(ofp, "sched_out", "UTC")} UTC\n计划到达 {WidgetContent.PlannedClock(ofp, "sched_in", "UTC")} UTC\n飞行时长 {flight.Duration}" : "");
                 break;
         }
-        return new Border { Child = text, CornerRadius = new CornerRadius(16), Background = TabletUi.Brush(prefs.Night ? "#1A2630" : "#FFFFFF"),
+        var card = new DockPanel();
+        if (editing)
+        {
+            var remove = new Button { Content = "移除", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 6, 6, 0), Padding = new Thickness(8, 2, 8, 2) };
+            remove.Click += (_, _) => { layout.Desktop.Widgets.Remove(widget); SaveLayout(); ShowHome(); };
+            DockPanel.SetDock(remove, Dock.Top);
+            card.Children.Add(remove);
+        }
+        card.Children.Add(text);
+        return new Border { Child = card, CornerRadius = new CornerRadius(16), Background = TabletUi.Brush(prefs.Night ? "#1A2630" : "#FFFFFF"),
             ToolTip = WidgetCatalog.Packages.FirstOrDefault(p => p.Id == widget.Kind)?.Description };
     }
 
@@ -470,7 +507,15 @@ public sealed partial class MainWindow : Window
     void Open(string name)
     {
         current = name;
-        if (name is "设置" or "应用商店" or "诊断中心") { Show(null); ShowNative(name); return; }
+        editing = false;
+        if (name != "全部应用")
+        {
+            App.Log.Action("打开应用 " + name);
+            prefs.Recent.Remove(name);
+            prefs.Recent.Insert(0, name);
+            SavePreferences();
+        }
+        if (name is "设置" or "应用商店" or "诊断中心" or "全部应用") { Show(null); ShowNative(name); return; }
         var manifest = catalog.Find(name);
         tool = name;
         if (manifest is { Kind: "web" } && catalog.Installed(name)) { OpenModule(manifest); return; }
@@ -487,18 +532,20 @@ public sealed partial class MainWindow : Window
         });
     }
 
+    /// <summary>Opens an app's view; a failed one is replaced by a new view.</summary>
     void OpenModule(AppManifest manifest)
     {
-        if (!modules.TryGetValue(manifest.Id, out var view))
+        if (modules.TryGetValue(manifest.Id, out var view) && view.Failure.Length > 0) { CloseModule(manifest.Id); view = null; }
+        if (view is null)
         {
-            view = new ModuleView(manifest, State, () => telemetry?.Current ?? flight, (action, message) => Command(modules[manifest.Id], manifest, action, message));
-            view.FailureChanged += () => Dispatcher.BeginInvoke(() =>
+            var created = view = new ModuleView(manifest, State, () => telemetry?.Current ?? flight, (action, message) => Command(modules[manifest.Id], manifest, action, message));
+            // Each failure event queues a prompt; only one for the view still open acts.
+            created.FailureChanged += () => Dispatcher.BeginInvoke(() =>
             {
-                if (view.Failure.Length == 0) return;
-                if (MessageBox.Show(this, view.Failure + "\n是否重新打开？", QuavanoBrand.WindowTitle, MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-                modules.Remove(manifest.Id);
-                page.Children.Remove(view);
-                view.Dispose();
+                if (created.Failure.Length == 0 || modules.GetValueOrDefault(manifest.Id) != created) return;
+                if (MessageBox.Show(this, created.Failure + "\n是否重新打开？", QuavanoBrand.WindowTitle, MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+                if (modules.GetValueOrDefault(manifest.Id) != created) return;
+                current = manifest.Name;
                 OpenModule(manifest);
             });
             modules[manifest.Id] = view;
@@ -507,6 +554,13 @@ public sealed partial class MainWindow : Window
         foreach (var item in modules.Values) page.Children.Add(item);
         Show(view);
         view.Push(full: true);
+    }
+
+    void CloseModule(string id)
+    {
+        if (!modules.Remove(id, out var view)) return;
+        page.Children.Remove(view);
+        view.Dispose();
     }
 
     /// <summary>Shows one app view (or none) and hides the others; hidden views stop receiving.</summary>
@@ -519,9 +573,11 @@ public sealed partial class MainWindow : Window
     {
         var web = new WebView2();
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 4, 8, 4) };
-        bar.Children.Add(Button("back", () => { if (web.CanGoBack) web.GoBack(); }, "后退"));
-        bar.Children.Add(Button("forward", () => { if (web.CanGoForward) web.GoForward(); }, "前进"));
-        bar.Children.Add(Button("refresh", () => web.Reload(), "刷新"));
+        bar.Children.Add(Button("back", () => { if (web.CanGoBack) web.GoBack(); }, "后退", own: false));
+        bar.Children.Add(Button("forward", () => { if (web.CanGoForward) web.GoForward(); }, "前进", own: false));
+        bar.Children.Add(Button("refresh", () => web.Reload(), "刷新", own: false));
+        // Leaving the page ends the browser, and with it any page still playing.
+        web.Unloaded += (_, _) => web.Dispose();
         bar.Children.Add(new TextBlock { Text = name, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) });
         web.Loaded += async (_, _) =>
         {
@@ -542,15 +598,23 @@ public sealed partial class MainWindow : Window
         page.Children.Add(panel);
     }
 
-    /// <summary>A web view under a WPF overlay would paint over it, so it is hidden while one is open.</summary>
+    /// <summary>A web view would paint over the edge strip, so the shown ones are hidden while docked and only those come back.</summary>
     void Occlude(bool covered)
     {
-        foreach (var view in modules.Values)
-            if (view.IsVisible || !covered) view.SetOccluded(covered);
+        if (covered)
+            foreach (var view in modules.Values.Where(view => view.IsVisible)) { view.SetOccluded(true); occluded.Add(view); }
+        else
+        {
+            foreach (var view in occluded.Where(modules.ContainsValue)) view.SetOccluded(false);
+            occluded.Clear();
+        }
     }
 
     [DllImport("user32.dll")]
     static extern bool SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
+
+    [DllImport("user32.dll")]
+    static extern nint GetWindow(nint window, uint command);
 
     /// <summary>Keeps a popup above this window when it is topmost, without taking focus.</summary>
     void RaisePopup(Popup popup)
@@ -558,6 +622,17 @@ public sealed partial class MainWindow : Window
         if (popup.Child is null || PresentationSource.FromVisual(popup.Child) is not HwndSource source) return;
         foreach (var after in PopupOrderPolicy.RaiseSteps(IsActive, Topmost))
             SetWindowPos(source.Handle, after, 0, 0, 0, 0, PopupOrderPolicy.SafeShowFlags);
+    }
+
+    /// <summary>Raises an open popup again when the policy finds it below this window, as turning on 窗口置顶 leaves it.</summary>
+    void RecoverPopup(Popup popup)
+    {
+        if (popup.Child is null || PresentationSource.FromVisual(popup.Child) is not HwndSource source) return;
+        var owner = new WindowInteropHelper(this).Handle;
+        var ownerAbove = false;
+        // GW_HWNDPREV (3) walks up the z-order from the popup; meeting this window means it is above.
+        for (var window = GetWindow(source.Handle, 3); window != 0 && !ownerAbove; window = GetWindow(window, 3)) ownerAbove = window == owner;
+        if (PopupOrderPolicy.NeedsRecovery(IsVisible, IsActive, popup.IsOpen, ownerAbove)) RaisePopup(popup);
     }
 
     // ---- Edge dock ----
@@ -574,9 +649,10 @@ public sealed partial class MainWindow : Window
         Left = position.X; Top = position.Y;
     }
 
+    /// <summary>Docks a normal window to its strip, or brings it back; native surfaces in the page would paint over the strip, so the page is hidden meanwhile.</summary>
     void Hide(bool hide)
     {
-        if (edge == DockEdge.None) return;
+        if (edge == DockEdge.None || hide && WindowState != WindowState.Normal) return;
         var vertical = edge is DockEdge.Left or DockEdge.Right;
         var work = SystemParameters.WorkArea;
         var thickness = EdgeStripMetrics.Thickness(prefs.Edge, vertical);
@@ -584,9 +660,11 @@ public sealed partial class MainWindow : Window
         strip.Vertical = vertical;
         strip.HorizontalAlignment = edge == DockEdge.Left ? HorizontalAlignment.Right : edge == DockEdge.Right ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
         strip.VerticalAlignment = edge == DockEdge.Top ? VerticalAlignment.Bottom : edge == DockEdge.Bottom ? VerticalAlignment.Top : VerticalAlignment.Stretch;
-        if (vertical) strip.Width = thickness; else strip.Height = thickness;
+        strip.Width = vertical ? thickness : double.NaN;
+        strip.Height = vertical ? double.NaN : thickness;
         strip.Visibility = hide ? Visibility.Visible : Visibility.Collapsed;
         Occlude(hide);
+        page.Visibility = hide && NativeSurfacePolicy.ContainsNativeSurface(page) ? Visibility.Hidden : Visibility.Visible;
         var position = DockGeometry.Position(edge, work, new Size(ActualWidth, ActualHeight), new Point(Left, Top), hide, thickness);
         Left = position.X; Top = position.Y;
     }

@@ -25,14 +25,18 @@ public static class WidgetContent
         };
     }
 
-    public static string PlannedClock(JsonElement? plan, string key, string zone)
+    public static string PlannedClock(JsonElement? plan, string key, string zone) =>
+        PlannedTime(plan, key) is { } time ? DisplayTime.Convert(time, zone).ToString("HH:mm", CultureInfo.InvariantCulture) : "—";
+
+    /// <summary>The plan's times[key] as Unix seconds, or null when it is missing or out of range.</summary>
+    public static DateTimeOffset? PlannedTime(JsonElement? plan, string key)
     {
         // The upper bound 253402300799 is the last second of year 9999, the largest value
-        // DateTimeOffset.FromUnixTimeSeconds accepts; anything outside 0..that shows "—" instead
+        // DateTimeOffset.FromUnixTimeSeconds accepts; anything outside 0..that gives null instead
         // of throwing.
         if (!long.TryParse(Field(plan, "times", key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var unix)
-            || unix is < 0 or > 253402300799) return "—";
-        return DisplayTime.Convert(DateTimeOffset.FromUnixTimeSeconds(unix), zone).ToString("HH:mm", CultureInfo.InvariantCulture);
+            || unix is < 0 or > 253402300799) return null;
+        return DateTimeOffset.FromUnixTimeSeconds(unix);
     }
 }
 

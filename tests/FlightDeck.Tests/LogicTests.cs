@@ -197,6 +197,17 @@ public class LogicTests
     }
 
     [Fact]
+    public void LauncherItemWithNeitherNameNorAppsIsDropped()
+    {
+        var layout = new LauncherLayout { Home = [new() { Name = " ", Apps = [""] }, LauncherLayout.App("检查单")], Dock = [new() { Apps = ["飞行"] }] };
+
+        layout.Normalize();
+
+        Assert.Equal(["检查单"], layout.Home.Select(x => x.Name).ToArray());
+        Assert.Equal(["飞行"], layout.Dock.Single().Apps);
+    }
+
+    [Fact]
     public void EdgeFieldMovedLaterWithinItsSideLandsAtTheDropSlot()
     {
         var prefs = new EdgeInformationPreferences { Left = ["altitude", "airspeed", "heading"], Right = [] };
