@@ -1,4 +1,8 @@
+using System.ComponentModel;
+using System.Security.Cryptography;
+using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls.Primitives;
 
 namespace FlightDeck;
 
@@ -32,6 +36,29 @@ public class App : Application
             integrityMonitor = new AppIntegrityMonitor(AppContext.BaseDirectory, trusted, message => Log.Write("ERROR", "Integrity", message));
             integrityMonitor.Start();
         }
+    }
+
+    /// <summary>
+    /// The click guard of both windows: the button stays disabled while its action runs, the click
+    /// goes into the action trail, and the failures that network, file, platform and process calls
+    /// give are logged and shown instead of reaching the fatal handler.
+    /// </summary>
+    internal static void Guard(ButtonBase button, Func<Task> action)
+    {
+        button.Click += async (_, _) =>
+        {
+            button.IsEnabled = false;
+            var name = button.Content as string ?? System.Windows.Automation.AutomationProperties.GetName(button);
+            Log.Action(name);
+            try { await action(); }
+            catch (Exception ex) when (ex is PlatformException or InvalidOperationException or IOException or ArgumentException or UnauthorizedAccessException
+                or HttpRequestException or CryptographicException or OperationCanceledException or JsonException or KeyNotFoundException or Win32Exception)
+            {
+                Log.Write("WARN", "UI", "Action failed: " + name, ex);
+                MessageBox.Show(ex.Message, QuavanoBrand.WindowTitle);
+            }
+            finally { button.IsEnabled = true; }
+        };
     }
 
     [STAThread]

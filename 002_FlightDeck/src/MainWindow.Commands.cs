@@ -109,7 +109,9 @@ public sealed partial class MainWindow
 
             case "checklist-load":
                 {
-                    var model = ChecklistAircraftCatalog.Identify(flight.Aircraft);
+                    // With preview on, the chosen preview model stands in for the simulator's aircraft.
+                    var model = prefs.Checklist.PreviewA32nx && ChecklistSources.Previews.TryGetValue(prefs.Checklist.PreviewSource, out var preview)
+                        ? preview : ChecklistAircraftCatalog.Identify(flight.Aircraft);
                     checklist = ChecklistSources.Load(model, flight.Aircraft, prefs.Checklist.PackageFolder, prefs.Checklist.PreviewA32nx) ?? ChecklistCatalog.PersonalFor(model);
                     Reply(checklist);
                     break;

@@ -42,16 +42,7 @@ public sealed partial class MainWindow
 
     static T Guard<T>(T button, Func<Task> action) where T : Button
     {
-        button.Click += async (_, _) =>
-        {
-            button.IsEnabled = false;
-            try { await action(); }
-            catch (Exception ex) when (ex is PlatformException or InvalidOperationException or InvalidDataException or IOException or ArgumentException or UnauthorizedAccessException or HttpRequestException or System.Security.Cryptography.CryptographicException)
-            {
-                MessageBox.Show(ex.Message, QuavanoBrand.WindowTitle);
-            }
-            finally { button.IsEnabled = true; }
-        };
+        App.Guard(button, action);
         return button;
     }
 
@@ -94,8 +85,13 @@ public sealed partial class MainWindow
         var channel = new ComboBox { Width = 160, ItemsSource = new[] { "stable", "preview" }, SelectedItem = HostUpdateService.Channel, Margin = new Thickness(0, 4, 8, 4) };
         channel.SelectionChanged += (_, _) =>
         {
+            if ((string)channel.SelectedItem == HostUpdateService.Channel) return;
             try { HostUpdateService.SetChannel((string)channel.SelectedItem); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { MessageBox.Show(ex.Message, QuavanoBrand.WindowTitle); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+            {
+                MessageBox.Show(ex.Message, QuavanoBrand.WindowTitle);
+                channel.SelectedItem = HostUpdateService.Channel;
+            }
         };
         var updateStatus = Note("");
         panel.Children.Add(Row(channel, Run("检查更新", async () =>
@@ -116,6 +112,7 @@ public sealed partial class MainWindow
 
         EdgeSettings(panel);
         CompanionSettings(panel);
+        ChecklistSettings(panel);
 
         panel.Children.Add(Heading("语音广播"));
         panel.Children.Add(Note("语音包文件夹：" + AnnouncerPack.Folder));
@@ -125,11 +122,14 @@ public sealed partial class MainWindow
             if (dialog.ShowDialog(this) == true)
             {
                 AnnouncerPack.Set(dialog.FolderName);
-                foreach (var view in modules.Values) view.MapSounds(AnnouncerPack.Folder);
+                if (modules.TryGetValue("announcer", out var announcer)) announcer.MapSounds(AnnouncerPack.Folder);
                 ShowNative("设置");
             }
             return Task.CompletedTask;
         }));
+
+        panel.Children.Add(Heading("诊断与反馈"));
+        panel.Children.Add(Run("打开诊断中心", () => { Open("诊断中心"); return Task.CompletedTask; }));
     }
 
     void EndSession(string message)
@@ -259,6 +259,38 @@ public sealed partial class MainWindow
         }
     }
 
+    void ChecklistSettings(StackPanel panel)
+    {
+        var checklist = prefs.Checklist;
+        panel.Children.Add(Heading("检查单"));
+        panel.Children.Add(Note("机模包文件夹：" + (checklist.PackageFolder.Length > 0 ? checklist.PackageFolder : "自动查找")));
+        panel.Children.Add(Row(Run("选择文件夹", () =>
+        {
+            var dialog = new OpenFolderDialog { Title = "选择机模包文件夹" };
+            if (dialog.ShowDialog(this) == true) { checklist.PackageFolder = dialog.FolderName; SaveChecklist(); }
+            return Task.CompletedTask;
+        }), Run("自动查找", () => { checklist.PackageFolder = ""; SaveChecklist(); return Task.CompletedTask; })));
+        foreach (var (label, get, set) in new (string, Func<bool>, Action<bool>)[]
+        {
+            ("按模拟器信号自动勾选", () => checklist.Automatic, v => checklist.Automatic = v),
+            ("预览机型检查单", () => checklist.PreviewA32nx, v => checklist.PreviewA32nx = v),
+        })
+        {
+            var box = new CheckBox { Content = label, IsChecked = get(), Margin = new Thickness(0, 3, 0, 3) };
+            box.Click += (_, _) => { set(box.IsChecked == true); SaveChecklist(); };
+            panel.Children.Add(box);
+        }
+        var model = new ComboBox { Width = 220, ItemsSource = ChecklistSources.Previews, DisplayMemberPath = "Value.Name", SelectedValuePath = "Key", SelectedValue = checklist.PreviewSource };
+        model.SelectionChanged += (_, _) => { checklist.PreviewSource = model.SelectedValue as string ?? ""; SaveChecklist(); };
+        panel.Children.Add(Labelled("预览机型", model));
+    }
+
+    void SaveChecklist()
+    {
+        SavePreferences();
+        ShowNative("设置");
+    }
+
     void SaveCompanion()
     {
         prefs.Companion = CompanionPreferences.Normalize(prefs.Companion);
@@ -299,7 +331,8 @@ public sealed partial class MainWindow
         panel.Children.Add(Heading("应用商店"));
         StorePackage[] packages;
         try { packages = await AppPackageManager.Catalog(); }
-        catch (Exception ex) when (ex is PlatformException or HttpRequestException or InvalidDataException or InvalidOperationException or TaskCanceledException)
+        catch (Exception ex) when (ex is PlatformException or HttpRequestException or InvalidDataException or InvalidOperationException or TaskCanceledException
+            or System.Text.Json.JsonException or KeyNotFoundException)
         {
             status.Text = "应用商店暂不可用：" + ex.Message;
             return;
@@ -308,13 +341,14 @@ public sealed partial class MainWindow
         foreach (var package in packages)
         {
             var card = StoreCard($"{package.Name} · {package.Version}", package.Sku);
-            if (!session.Has(package.Sku)) card.Children.Add(new TextBlock { Text = "未购买", Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
-            else if (!package.DownloadAvailable) card.Children.Add(new TextBlock { Text = "暂无下载", Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+            if (!package.DownloadAvailable) card.Children.Add(new TextBlock { Text = "暂无下载", Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
             else
                 card.Children.Add(StoreButton(catalog.Installed(package.Name) ? "更新" : "安装", async () =>
                 {
                     var staged = await AppPackageManager.Prepare(package.Id, package.Version, new Progress<string>(message => status.Text = message));
                     await AppPackageManager.Commit(staged);
+                    // An open view still shows the old page; the next open loads the new one.
+                    CloseModule(package.Id);
                     catalog.Reload();
                     catalog.SetInstalled(package.Name, true);
                     status.Text = $"{package.Name} 已安装。";
@@ -357,7 +391,10 @@ public sealed partial class MainWindow
     {
         var log = App.Log;
         panel.Children.Add(Labelled("详细诊断记录", Switch(() => log.DetailedEnabled, () => log.SetDetailed(!log.DetailedEnabled), own: false)));
-        panel.Children.Add(Note($"最近一次自动错误报告编号：{(App.AutoReports?.LastCode is { Length: > 0 } code ? code : "—")}"));
+        panel.Children.Add(Note($"最近一次自动错误报告编号：{(App.AutoReports?.LastCode is { Length: > 0 } code ? code : "—")}"
+            + $"；待上传 {App.AutoReports?.PendingCount ?? 0} 条，已丢弃 {App.AutoReports?.DroppedCount ?? 0} 条"));
+        panel.Children.Add(Note((log.Recovered ? "上次运行未正常退出。" : "上次运行正常退出。")
+            + $"日志已丢弃 {log.DroppedCount} 条" + (log.LastWriteError is { } error ? "；最近写入错误：" + error : "；写入正常")));
         if (store is not null) panel.Children.Add(Note("商店渲染统计：" + System.Text.Json.JsonSerializer.Serialize(store.Diagnostics)));
         panel.Children.Add(Run("导出诊断包", () =>
         {
@@ -401,12 +438,8 @@ public sealed partial class MainWindow
         }));
         panel.Children.Add(Run("上传反馈", async () =>
         {
-            foreach (var attachment in attachments) SupportReport.ValidateAttachment(attachment);
-            var files = new List<PlatformFeedbackFile>();
-            foreach (var attachment in attachments)
-                files.Add(new PlatformFeedbackFile(Path.GetFileName(attachment.Path), await File.ReadAllBytesAsync(attachment.Path),
-                    attachment.Kind == SupportAttachmentKind.Screenshot ? Path.GetExtension(attachment.Path).ToLowerInvariant() == ".png" ? "image/png" : "image/jpeg" : "text/plain"));
-            await App.Session!.OnlineCall((api, token) => api.UploadFeedback(description.Text, files, token));
+            var (text, files) = SupportReport.Feedback(new SupportReportRequest(description.Text, includeLogs.IsChecked == true, attachments, reviewed.IsChecked == true), log);
+            await App.Session!.OnlineCall((api, token) => api.UploadFeedback(text, files, token));
             MessageBox.Show(this, "反馈已上传。", QuavanoBrand.WindowTitle);
         }));
 

@@ -121,6 +121,12 @@ public sealed partial class MainWindow : Window
         var clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         clockTimer.Tick += (_, _) => { foreach (var (text, widget) in clocks) text.Text = ClockText(widget); };
         clockTimer.Start();
+        // Activations, refreshes and a revoked session change the account and the preview apps, on any thread.
+        App.Session!.Changed += () => Dispatcher.BeginInvoke(() =>
+        {
+            if (current == "设置") ShowNative("设置");
+            foreach (var view in modules.Values) view.Push(full: true);
+        });
         ApplyTheme();
     }
 
@@ -195,7 +201,7 @@ public sealed partial class MainWindow : Window
     GlobalPillSwitch Switch(Func<bool> value, Action toggle, bool theme = false, bool own = true)
     {
         var item = new GlobalPillSwitch(value, () => prefs.Night, () => prefs.ReducedMotion, theme);
-        item.Click += (_, _) => { toggle(); SavePreferences(); ApplyTheme(); if (!own) item.Refresh(!prefs.ReducedMotion); };
+        App.Guard(item, () => { toggle(); SavePreferences(); ApplyTheme(); if (!own) item.Refresh(!prefs.ReducedMotion); return Task.CompletedTask; });
         if (own) switches.Add(item);
         return item;
     }
@@ -203,6 +209,7 @@ public sealed partial class MainWindow : Window
     FrameworkElement Labelled(string label, FrameworkElement control)
     {
         var row = new DockPanel { Margin = new Thickness(0, 4, 0, 4) };
+        System.Windows.Automation.AutomationProperties.SetName(control, label);
         DockPanel.SetDock(control, Dock.Right);
         row.Children.Add(control);
         row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) });

@@ -29,12 +29,11 @@ public static class SupportReport
             throw new InvalidOperationException("截图需小于 8 MB，文本日志需小于 2 MB，且不能为空。");
     }
 
-    public static SupportReportResult Create(string destination, SupportReportRequest request, Diagnostics diagnostics)
+    /// <summary>The rules that the local package and the upload both apply before anything is read.</summary>
+    static void Check(SupportReportRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.Description) || request.Description.Length > 5000)
             throw new InvalidOperationException("请填写问题描述，最多 5000 字。");
-        if (!Path.IsPathFullyQualified(destination) || !destination.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("请选择 ZIP 文件作为保存位置。");
         if (request.Attachments.Count > MaximumAttachments) throw new InvalidOperationException("最多添加 6 个附件。");
         if (request.Attachments.Any(a => a.Kind == SupportAttachmentKind.Screenshot) && !request.ScreenshotsReviewed)
             throw new InvalidOperationException("请先确认已检查截图，并遮挡不宜分享的内容。");
@@ -43,6 +42,31 @@ public static class SupportReport
         // six attachments can still exceed 24 MB, for example three 8 MB screenshots plus one log.
         if (request.Attachments.Sum(attachment => new FileInfo(attachment.Path).Length) > MaximumTotalBytes)
             throw new InvalidOperationException("附件总大小不能超过 24 MB。");
+    }
+
+    /// <summary>
+    /// The feedback upload takes what the local package holds: the redacted description, the
+    /// redacted application log when it is chosen, and the attachments under the same checks.
+    /// </summary>
+    public static (string Description, IReadOnlyList<PlatformFeedbackFile> Files) Feedback(SupportReportRequest request, Diagnostics diagnostics)
+    {
+        Check(request);
+        var files = new List<PlatformFeedbackFile>();
+        if (request.IncludeApplicationLogs)
+        {
+            diagnostics.Flush(TimeSpan.FromSeconds(2));
+            files.Add(new("application-redacted.jsonl", new UTF8Encoding(false).GetBytes(ApplicationLog(diagnostics.Read(flush: false))), "text/plain"));
+        }
+        foreach (var (name, bytes) in Attachments(request.Attachments))
+            files.Add(new(Path.GetFileName(name), bytes, Path.GetExtension(name) switch { ".png" => "image/png", ".jpg" => "image/jpeg", _ => "text/plain" }));
+        return (DiagnosticPrivacy.Redact(request.Description, 5000), files);
+    }
+
+    public static SupportReportResult Create(string destination, SupportReportRequest request, Diagnostics diagnostics)
+    {
+        if (!Path.IsPathFullyQualified(destination) || !destination.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("请选择 ZIP 文件作为保存位置。");
+        Check(request);
         var reportId = Guid.NewGuid().ToString("N");
         var temporary = destination + "." + reportId + ".tmp";
         // Flush is attempted only when logs are requested; a timeout does not abort the package
@@ -71,27 +95,11 @@ public static class SupportReport
                     + "旧格式日志仅保留时间、级别与来源；原始详细内容不自动加入。\n"
                     + "用户截图按原图加入，分享前请确认已遮挡账号、航路和其他私人内容。\n");
                 if (request.IncludeApplicationLogs)
-                    Write(zip, "logs/application-redacted.jsonl", string.Join("\n", logs.Reverse().Select(entry => JsonSerializer.Serialize(DiagnosticPrivacy.Entry(entry)))));
-                int screenshots = 0, textLogs = 0;
-                foreach (var attachment in request.Attachments)
+                    Write(zip, "logs/application-redacted.jsonl", ApplicationLog(logs));
+                foreach (var (name, bytes) in Attachments(request.Attachments))
                 {
-                    // Attachments are validated again here because a file can change between the
-                    // earlier check and this read; ReadBounded then rechecks size against the open
-                    // handle.
-                    ValidateAttachment(attachment);
-                    var bytes = ReadBounded(attachment.Path, attachment.Kind == SupportAttachmentKind.Screenshot ? MaximumScreenshotBytes : MaximumLogBytes);
-                    if (attachment.Kind == SupportAttachmentKind.Screenshot)
-                    {
-                        // The extension alone is not trusted; the leading bytes must match the PNG
-                        // or JPEG signature, and the stored extension follows the detected format.
-                        bool png = bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[137, 80, 78, 71, 13, 10, 26, 10]);
-                        bool jpeg = bytes.Length >= 3 && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF;
-                        if (!png && !jpeg) throw new InvalidOperationException("所选截图不是有效的 PNG/JPG 文件。");
-                        using var entry = zip.CreateEntry($"attachments/screenshot-{++screenshots:00}.{(png ? "png" : "jpg")}",
-                            CompressionLevel.Fastest).Open();
-                        entry.Write(bytes);
-                    }
-                    else Write(zip, $"attachments/log-{++textLogs:00}.txt", SanitizeLog(new UTF8Encoding(false, true).GetString(bytes)));
+                    using var entry = zip.CreateEntry(name, CompressionLevel.Fastest).Open();
+                    entry.Write(bytes);
                 }
             }
             // The archive is written to the temporary path first and moved into place only after
@@ -101,6 +109,32 @@ public static class SupportReport
             return new SupportReportResult(destination, reportId, request.Attachments.Count);
         }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
+    }
+
+    static string ApplicationLog(IReadOnlyList<LogEntry> logs) => string.Join("\n", logs.Reverse().Select(entry => JsonSerializer.Serialize(DiagnosticPrivacy.Entry(entry))));
+
+    /// <summary>Each attachment as it is shared, under its package name, read once.</summary>
+    static IEnumerable<(string Name, byte[] Bytes)> Attachments(IReadOnlyList<SupportAttachment> attachments)
+    {
+        int screenshots = 0, textLogs = 0;
+        foreach (var attachment in attachments)
+        {
+            // Attachments are validated again here because a file can change between the
+            // earlier check and this read; ReadBounded then rechecks size against the open
+            // handle.
+            ValidateAttachment(attachment);
+            var bytes = ReadBounded(attachment.Path, attachment.Kind == SupportAttachmentKind.Screenshot ? MaximumScreenshotBytes : MaximumLogBytes);
+            if (attachment.Kind == SupportAttachmentKind.Screenshot)
+            {
+                // The extension alone is not trusted; the leading bytes must match the PNG
+                // or JPEG signature, and the stored extension follows the detected format.
+                bool png = bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[137, 80, 78, 71, 13, 10, 26, 10]);
+                bool jpeg = bytes.Length >= 3 && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF;
+                if (!png && !jpeg) throw new InvalidOperationException("所选截图不是有效的 PNG/JPG 文件。");
+                yield return ($"attachments/screenshot-{++screenshots:00}.{(png ? "png" : "jpg")}", bytes);
+            }
+            else yield return ($"attachments/log-{++textLogs:00}.txt", new UTF8Encoding(false).GetBytes(SanitizeLog(new UTF8Encoding(false, true).GetString(bytes))));
+        }
     }
 
     internal static byte[] ReadBounded(string path, int maximum)

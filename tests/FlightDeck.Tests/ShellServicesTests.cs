@@ -27,6 +27,43 @@ public class ShellServicesTests
     }
 
     [Fact]
+    public void FeedbackUploadFollowsThePackageRules()
+    {
+        var folder = TestSupport.TempFolder();
+        using var log = new Diagnostics(folder);
+        log.Write("WARN", "Map", "tile failed for pilot@example.com");
+        var text = Path.Combine(folder, "sim.log");
+        File.WriteAllText(text, "token=abcdef0123456789 from pilot@example.com\n");
+        var fake = Path.Combine(folder, "screen.png");
+        File.WriteAllText(fake, "not an image");
+        SupportAttachment Log(string path) => new(path, SupportAttachmentKind.Log);
+
+        var (description, files) = SupportReport.Feedback(new("地图空白，联系 pilot@example.com", true, [Log(text)], false), log);
+
+        Assert.Equal("地图空白，联系 [email]", description);
+        Assert.Equal(["application-redacted.jsonl", "log-01.txt"], files.Select(f => f.Name).ToArray());
+        Assert.All(files, f => Assert.DoesNotContain("pilot@example.com", System.Text.Encoding.UTF8.GetString(f.Bytes)));
+        Assert.Single(SupportReport.Feedback(new("地图空白", false, [Log(text)], false), log).Files);
+        var screenshot = new SupportAttachment(fake, SupportAttachmentKind.Screenshot);
+        Assert.Throws<InvalidOperationException>(() => SupportReport.Feedback(new("地图空白", false, [screenshot], false), log));
+        Assert.Contains("PNG/JPG", Assert.Throws<InvalidOperationException>(() => SupportReport.Feedback(new("地图空白", false, [screenshot], true), log)).Message);
+    }
+
+    [Fact]
+    public void DiagnosticExportReplacesAConfirmedFile()
+    {
+        var folder = TestSupport.TempFolder();
+        using var log = new Diagnostics(folder);
+        var destination = Path.Combine(folder, "diagnostics.zip");
+        File.WriteAllText(destination, "older export");
+
+        log.Export(destination);
+
+        using var zip = ZipFile.OpenRead(destination);
+        Assert.NotNull(zip.GetEntry("logs/redacted.jsonl"));
+    }
+
+    [Fact]
     public void PersonalChecklistItemsCanBeTicked()
     {
         var pack = ChecklistCatalog.PersonalFor(null);
