@@ -170,12 +170,12 @@ public sealed partial class MainWindow
                 {
                     // Holding an add-on that others depend on is answered with those dependents
                     // first; the app asks again with "confirm" to hold it anyway.
-                    var community = Text(message, "community");
+                    var (community, folder) = (Text(message, "community"), Text(message, "folder"));
                     var enable = message.GetProperty("enable").GetBoolean();
-                    var selection = plugins?.Packages.FirstOrDefault(p => string.Equals(p.Path, Path.Combine(community, Text(message, "folder")), StringComparison.OrdinalIgnoreCase));
+                    var selection = plugins?.Packages.FirstOrDefault(p => string.Equals(p.Path, Path.Combine(community, folder), StringComparison.OrdinalIgnoreCase));
                     IReadOnlyList<CommunityPlugin> dependents = enable || plugins is null || selection is null ? [] : PluginInventory.PreviewDependents(plugins, selection);
                     var moving = dependents.Count == 0 || message.TryGetProperty("confirm", out var confirm) && confirm.ValueKind == JsonValueKind.True;
-                    if (moving) PluginPackageState.Move(community, Text(message, "folder"), enable);
+                    if (moving) PluginPackageState.Move(community, folder, enable);
                     Reply(new { Moved = moving, Dependents = dependents, Held = PluginPackageState.Held([community]) });
                     break;
                 }

@@ -46,6 +46,17 @@ public sealed partial class MainWindow
         return button;
     }
 
+    /// <summary>One check box a setting; a click sets it and saves that section.</summary>
+    static void CheckBoxes(StackPanel panel, Action save, params (string Label, Func<bool> Get, Action<bool> Set)[] settings)
+    {
+        foreach (var (label, get, set) in settings)
+        {
+            var box = new CheckBox { Content = label, IsChecked = get(), Margin = new Thickness(0, 3, 0, 3) };
+            box.Click += (_, _) => { set(box.IsChecked == true); save(); };
+            panel.Children.Add(box);
+        }
+    }
+
     static StackPanel Row(params UIElement[] children)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal };
@@ -183,18 +194,11 @@ public sealed partial class MainWindow
             SaveEdge(); ShowNative("设置");
         };
         panel.Children.Add(remove);
-        foreach (var (label, get, set) in new (string, Func<bool>, Action<bool>)[]
-        {
+        CheckBoxes(panel, SaveEdge,
             ("启用信息条", () => prefs.Edge.Enabled, v => prefs.Edge.Enabled = v),
             ("信息条显示航路进度", () => prefs.Edge.ShowFlightProgress, v => prefs.Edge.ShowFlightProgress = v),
             ("状态栏显示航路进度", () => prefs.Edge.ShowStatusProgress != false, v => prefs.Edge.ShowStatusProgress = v),
-            ("显示飞行阶段", () => prefs.Edge.ShowFlightPhase, v => prefs.Edge.ShowFlightPhase = v),
-        })
-        {
-            var box = new CheckBox { Content = label, IsChecked = get(), Margin = new Thickness(0, 3, 0, 3) };
-            box.Click += (_, _) => { set(box.IsChecked == true); SaveEdge(); };
-            panel.Children.Add(box);
-        }
+            ("显示飞行阶段", () => prefs.Edge.ShowFlightPhase, v => prefs.Edge.ShowFlightPhase = v));
         foreach (var (label, get, set) in new (string, Func<int>, Action<int>)[]
         {
             ("缩放 %", () => prefs.Edge.ScalePercent, v => prefs.Edge.ScalePercent = v),
@@ -224,20 +228,12 @@ public sealed partial class MainWindow
     {
         panel.Children.Add(Heading("飞行提醒"));
         var companion = prefs.Companion;
-        var boxes = new (string, Func<bool>, Action<bool>)[]
-        {
+        CheckBoxes(panel, SaveCompanion,
             ("启用提醒", () => companion.AlertsEnabled, v => companion.AlertsEnabled = v),
             ("空速范围", () => companion.SpeedEnabled, v => companion.SpeedEnabled = v),
             ("姿态限制", () => companion.AttitudeEnabled, v => companion.AttitudeEnabled = v),
             ("偏离航路", () => companion.RouteEnabled, v => companion.RouteEnabled = v),
-            ("允许应用暂停模拟器", () => companion.PauseEnabled, v => companion.PauseEnabled = v),
-        };
-        foreach (var (label, get, set) in boxes)
-        {
-            var box = new CheckBox { Content = label, IsChecked = get(), Margin = new Thickness(0, 3, 0, 3) };
-            box.Click += (_, _) => { set(box.IsChecked == true); SaveCompanion(); };
-            panel.Children.Add(box);
-        }
+            ("允许应用暂停模拟器", () => companion.PauseEnabled, v => companion.PauseEnabled = v));
         var numbers = new (string, Func<double>, Action<double>)[]
         {
             ("最小空速 kt", () => companion.MinimumIas, v => companion.MinimumIas = v),
@@ -270,16 +266,9 @@ public sealed partial class MainWindow
             if (dialog.ShowDialog(this) == true) { checklist.PackageFolder = dialog.FolderName; SaveChecklist(); }
             return Task.CompletedTask;
         }), Run("自动查找", () => { checklist.PackageFolder = ""; SaveChecklist(); return Task.CompletedTask; })));
-        foreach (var (label, get, set) in new (string, Func<bool>, Action<bool>)[]
-        {
+        CheckBoxes(panel, SaveChecklist,
             ("按模拟器信号自动勾选", () => checklist.Automatic, v => checklist.Automatic = v),
-            ("预览机型检查单", () => checklist.PreviewA32nx, v => checklist.PreviewA32nx = v),
-        })
-        {
-            var box = new CheckBox { Content = label, IsChecked = get(), Margin = new Thickness(0, 3, 0, 3) };
-            box.Click += (_, _) => { set(box.IsChecked == true); SaveChecklist(); };
-            panel.Children.Add(box);
-        }
+            ("预览机型检查单", () => checklist.PreviewA32nx, v => checklist.PreviewA32nx = v));
         var model = new ComboBox { Width = 220, ItemsSource = ChecklistSources.Previews, DisplayMemberPath = "Value.Name", SelectedValuePath = "Key", SelectedValue = checklist.PreviewSource };
         model.SelectionChanged += (_, _) => { checklist.PreviewSource = model.SelectedValue as string ?? ""; SaveChecklist(); };
         panel.Children.Add(Labelled("预览机型", model));

@@ -266,7 +266,7 @@ public sealed partial class MainWindow : Window
     {
         flight = snapshot;
         var now = DateTimeOffset.UtcNow;
-        var before = (phase, alerts, landing, turbulence.Current, runwayAlert);
+        var before = (phase, alerts, landing, Turbulence: turbulence.Current, runwayAlert);
         if (snapshot.Live && pauser is { Available: false }) pauser.Connect();
         instrument.Update(snapshot, prefs.ReducedMotion);
         phase = phaseTracker.Update(new FlightPhaseInput(snapshot.Aircraft, snapshot.Live, snapshot.OnGround, snapshot.Altitude, snapshot.Agl,
@@ -290,7 +290,7 @@ public sealed partial class MainWindow : Window
         var ticked = sensing.Observe(snapshot.Aircraft, snapshot.Live, snapshot.Updated, snapshot.Seatbelt, snapshot.Beacon);
         // The flight services' results travel in the full state, so it goes out whenever one changed.
         var changed = ticked || before.phase != phase || !before.alerts.SequenceEqual(alerts) || before.landing != landing
-            || before.Item4 != turbulence.Current || before.runwayAlert != runwayAlert;
+            || before.Turbulence != turbulence.Current || before.runwayAlert != runwayAlert;
         ShowPlace(snapshot);
         foreach (var view in modules.Values)
         {
@@ -326,7 +326,7 @@ public sealed partial class MainWindow : Window
     /// <summary>The landing, turbulence and runway values belong to their preview tools and are filled only with its SKU.</summary>
     AppModuleState State()
     {
-        static bool Has(string tool) => App.Session?.Has(PreviewAppProducts.Sku(tool)) == true;
+        static bool Has(string name) => App.Session?.Has(PreviewAppProducts.Sku(name)) == true;
         var landed = Has("着陆分析") ? landing : null;
         return new(flight, prefs.Night, prefs.SidebarHidden, planning.Snapshot(), phase, alerts, landed,
             landed?.EstimateScore().Score, Has("湍流观测") ? turbulence.Current : null, Has("跑道提醒") ? runwayAlert : null, checklist, ChecklistTicks(),
