@@ -37,15 +37,17 @@ public static class AnnouncerPack
         // allowed.
         if (!Regex.IsMatch(tag, "^[A-Za-z0-9]{1,60}$")) throw new InvalidOperationException("无效语音项目。");
         Directory.CreateDirectory(OverrideFolder);
-        // All existing files for the tag are removed first so one tag never keeps two formats; a
-        // null file just clears the override.
-        foreach (var old in Directory.EnumerateFiles(OverrideFolder, tag + ".*")) File.Delete(old);
+        var target = "";
         if (file is not null)
         {
             var ext = Path.GetExtension(file).ToLowerInvariant();
             if (!new[] { ".ogg", ".wav", ".mp3" }.Contains(ext)) throw new InvalidOperationException("请选择 OGG、WAV 或 MP3。");
-            File.Copy(file, Path.Combine(OverrideFolder, tag + ext), true);
+            target = Path.Combine(OverrideFolder, tag + ext);
+            File.Copy(file, target, true);
         }
+        // The tag's other files are removed once the new one is in place, so one tag never keeps
+        // two formats and a failed copy keeps the previous override; a null file just clears it.
+        foreach (var old in Directory.EnumerateFiles(OverrideFolder, tag + ".*")) if (!old.Equals(target, StringComparison.OrdinalIgnoreCase)) File.Delete(old);
     }
     public static object List()
     {

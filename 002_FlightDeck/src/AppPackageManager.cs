@@ -106,6 +106,8 @@ public static class AppPackageManager
                 if (moved) Directory.Move(backup, destination);
                 throw;
             }
+            // Once the new copy holds the name, the previous one is removed.
+            if (moved) Directory.Delete(backup, true);
             App.Log.Write("INFO", "AppUpdate", $"Installed {update.Manifest.Id}; version={update.Manifest.Version}; downloadedBytes={update.DownloadedBytes}; reusedFiles={update.ReusedFiles}");
         }
         finally { InstallGate.Release(); }

@@ -79,9 +79,11 @@ public sealed class FlightPlanning
 			{
 				var stamp = File.Exists(Database) ? File.GetLastWriteTimeUtc(Database) : DateTime.MinValue;
 				if (cyclePath == Database && cycleWrite == stamp) return cycleValue;
-				cyclePath = Database; cycleWrite = stamp;
 				using var db = new SqliteRead(Database);
-				return cycleValue = db.Query("SELECT cycle FROM tbl_hdr_header LIMIT 1").FirstOrDefault()?.GetValueOrDefault("cycle") ?? "未知";
+				var cycle = db.Query("SELECT cycle FROM tbl_hdr_header LIMIT 1").FirstOrDefault()?.GetValueOrDefault("cycle") ?? "未知";
+				// The cache key follows only a successful read, so a failed database is read again.
+				cyclePath = Database; cycleWrite = stamp;
+				return cycleValue = cycle;
 			}
 			catch { return "未连接"; }
 		}
@@ -130,7 +132,7 @@ public sealed class FlightPlanning
 				// Data-supplied coordinates prevent a reused ICAO code from inheriting an unrelated Wikidata search alias.
 				if (local is not null && Math.Sqrt(Math.Pow((lon - local.lon) * Math.Cos(lat * Math.PI / 180), 2) + Math.Pow(lat - local.lat, 2)) * 111.2 > 5) local = null;
 				string cityName = r.GetValueOrDefault("city", "");
-				var cityAliases = cities.Where(c => c.en.Contains(cityName.ToUpperInvariant()) && Math.Abs(c.lat - lat) < 1 && Math.Abs(c.lon - lon) * Math.Cos(lat * Math.PI / 180) < 1).Select(c => c.name);
+				var cityAliases = cities.Where(c => cityName.Length > 0 && c.en.Contains(cityName.ToUpperInvariant()) && Math.Abs(c.lat - lat) < 1 && Math.Abs(c.lon - lon) * Math.Cos(lat * Math.PI / 180) < 1).Select(c => c.name);
 				string iata = r.GetValueOrDefault("ata_iata_code", "");
 				string name = names.GetValueOrDefault(iata, local?.name ?? "");
 				bool chinese = Regex.IsMatch(name, "[㐀-鿿]");

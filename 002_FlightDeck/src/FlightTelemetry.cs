@@ -107,7 +107,7 @@ public sealed class FlightTelemetry : IDisposable
             client.OnRecvEvent += (_, e) =>
             {
                 if (e.uEventID == (uint)Event.PlanRemoved)
-                    departure = arrival = "";
+                    loadedPlan = departure = arrival = "";
                 else if (e.uEventID == (uint)Event.Pause)
                 {
                     paused = e.dwData != 0;

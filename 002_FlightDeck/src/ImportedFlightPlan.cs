@@ -178,6 +178,8 @@ public static class ImportedFlightPlan {
         if (long.TryParse(Draft(original).GetValueOrDefault("departureUtc"), out var oldUtc) && long.TryParse(draft.GetValueOrDefault("departureUtc"), out var newUtc))
             foreach (var element in doc.Root!.Element("times")?.Elements() ?? Enumerable.Empty<XElement>())
                 if (element.Name.LocalName is "sched_out" or "sched_off" or "sched_on" or "sched_in" or "est_out" or "est_off" or "est_on" or "est_in" && long.TryParse(element.Value, out var seconds)) element.Value = (seconds + newUtc - oldUtc).ToString();
+                // Date strings move by the same delta, as in the JSON plan (Apply).
+                else if (element.Name.LocalName is "sched_out" or "sched_off" or "sched_on" or "sched_in" or "est_out" or "est_off" or "est_on" or "est_in" && DateTimeOffset.TryParse(element.Value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var when)) element.Value = when.AddSeconds(newUtc - oldUtc).ToString("O");
         // xml_file follows the dispatched plan, so the XML points where the relay copy points.
         Put("params", "xml_file", FlightPlanning.OfpField(dispatched, "params", "xml_file"));
         return doc.ToString();

@@ -49,6 +49,8 @@ public static class InstallLocations {
         if (Directory.Exists(target)) { VerifiedPackageClient.RejectLinks(target); Directory.Move(target, previous); movedOld = true; }
         try { Directory.Move(stage, target); }
         catch { if (movedOld) Directory.Move(previous, target); throw; }
+        // Once the new copy holds the name, the old one is removed.
+        if (movedOld) Directory.Delete(previous, true);
     }
 
     public static bool ProtectedInstall(string root) {

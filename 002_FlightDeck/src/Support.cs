@@ -157,8 +157,7 @@ public static class SupportReport
         var result = new StringBuilder(); using var reader = new StringReader(text);
         int lines = 0;
         // The counter is checked after a line is read, so at most 5000 lines are kept and the
-        // omission marker appears once a 5001st line exists; a file of exactly 5000 lines also
-        // gets the marker.
+        // omission marker appears only once a 5001st line exists.
         while (reader.ReadLine() is { } line && lines++ < 5000)
         {
             // A line that parses as a LogEntry goes through the structured privacy filter;
@@ -168,7 +167,7 @@ public static class SupportReport
             { }
             result.AppendLine(DiagnosticPrivacy.Redact(line, 2048));
         }
-        if (lines >= 5000) result.AppendLine("[remaining lines omitted]");
+        if (lines > 5000) result.AppendLine("[remaining lines omitted]");
         return result.ToString();
     }
 

@@ -67,6 +67,16 @@ public class PlanFormatTests
         Assert.Same(xml, ImportedFlightPlan.Xml(plan, baseline, xml, plan));
         var patched = XDocument.Parse(ImportedFlightPlan.Xml(plan, new Dictionary<string, string>(baseline) { ["flightNo"] = "1999" }, xml, renumbered));
         Assert.Equal("1999", patched.Root!.Element("general")!.Element("flight_number")!.Value);
+        // Schedule times written as dates move in the XML as they do in the JSON plan.
+        var dated = JsonNode.Parse(plan.GetRawText())!.AsObject();
+        dated["times"]!["est_out"] = "2026-12-16T08:00:00Z";
+        var datedPlan = JsonSerializer.SerializeToElement(dated);
+        var later = new Dictionary<string, string>(ImportedFlightPlan.Draft(datedPlan));
+        later["departureUtc"] = (long.Parse(later["departureUtc"]) + 3600).ToString();
+        var moved = ImportedFlightPlan.Apply(datedPlan, later, Generate);
+        var movedXml = XDocument.Parse(ImportedFlightPlan.Xml(datedPlan, later, FlightPlanning.SimBriefXml(datedPlan), moved));
+        Assert.Equal(DateTimeOffset.Parse("2026-12-16T09:00:00Z"), DateTimeOffset.Parse(FlightPlanning.OfpField(moved, "times", "est_out")));
+        Assert.Equal(FlightPlanning.OfpField(moved, "times", "est_out"), movedXml.Root!.Element("times")!.Element("est_out")!.Value);
 
         var relayed = ImportedFlightPlan.ForRelay(plan);
         Assert.Equal(FlightPlanning.RelayXmlUrl, FlightPlanning.OfpField(relayed, "params", "xml_file"));
