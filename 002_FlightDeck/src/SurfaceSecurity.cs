@@ -88,13 +88,9 @@ internal sealed class CredentialVault
         }
     }
 
-    /// <summary>
-    /// Forgets the username and token but keeps the device id, so the platform still sees the same
-    /// device at the next sign-in.
-    /// </summary>
     public void Clear(string deviceId)
     {
-        Write(new SavedCredentials(deviceId, "", "", false, false));
+        if (File.Exists(file)) File.Delete(file);
     }
 
     /// <summary>
