@@ -101,9 +101,7 @@ public static class ImportedFlightPlan {
             // format.
             if (HasChangedKeys("departureUtc") && long.TryParse(baseline.GetValueOrDefault("departureUtc"), out var oldUtc) && long.TryParse(draft.GetValueOrDefault("departureUtc"), out var newUtc)) {
                 if (result["times"] is JsonObject time) foreach (var key in new[] { "sched_out", "sched_off", "sched_on", "sched_in", "est_out", "est_off", "est_on", "est_in" }) {
-                    var value = time[key]?.ToString() ?? "";
-                    if (long.TryParse(value, out var seconds)) time[key] = (seconds + newUtc - oldUtc).ToString();
-                    else if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var when)) time[key] = when.AddSeconds(newUtc - oldUtc).ToString("O");
+                    if (Shifted(time[key]?.ToString() ?? "", newUtc - oldUtc) is { } shifted) time[key] = shifted;
                 }
             }
             return JsonSerializer.SerializeToElement(result);
@@ -158,6 +156,14 @@ public static class ImportedFlightPlan {
     }
 
     /// <summary>
+    /// One schedule time moved by delta seconds: Unix seconds stay seconds, a date string (UTC when
+    /// it has no offset) is rewritten in "O" format, and anything else gives null.
+    /// </summary>
+    static string? Shifted(string value, long delta) =>
+        long.TryParse(value, out var seconds) ? (seconds + delta).ToString()
+        : DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var when) ? when.AddSeconds(delta).ToString("O") : null;
+
+    /// <summary>
     /// The order matters. A managed dispatch is always rendered fresh, an untouched plan keeps its
     /// source XML, and only identity or time edits are patched into the existing XML.
     /// </summary>
@@ -177,9 +183,8 @@ public static class ImportedFlightPlan {
         Put("general", "icao_airline", draft.GetValueOrDefault("airline", "")); Put("general", "flight_number", draft.GetValueOrDefault("flightNo", "")); Put("atc", "callsign", draft.GetValueOrDefault("airline", "") + draft.GetValueOrDefault("flightNo", ""));
         if (long.TryParse(Draft(original).GetValueOrDefault("departureUtc"), out var oldUtc) && long.TryParse(draft.GetValueOrDefault("departureUtc"), out var newUtc))
             foreach (var element in doc.Root!.Element("times")?.Elements() ?? Enumerable.Empty<XElement>())
-                if (element.Name.LocalName is "sched_out" or "sched_off" or "sched_on" or "sched_in" or "est_out" or "est_off" or "est_on" or "est_in" && long.TryParse(element.Value, out var seconds)) element.Value = (seconds + newUtc - oldUtc).ToString();
-                // Date strings move by the same delta, as in the JSON plan (Apply).
-                else if (element.Name.LocalName is "sched_out" or "sched_off" or "sched_on" or "sched_in" or "est_out" or "est_off" or "est_on" or "est_in" && DateTimeOffset.TryParse(element.Value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var when)) element.Value = when.AddSeconds(newUtc - oldUtc).ToString("O");
+                // Times move as in the JSON plan (Apply), date strings included.
+                if (element.Name.LocalName is "sched_out" or "sched_off" or "sched_on" or "sched_in" or "est_out" or "est_off" or "est_on" or "est_in" && Shifted(element.Value, newUtc - oldUtc) is { } shifted) element.Value = shifted;
         // xml_file follows the dispatched plan, so the XML points where the relay copy points.
         Put("params", "xml_file", FlightPlanning.OfpField(dispatched, "params", "xml_file"));
         return doc.ToString();
