@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Runtime;
-using System.Security.Cryptography;
 using System.Text.Json;
 using FlightDeck;
 
@@ -115,8 +113,7 @@ static class UpdaterProgram
                 var destination = VerifiedPackageClient.In(target, file.Path);
                 // Files that already match are skipped, so they are neither backed up nor counted
                 // in changed.
-                var current = File.Exists(destination) && await VerifiedPackageClient.Matches(destination, file);
-                if (current) continue;
+                if (File.Exists(destination) && await VerifiedPackageClient.Matches(destination, file)) continue;
                 // Rehashes the staged file right before copying, because it may have changed since
                 // the first validation.
                 if (!await VerifiedPackageClient.Matches(source, file)) throw new UpdaterFault("STAGED_FILE_CHANGED");
