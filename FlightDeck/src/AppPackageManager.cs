@@ -1,8 +1,4 @@
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace FlightDeck;
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace FlightDeck;
 
 internal readonly record struct RunwayProjection(double AlongNm, double RightNm);

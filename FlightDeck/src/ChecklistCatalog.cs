@@ -1,5 +1,4 @@
 using System.Text;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace FlightDeck;
 
 public sealed record CompanionPreferences

@@ -1,11 +1,6 @@
 using System.Diagnostics;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace FlightDeck;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows;
 using Microsoft.Win32;
 
 namespace FlightDeck;

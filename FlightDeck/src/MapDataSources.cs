@@ -1,11 +1,6 @@
-using System;
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Linq;
-using System.Net.Http;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace FlightDeck;
 

@@ -1,10 +1,4 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace FlightDeck;
 

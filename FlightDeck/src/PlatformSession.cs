@@ -1,32 +1,9 @@
 using System.Data;
-using System.IO.Compression;
-using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using Microsoft.FlightSimulator.SimConnect;
-using Microsoft.Web.WebView2.Wpf;
-using Microsoft.AspNetCore.Http;
-using System.Runtime.InteropServices.Marshalling;
-using System.Windows.Markup;
-using System.Threading.Channels;
-using System.Windows.Media.Animation;
-using System.Windows.Interop;
-using System.Collections.Concurrent;
 
 namespace FlightDeck;
 

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace FlightDeck;
 
 /// Owns the fixed catalogue mapping from local-preview application names to the update-server

@@ -1,4 +1,3 @@
-using System.Text.Json;
 namespace FlightDeck;
 /// <summary>
 /// Recommended marks the suggested choice and Reason holds its explanation.

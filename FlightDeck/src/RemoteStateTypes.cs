@@ -1,8 +1,3 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using System.Text.Json;
-using System.Windows;
-
 namespace FlightDeck;
 
 // One record per snapshot the remote console reads. Properties are `init`;

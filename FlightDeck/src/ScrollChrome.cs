@@ -1,4 +1,4 @@
-using System.Windows; using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Markup; using System.Windows.Media;
+using System.Windows; using System.Windows.Controls.Primitives; using System.Windows.Markup;
 
 namespace FlightDeck;
 

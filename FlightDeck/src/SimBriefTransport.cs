@@ -1,4 +1,4 @@
-using System.IO; using System.Net; using System.Net.Http; using System.Net.Sockets; using System.Runtime.InteropServices;
+using System.Net; using System.Net.Sockets; using System.Runtime.InteropServices;
 
 namespace FlightDeck;
 

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace FlightDeck;
 
 internal sealed record TaxiParking(

@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace FlightDeck;
 
 internal sealed record TurbulenceReading(

@@ -1,7 +1,3 @@
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
