@@ -123,7 +123,7 @@ public sealed record AircraftProfile(
     /// <summary>
     /// IATA aircraft-type code (e.g. <c>"319"</c>, <c>"320"</c>,
     /// <c>"321"</c>, <c>"333"</c>, <c>"738"</c>). Used to bridge
-    /// between ourcodebase (which historically identifies aircraft by
+    /// between our codebase (which historically identifies aircraft by
     /// IATA code) and the Fenix-specific <see cref="FenixAircraftType"/>
     /// value. Empty for legacy rows.
     /// </summary>

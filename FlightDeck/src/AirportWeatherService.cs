@@ -44,9 +44,8 @@ public sealed class AirportWeatherService
     /// </summary>
     async Task<AirportWeatherReport> Fetch(string icao)
     {
-        var realMetar = await ReadReport($"https://aviationweather.gov/api/data/metar?ids={icao}&format=json&hours=3", "rawOb", true).ConfigureAwait(false);
-        var source = realMetar.Length > 0 ? "NOAA AviationWeather" : "";
-        var metar = realMetar;
+        var metar = await ReadReport($"https://aviationweather.gov/api/data/metar?ids={icao}&format=json&hours=3", "rawOb", true).ConfigureAwait(false);
+        var source = metar.Length > 0 ? "NOAA AviationWeather" : "";
         if (metar.Length == 0)
         {
             metar = await ReadReport($"http://127.0.0.1:8083/fenix/airport/{icao.ToLowerInvariant()}/metar", "metarText", false).ConfigureAwait(false);

@@ -109,8 +109,7 @@ public class App : Application
             Log?.Write("FATAL", "Startup", "Startup failed", ex);
             try
             {
-                var temporary = Path.GetTempPath();
-                var emergency = Path.Combine(temporary, "FlightDeck-emergency.log");
+                var emergency = Path.Combine(Path.GetTempPath(), "FlightDeck-emergency.log");
                 File.AppendAllText(emergency, DateTimeOffset.Now.ToString("O") + " Startup failure\n" + Diagnostics.SafeFailure(ex) + "\n");
             }
             catch { }

@@ -52,9 +52,9 @@ public static class DiagnosticPrivacy
     {
         // Only PrivacyVersion 1 records keep redacted text; every other version gets fixed
         // placeholder text and no actions.
-        var safe=entry with{Area=Area(entry.Area),Message=entry.PrivacyVersion==1?Redact(entry.Message):"Legacy record; original details omitted for privacy.",
+        return entry with{Area=Area(entry.Area),Message=entry.PrivacyVersion==1?Redact(entry.Message):"Legacy record; original details omitted for privacy.",
             Exception=entry.Exception==null?null:entry.PrivacyVersion==1?Redact(entry.Exception,8192):"Legacy exception details omitted.",
             Session=entry.Session is{Length:<=16}&&entry.Session.All(char.IsAsciiHexDigit)?entry.Session!:"legacy",
-            Actions=entry.PrivacyVersion==1?(entry.Actions??[]).TakeLast(24).Select(x=>Redact(x,240)).ToArray():[]};return safe;
+            Actions=entry.PrivacyVersion==1?(entry.Actions??[]).TakeLast(24).Select(x=>Redact(x,240)).ToArray():[]};
     }
 }

@@ -27,24 +27,24 @@ public sealed class FlightClock
 
         // True while the simulator reports the aircraft on the ground. The previous sample's value
         // is kept in ground.
-        var airborne = data.Ground > .5;
+        var onGround = data.Ground > .5;
         // Takeoff is the edge from on-ground in the previous sample to off-ground now. The first
         // sample after a reset has ground null, so it never counts as a takeoff.
-        if (ground == true && !airborne)
+        if (ground == true && !onGround)
         {
             started = data.Absolute;
             zulu = data.Zulu;
             ended = null;
         }
         // A touchdown after a latched takeoff freezes the duration at that moment.
-        if (ground == false && airborne && started is not null)
+        if (ground == false && onGround && started is not null)
             ended = data.Absolute;
         // Absolute time moving backwards, for example after a reload, clears the latched flight
         // instead of showing a negative or stale duration.
         if (started is not null && data.Absolute < started)
             started = ended = zulu = null;
 
-        ground = airborne;
+        ground = onGround;
     }
 
     public string Takeoff => zulu is null ? "—" : UtcTime(zulu.Value);

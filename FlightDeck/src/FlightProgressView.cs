@@ -27,9 +27,9 @@ public sealed class FlightProgressView:FrameworkElement{
   dc.DrawLine(hc?Line(SystemColors.GrayTextBrush,1):(Night?NightLine:DayLine),new Point(start,y),new Point(end,y));
   if(has)dc.DrawLine(hc?Line(accent,1.5):(Night?NightCompleted:DayCompleted),new Point(start,y),new Point(plane,y));
   dc.DrawEllipse(has?accent:muted,null,new Point(start,y),1.8,1.8);dc.DrawEllipse(muted,null,new Point(end,y),1.8,1.8);
-  var iata=Text(Departure.ToUpperInvariant(),10,ink,CodeFace,start-7);
+  var origin=Text(Departure.ToUpperInvariant(),10,ink,CodeFace,start-7);
   var destination=Text(Arrival.ToUpperInvariant(),10,ink,CodeFace,start-7);
-  dc.DrawText(iata,new Point(0,y-iata.Height/2));dc.DrawText(destination,new Point(Math.Max(0,ActualWidth-destination.Width),y-destination.Height/2));
+  dc.DrawText(origin,new Point(0,y-origin.Height/2));dc.DrawText(destination,new Point(Math.Max(0,ActualWidth-destination.Width),y-destination.Height/2));
   var label=Text(Place,10,muted,TextFace,Math.Max(20,ActualWidth-12));
   // The place label centres over the marker but stays 6 pixels inside both edges.
   dc.DrawText(label,new Point(Math.Clamp(plane-label.Width/2,6,Math.Max(6,ActualWidth-label.Width-6)),Math.Max(0,y-label.Height-8)));

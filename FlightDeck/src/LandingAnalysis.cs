@@ -139,17 +139,15 @@ internal sealed class LandingAnalysis
 
     private static bool PositionJump(LandingSample a, LandingSample b)
     {
-        if (a.Latitude is not { } a1 || a.Longitude is not { } o1 ||
-            b.Latitude is not { } a2 || b.Longitude is not { } o2) return false;
-        double north = (a2 - a1) * 60;
+        if (a.Latitude is not { } lat1 || a.Longitude is not { } lon1 ||
+            b.Latitude is not { } lat2 || b.Longitude is not { } lon2) return false;
+        double north = (lat2 - lat1) * 60;
         // Longitude difference is wrapped into [-180, 180) and scaled by the cosine of mean
         // latitude; one degree is taken as 60 NM.
-        double east = ((o2 - o1 + 540) % 360 - 180) * 60 * Math.Cos((a1 + a2) * Math.PI / 360);
+        double east = ((lon2 - lon1 + 540) % 360 - 180) * 60 * Math.Cos((lat1 + lat2) * Math.PI / 360);
         // Compares squared distances: 1.5 squared is 2.25.
         return north * north + east * east > 2.25; // 1.5 NM between adjacent samples
     }
 
     private readonly Queue<LandingSample> trace = new();
-    public LandingAnalysis() { }
-
 }

@@ -94,9 +94,9 @@ public static class MapDataSources
     /// <summary>
     /// Reads a required number and rejects NaN, infinities and values outside min..max.
     /// </summary>
-    static double Number(string key, double min, double max, ref QueryRoot a)
+    static double Number(string key, double min, double max, ref QueryRoot query)
     {
-        var value = a.Root.GetProperty(key).GetDouble();
+        var value = query.Root.GetProperty(key).GetDouble();
         if (!double.IsFinite(value) || value < min || value > max) throw new InvalidOperationException("地图查询范围无效。");
         return value;
     }

@@ -23,9 +23,8 @@ internal static class RunwayAdvisory
         foreach (var runway in runways)
         {
             if (!HasGeometry(runway) || ApproachGeometry.Project(runway, latitude, longitude, 4) is not { } p) continue;
-            const double FeetPerNm = 6076.1155;
-            double along = p.AlongNm * FeetPerNm;
-            double right = p.RightNm * FeetPerNm;
+            double along = p.AlongNm * ApproachGeometry.FeetPerNm;
+            double right = p.RightNm * ApproachGeometry.FeetPerNm;
             double accessible = runway.DisplacedFeet;
             // Along is measured from the accessible end, so the threshold sits one runway length
             // behind it, e.g. displaced 500 on a 6000 foot runway gives -5500.

@@ -44,7 +44,7 @@ public static class SimBriefTransport
     }
     public static HttpClient Create(bool decompress = true)
     {
-        var http = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             UseProxy = false,
             UseCookies = false,
@@ -67,7 +67,6 @@ public static class SimBriefTransport
                 throw new IOException("Cannot connect to SimBrief", failure);
             }
         }) { Timeout = TimeSpan.FromSeconds(25) };
-        return http;
     }
     public static string PlanPath(string account, string format = "v2") =>
         $"/api/xml.fetcher.php?{(account.All(char.IsAsciiDigit) ? "userid" : "username")}={Uri.EscapeDataString(account)}{(format.Length > 0 ? "&json=" + format : "")}";

@@ -89,7 +89,7 @@ public sealed class SimPauseController : IDisposable
         try {
             ct.ThrowIfCancellationRequested();
             client.TransmitClientEvent(SimConnect.SimConnect.SIMCONNECT_OBJECT_ID_USER, Event.PauseSet,
-                desired ? 1u : 0u, (Event)(int)SimConnect.SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST,
+                desired ? 1u : 0u, (Event)SimConnect.SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST,
                 SimConnect.SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // If there is no confirmation within 3 seconds, the linked token cancels and the
