@@ -1,9 +1,6 @@
 namespace FlightDeck;
 
 using System.Globalization;
-using System.Collections.Generic;
-using System.Linq;
-using System;
 
 public sealed record EdgeInformationData(bool Live=false,double Altitude=0,double Airspeed=0,double Heading=0,double GroundSpeed=0,double VerticalSpeed=0,double Agl=0,double Pitch=0,double Bank=0,string Phase="—",string Eta="—",string Takeoff="—",string Duration="—",DateTimeOffset? PlannedArrival=null,DateTimeOffset? PlannedTakeoff=null,TimeSpan Runtime=default,string Location="—",string PhaseSource="");
 
@@ -45,7 +42,7 @@ public static class EdgeInformation
     {
         value??=new();
         var seen=new HashSet<string>();
-        var normalized=new EdgeInformationPreferences
+        return new EdgeInformationPreferences
         {
             Left=normalize(value.Left),
             Right=normalize(value.Right),
@@ -59,7 +56,6 @@ public static class EdgeInformation
             LocationLevels=FlightLocation.Normalize(value.LocationLevels).ToList(),
             ManualPhase=value.ManualPhase??"auto"
         };
-        return normalized;
 
         // One shared set spans both sides, so a field already kept on the left is dropped from the
         // right, and nulls, unknown keys and repeats are removed; a null list yields an empty one.

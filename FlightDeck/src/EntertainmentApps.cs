@@ -1,7 +1,5 @@
 namespace FlightDeck;
 
-using System.Collections.Generic;
-
 public static class EntertainmentApps
 {
     public static readonly IReadOnlyDictionary<string,string> Sites=new Dictionary<string,string>{["4399"]="https://www.4399.com/",["抖音"]="https://www.douyin.com/",["腾讯视频"]="https://v.qq.com/",["爱奇艺"]="https://www.iqiyi.com/",["bilibili"]="https://www.bilibili.com/"};

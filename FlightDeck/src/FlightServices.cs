@@ -40,21 +40,19 @@ public static class FlightServices
         double weight = N("weight", 35000, 95000), wind = N("wind", 0, 99), direction = N("direction", 0, 360);
         double temperature = N("temperature", -50, 60), qnh = N("qnh", 900, 1100), length = N("length", 500, 6000), elevation = N("elevation", -2000, 15000), heading = N("heading", 0, 360);
         string aircraft = S("aircraft").ToUpperInvariant();
-        bool supported = aircraft is "A319" or "A320" or "A321";
-        if (!supported) throw new InvalidOperationException("本机 Fenix 性能入口仅适配 A319/A320/A321；其他机型不套用结果。");
+        if (aircraft is not ("A319" or "A320" or "A321")) throw new InvalidOperationException("本机 Fenix 性能入口仅适配 A319/A320/A321；其他机型不套用结果。");
         // The airframe variant is optional; a missing property resolves with null.
         var profile = AircraftProfiles.Resolve(aircraft, q.TryGetProperty("airframeVariant", out var variantElement) ? variantElement.GetString() : null);
         // Only profiles with a FENIX_ id and a calculator aircraft type can be sent to the
         // calculator.
         if (!profile.Id.StartsWith("FENIX_", StringComparison.Ordinal) || string.IsNullOrWhiteSpace(profile.FenixAircraftType)) throw new InvalidOperationException("当前机模未适配 Fenix 性能服务，请使用对应机模的性能计算工具。");
         string phase = S("phase");
-        bool knownPhase = phase is "departure" or "arrival";
-        if (!knownPhase) throw new InvalidOperationException("请选择起飞或着陆性能。");
+        if (phase is not ("departure" or "arrival")) throw new InvalidOperationException("请选择起飞或着陆性能。");
         // The range check above only bounds weight to 35000–95000 kg; this applies the profile's
         // own takeoff or landing limit for the chosen phase.
         double limit = phase == "departure" ? profile.MaxTowKg : profile.MaxLdwKg;
         if (weight > limit) throw new InvalidOperationException($"{profile.Name}：性能计算重量超过{(phase == "departure" ? "起飞" : "着陆")}重量上限 {limit:N0} kg。");
-        if (S("phase") == "departure")
+        if (phase == "departure")
         {
             // Numeric fields are rounded to whole numbers, e.g. a weight of 64321.6 becomes 64322.
             // Flap defaults to 1 when absent.

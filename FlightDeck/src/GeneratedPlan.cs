@@ -1,7 +1,5 @@
 namespace FlightDeck;
 
-using System.Collections.Generic;
-
 /// <summary>
 /// Pairs a draft of string fields with planning data of any shape.
 /// </summary>

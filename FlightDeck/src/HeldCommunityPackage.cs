@@ -1,9 +1,6 @@
 namespace FlightDeck;
 
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 
 /// <summary>
 /// One held add-on: the full community path it belongs to and the folder name inside that

@@ -1,7 +1,5 @@
 namespace FlightDeck;
 
-using System.Collections.Generic;
-
 /// Pure HWND z-order policy for transient controls owned by an already-topmost
 /// FlightDeck window. It never steals focus and modifies only stacking position.
 internal static class PopupOrderPolicy

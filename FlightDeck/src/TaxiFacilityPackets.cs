@@ -1,7 +1,6 @@
 namespace FlightDeck;
 
 using System.Buffers.Binary;
-using System.IO;
 using System.Text;
 
 /// <summary>
