@@ -86,7 +86,7 @@ await Task.Delay(2000,stop.Token);}}
 catch(OperationCanceledException){}
 finally
 {while(ingress.Reader.TryRead(out var incoming))pending.Add(incoming);
-if(pending.Count>256)pending.RemoveRange(0,pending.Count-256);Persist();}
+if(pending.Count>ReportCount)pending.RemoveRange(0,pending.Count-ReportCount);Persist();}
 }
 private void Persist()
 {try{string document=JsonSerializer.Serialize(pending,PlatformClient.Json);

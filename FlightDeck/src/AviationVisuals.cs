@@ -60,8 +60,7 @@ static class AviationVisuals
         var card = new Border { Width = size, Height = size, CornerRadius = new CornerRadius(size * .22), Background = Brush(night ? "#18232D" : "#FFFFFF"), BorderBrush = Brush(night ? "#30404C" : "#DCE4E7"), BorderThickness = new Thickness(1) };
         // The margin is a share of the card. At size 32 it is 1.92, and at size 60 it is 9.6,
         // which leaves more padding around larger icons.
-        var v = new Viewbox { Child = c, Margin = new Thickness(size * (size < 35 ? .06 : .16)) };
-        card.Child = v;
+        card.Child = new Viewbox { Child = c, Margin = new Thickness(size * (size < 35 ? .06 : .16)) };
         return card;
     }
     /// <summary>
@@ -179,10 +178,10 @@ static class AviationVisuals
                 break;
             case "爱奇艺":
                 Line(c, "M18,27 Q15,27 15,34 L15,68 Q15,75 22,75 L78,75 Q85,75 85,68 L85,34 Q85,27 78,27 Z", "#EAFFF1", 2.6);
-                var q = new TextBlock { Text = "iQIYI", FontFamily = new FontFamily("Segoe UI"), FontWeight = FontWeights.Bold, FontSize = 23, Foreground = Brush("#FFFFFF") };
-                Canvas.SetLeft(q, 21);
-                Canvas.SetTop(q, 34);
-                c.Children.Add(q);
+                var wordmark = new TextBlock { Text = "iQIYI", FontFamily = new FontFamily("Segoe UI"), FontWeight = FontWeights.Bold, FontSize = 23, Foreground = Brush("#FFFFFF") };
+                Canvas.SetLeft(wordmark, 21);
+                Canvas.SetTop(wordmark, 34);
+                c.Children.Add(wordmark);
                 break;
             case "bilibili":
                 Line(c, "M24,25 L77,25 Q85,25 85,34 L85,73 Q85,80 77,80 L24,80 Q16,80 16,72 L16,34 Q16,25 24,25 Z M31,13 L42,24 M68,13 L57,24 M32,44 L32,56 M68,44 L68,56 M42,65 Q50,72 58,65", "#FFFFFF", 4);
@@ -197,11 +196,11 @@ static class AviationVisuals
             case "飞行":
                 Line(c, "M10,83 L90,83 M22,73 L78,73", "#3B718C", 1.1);
                 Line(c, "M50,89 L50,77 M50,70 L50,63", "#A2BCCB", 1.3);
-                var fuj = Path(c, "M50,9 C47,9 46,14 46,18 L45,39 15,58 15,65 45,55 46,76 35,85 35,89 50,85 65,89 65,85 54,76 55,55 85,65 85,58 55,39 54,18 C54,14 53,9 50,9 Z", "#F2F5F8");
+                var plane = Path(c, "M50,9 C47,9 46,14 46,18 L45,39 15,58 15,65 45,55 46,76 35,85 35,89 50,85 65,89 65,85 54,76 55,55 85,65 85,58 55,39 54,18 C54,14 53,9 50,9 Z", "#F2F5F8");
                 // The rotation centre 50,50 is in canvas units, which makes it the middle of the
                 // 100×100 drawing area.
-                fuj.RenderTransform = new RotateTransform(24, 50, 50);
-                fuj.Effect = new DropShadowEffect { BlurRadius = 4, ShadowDepth = 2, Opacity = .5 };
+                plane.RenderTransform = new RotateTransform(24, 50, 50);
+                plane.Effect = new DropShadowEffect { BlurRadius = 4, ShadowDepth = 2, Opacity = .5 };
                 break;
             case "SIMBRIEF":
                 Line(c, "M15,20 L40,14 64,22 86,15 86,79 64,86 40,78 15,85 Z M40,14 L40,78 M64,22 L64,86", "#C3DCE8", 1.8);

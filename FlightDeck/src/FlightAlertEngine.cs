@@ -118,14 +118,14 @@ public sealed class FlightAlertEngine
     public static bool Valid(double lat, double lon) =>
         double.IsFinite(lat) && double.IsFinite(lon) && Math.Abs(lat) <= 90 && Math.Abs(lon) <= 180;
     private static double R(double v) => v * Math.PI / 180;
-    private static double Distance(double a, double o, double b, double p)
+    private static double Distance(double lat1, double lon1, double lat2, double lon2)
     {
-        var h = Math.Pow(Math.Sin(R(b - a) / 2), 2) + Math.Cos(R(a)) * Math.Cos(R(b)) *
-            Math.Pow(Math.Sin(R(p - o) / 2), 2);
+        var h = Math.Pow(Math.Sin(R(lat2 - lat1) / 2), 2) + Math.Cos(R(lat1)) * Math.Cos(R(lat2)) *
+            Math.Pow(Math.Sin(R(lon2 - lon1) / 2), 2);
         // Haversine formula. The clamp keeps rounding from pushing h outside Asin's domain.
         return 2 * 3440.065 * Math.Asin(Math.Sqrt(Math.Clamp(h, 0, 1)));
     }
-    private static double Bearing(double a, double o, double b, double p) =>
-        Math.Atan2(Math.Sin(R(p - o)) * Math.Cos(R(b)), Math.Cos(R(a)) * Math.Sin(R(b)) -
-            Math.Sin(R(a)) * Math.Cos(R(b)) * Math.Cos(R(p - o)));
+    private static double Bearing(double lat1, double lon1, double lat2, double lon2) =>
+        Math.Atan2(Math.Sin(R(lon2 - lon1)) * Math.Cos(R(lat2)), Math.Cos(R(lat1)) * Math.Sin(R(lat2)) -
+            Math.Sin(R(lat1)) * Math.Cos(R(lat2)) * Math.Cos(R(lon2 - lon1)));
 }

@@ -51,28 +51,28 @@ public sealed class FlightPhaseTracker
             // stationary aircraft without parking brake falls through.
             // Releasing the parking brake after the post-landing park starts the next flight.
             if (landed is not null && current.Key == "parked" && !f.ParkingBrake) landed = null;
-            if (landed is not null) { if (f.GroundSpeed > 40) return beg("landing", "已观察到离地后接地，且仍处于高速滑跑"); if (f.GroundSpeed > 2) return beg("taxiIn", "已观察到接地并减速后继续地面移动"); if (f.ParkingBrake) return beg("parked", "已观察到接地，现地面静止且停机刹车接通"); }
-            if (f.Engine && f.GroundSpeed > 55 && f.Airspeed > 45 && f.LandingLights && !f.ParkingBrake) return beg("takeoff", "地面高速、发动机运行且着陆灯开启");
+            if (landed is not null) { if (f.GroundSpeed > 40) return Inferred("landing", "已观察到离地后接地，且仍处于高速滑跑"); if (f.GroundSpeed > 2) return Inferred("taxiIn", "已观察到接地并减速后继续地面移动"); if (f.ParkingBrake) return Inferred("parked", "已观察到接地，现地面静止且停机刹车接通"); }
+            if (f.Engine && f.GroundSpeed > 55 && f.Airspeed > 45 && f.LandingLights && !f.ParkingBrake) return Inferred("takeoff", "地面高速、发动机运行且着陆灯开启");
             // Hysteresis: once taxiing, taxi holds down to 0.5 kt instead of needing over 2 kt.
-            if (f.Engine && f.GroundSpeed > (current.Key == "taxi" ? .5 : 2)) return beg("taxi", "地面速度与发动机状态符合滑行特征");
+            if (f.Engine && f.GroundSpeed > (current.Key == "taxi" ? .5 : 2)) return Inferred("taxi", "地面速度与发动机状态符合滑行特征");
             if (!f.Engine && f.ElectricalPower == false) return new("coldDark", "冷舱", false, "发动机停转，明确电源状态为关闭。");
-            if (!f.Engine && f.ElectricalPower == true && f.CabinDoorOpen == true && f.ParkingBrake) return beg("boarding", "地面停稳、上电且客舱门开启，无法确认具体上下客作业", "上下客（推断）");
+            if (!f.Engine && f.ElectricalPower == true && f.CabinDoorOpen == true && f.ParkingBrake) return Inferred("boarding", "地面停稳、上电且客舱门开启，无法确认具体上下客作业", "上下客（推断）");
             if (f.ElectricalPower == true) return new("powered", "上电", false, "模拟器明确提供电源已接通。");
             return FlightPhaseResult.Unknown("未取得明确电源、客舱门或推离状态，无法区分冷舱、上电、上下客或静止等待。");
         }
-        if (departed is not null && now - departed.Value < TimeSpan.FromMinutes(1) && f.Agl < 1500 && f.VerticalSpeed > 100) return beg("takeoff", "已观察到由地面到离地，处于低空初始上升");
-        if (f.Agl < 80 && f.GroundSpeed > 30 && f.VerticalSpeed < 150 && current.Key is "approach" or "descent" or "landing") return beg("landing", "低于 80 ft AGL 且延续下降或进近状态");
+        if (departed is not null && now - departed.Value < TimeSpan.FromMinutes(1) && f.Agl < 1500 && f.VerticalSpeed > 100) return Inferred("takeoff", "已观察到由地面到离地，处于低空初始上升");
+        if (f.Agl < 80 && f.GroundSpeed > 30 && f.VerticalSpeed < 150 && current.Key is "approach" or "descent" or "landing") return Inferred("landing", "低于 80 ft AGL 且延续下降或进近状态");
         // Approach keeps holding up to 3000 ft AGL once entered, versus 2500 ft to enter.
-        if (f.Agl < (current.Key == "approach" ? 3000 : 2500) && f.VerticalSpeed < -150 && f.Airspeed < 220) return beg("approach", "低空下降且速度降低，仅根据运动特征判断进近");
+        if (f.Agl < (current.Key == "approach" ? 3000 : 2500) && f.VerticalSpeed < -150 && f.Airspeed < 220) return Inferred("approach", "低空下降且速度降低，仅根据运动特征判断进近");
         // Climb and descent enter at ±450 fpm and hold down to ±200 fpm.
-        if (f.VerticalSpeed > (current.Key == "climb" ? 200 : 450)) return beg("climb", "持续正升降率");
-        if (f.VerticalSpeed < (current.Key == "descent" ? -200 : -450)) return beg("descent", "持续负升降率");
-        if (f.Agl > 3000 && Math.Abs(f.VerticalSpeed) <= 250) return beg("cruise", "较高离地高度下持续近似平飞");
+        if (f.VerticalSpeed > (current.Key == "climb" ? 200 : 450)) return Inferred("climb", "持续正升降率");
+        if (f.VerticalSpeed < (current.Key == "descent" ? -200 : -450)) return Inferred("descent", "持续负升降率");
+        if (f.Agl > 3000 && Math.Abs(f.VerticalSpeed) <= 250) return Inferred("cruise", "较高离地高度下持续近似平飞");
         return FlightPhaseResult.Unknown("当前数据不足以稳定区分飞行阶段。");
     }
     /// <summary>
     /// Inferred phases are flagged true; label defaults to the Choices entry, so key must exist
     /// there.
     /// </summary>
-    internal static FlightPhaseResult beg(string key, string reason, string label = null) => new(key, label ?? Choices[key], true, reason + "（阶段显示推断，不用于操控飞机或触发语音。）");
+    internal static FlightPhaseResult Inferred(string key, string reason, string label = null) => new(key, label ?? Choices[key], true, reason + "（阶段显示推断，不用于操控飞机或触发语音。）");
 }
