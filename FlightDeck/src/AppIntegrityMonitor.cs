@@ -41,7 +41,7 @@ public sealed class AppIntegrityMonitor : IDisposable
             // Core names must be flat, at most 200 characters, with sizes up to 512 MiB and a
             // 64-digit hex SHA-256. A duplicate path, compared ignoring case, rejects the whole
             // manifest.
-            if (file.Path.Length > 200 || !file.Path.All(static c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_') || file.Size is < 0 or > 536870912 || file.Sha256 is not { Length: 64 } || !file.Sha256.All(char.IsAsciiHexDigit) || !baseline.TryAdd(file.Path, file with { })) throw new ArgumentException("核心文件自检清单无效。");
+            if (file.Path.Length > 200 || !file.Path.All(static c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_') || file.Size is < 0 or > 536870912 || file.Sha256 is not { Length: 64 } || !file.Sha256.All(char.IsAsciiHexDigit) || !baseline.TryAdd(file.Path, file)) throw new ArgumentException("核心文件自检清单无效。");
         }
         // The baseline must hold 1 to 256 files and must include FlightDeck.dll.
         if (baseline.Count is < 1 or > 256 || !baseline.ContainsKey("FlightDeck.dll")) throw new ArgumentException("核心文件自检范围无效。");
@@ -156,7 +156,7 @@ public sealed class AppIntegrityMonitor : IDisposable
                             // Only the first 12 hex digits of each hash are shown. second[5..17]
                             // skips the "hash:" prefix.
                             string evidence = second.StartsWith("hash:", StringComparison.Ordinal)
-                                ? "内容与受信版本不一致（预期 " + expected.Sha256![..12] + "，观测 " + second[5..17] + "）"
+                                ? "内容与受信版本不一致（预期 " + expected.Sha256[..12] + "，观测 " + second[5..17] + "）"
                                 : second.StartsWith("size:", StringComparison.Ordinal)
                                     ? "大小与受信版本不一致（预期 " + expected.Size + "，观测 " + second[5..] + "）"
                                     : second == "missing" ? "连续两次未找到文件"

@@ -58,7 +58,7 @@ public sealed class ModuleView : WebView2
             {
                 // Each app gets its own user-data folder under its id, which keeps cookies and
                 // storage apart between apps.
-                var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
+                var environment = await CoreWebView2Environment.CreateAsync(
                     null, Path.Combine(App.UserDataRoot, "AppsWebView2", manifest.Id));
                 // Disposal can happen during any await, so it is rechecked after each one before
                 // the core is touched.
@@ -72,56 +72,15 @@ public sealed class ModuleView : WebView2
                 // Package content is served from a per-app virtual host; this host name is also
                 // what the navigation and message checks below compare against.
                 view.SetVirtualHostNameToFolderMapping(Host, Path.Combine(AppCatalog.Packages, manifest.Id),
-                    Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.DenyCors);
+                    CoreWebView2HostResourceAccessKind.DenyCors);
                 view.SetVirtualHostNameToFolderMapping("flightdeck-map.local", MapAssets.Folder,
-                    Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.DenyCors);
+                    CoreWebView2HostResourceAccessKind.DenyCors);
                 try
                 {
                     // Injected before any page script runs. Left or right drag scrolls the nearest
                     // overflowing ancestor once the pointer moves 6 px, and the click that ends a
                     // real drag is swallowed.
-                    await view.AddScriptToExecuteOnDocumentCreatedAsync(
-                        @"(() => {
-  let drag;
-  let suppressClick = false;
-  const nativeInteraction = 'input,textarea,select,[contenteditable],[role=""slider""],.leaflet-container,canvas,video,[data-no-drag-scroll]';
-  const leftActivation = 'button,a,summary,[role=""button""]';
-  window.addEventListener('contextmenu', event => event.preventDefault(), true);
-  window.addEventListener('mousedown', event => {
-    suppressClick = false;
-    if ((event.button !== 0 && event.button !== 2) || event.target.closest?.(nativeInteraction) ||
-        (event.button === 0 && event.target.closest?.(leftActivation))) return;
-    let scroller = event.target;
-    while (scroller instanceof Element) {
-      const style = getComputedStyle(scroller);
-      if ((/auto|scroll/.test(style.overflowY) && scroller.scrollHeight > scroller.clientHeight + 1) ||
-          (/auto|scroll/.test(style.overflowX) && scroller.scrollWidth > scroller.clientWidth + 1)) break;
-      scroller = scroller.parentElement;
-    }
-    scroller ||= document.scrollingElement;
-    if (!scroller || (scroller.scrollHeight <= scroller.clientHeight + 1 && scroller.scrollWidth <= scroller.clientWidth + 1)) return;
-    drag = { scroller, button: event.button, x: event.clientX, y: event.clientY,
-             top: scroller.scrollTop, left: scroller.scrollLeft, moving: false };
-  }, true);
-  window.addEventListener('mousemove', event => {
-    if (!drag) return;
-    if (!(event.buttons & (drag.button === 0 ? 1 : 2))) { drag = null; return; }
-    const dx = event.clientX - drag.x;
-    const dy = event.clientY - drag.y;
-    if (!drag.moving && Math.hypot(dx, dy) < 6) return;
-    drag.moving = true;
-    drag.scroller.scrollTop = drag.top - dy;
-    drag.scroller.scrollLeft = drag.left - dx;
-    event.preventDefault();
-  }, true);
-  window.addEventListener('mouseup', event => {
-    if (drag && event.button === drag.button) { suppressClick = drag.moving; drag = null; }
-  }, true);
-  window.addEventListener('click', event => {
-    if (suppressClick) { event.preventDefault(); event.stopImmediatePropagation(); suppressClick = false; }
-  }, true);
-  window.addEventListener('blur', () => { drag = null; });
-})();");
+                    await view.AddScriptToExecuteOnDocumentCreatedAsync(TabletDragScroll.WebPagePolicy);
                 }
                 catch (Exception ex) { App.Log.Write("WARN", "Module", "Could not configure scroll gestures: " + manifest.Id, ex); }
                 if (disposed) return;
@@ -170,9 +129,9 @@ public sealed class ModuleView : WebView2
                     App.Log.Write("ERROR", "Module", "App process failed: " + manifest.Id + " / " + e.ProcessFailedKind);
                     // Only exits and hangs mark the view failed; other failure kinds are just
                     // logged. Failure then blocks sending and keeps the view hidden.
-                    if (e.ProcessFailedKind is Microsoft.Web.WebView2.Core.CoreWebView2ProcessFailedKind.BrowserProcessExited or
-                        Microsoft.Web.WebView2.Core.CoreWebView2ProcessFailedKind.RenderProcessExited or
-                        Microsoft.Web.WebView2.Core.CoreWebView2ProcessFailedKind.RenderProcessUnresponsive)
+                    if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited or
+                        CoreWebView2ProcessFailedKind.RenderProcessExited or
+                        CoreWebView2ProcessFailedKind.RenderProcessUnresponsive)
                         Fail("应用页面暂时失去响应，可单独重新打开，其他应用继续运行。");
                 };
                 view.NavigationCompleted += (_, e) =>
@@ -186,13 +145,13 @@ public sealed class ModuleView : WebView2
                 {
                     Directory.CreateDirectory(AnnouncerPack.OverrideFolder);
                     view.SetVirtualHostNameToFolderMapping("overrides.flightdeck.local",
-                        AnnouncerPack.OverrideFolder, Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
+                        AnnouncerPack.OverrideFolder, CoreWebView2HostResourceAccessKind.Allow);
                 }
                 // The sounds host is mapped only when the pack folder already exists; MapSounds
                 // can remap it later.
                 if (manifest.Id == "announcer" && Directory.Exists(AnnouncerPack.Folder))
                     view.SetVirtualHostNameToFolderMapping("sounds.flightdeck.local", AnnouncerPack.Folder,
-                        Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
+                        CoreWebView2HostResourceAccessKind.Allow);
                 view.Navigate($"https://{Host}/{manifest.Entry}");
                 App.Log.Write("INFO", "Module", $"Loaded app package: {manifest.Id} @ {manifest.Version}");
             }
@@ -235,7 +194,7 @@ public sealed class ModuleView : WebView2
     {
         if (CoreWebView2 is null) return;
         CoreWebView2.SetVirtualHostNameToFolderMapping("sounds.flightdeck.local", folder,
-            Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
+            CoreWebView2HostResourceAccessKind.Allow);
         ready = false;
         CoreWebView2.Reload();
     }
