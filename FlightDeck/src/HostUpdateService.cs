@@ -71,7 +71,7 @@ public static class HostUpdateService {
 		ReleaseInfo release = RequiredUpdate ?? await CheckAsync(ct) ?? throw new InvalidOperationException("所选渠道尚无发行版本。");
 		// An equal version is accepted, so a repair reinstall of the current release is allowed.
 		// Only an older version is refused.
-		if (HostUpdateService.Compare(release.Version, ProductVersion.PublicVersion) < 0) throw new InvalidDataException("不接受旧版本安装包。");
+		if (Compare(release.Version, ProductVersion.PublicVersion) < 0) throw new InvalidDataException("不接受旧版本安装包。");
 		using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
 		deadline.CancelAfter(TimeSpan.FromMinutes(10));
 		ct = deadline.Token;
@@ -113,8 +113,8 @@ public static class HostUpdateService {
 			throw new InvalidDataException("安装包校验失败。");
 		progress?.Report("安装包已核验。请在 Windows 提示中确认更新。新版本会保留个人数据。");
 		bool started = await LaunchVerifiedSetup(file, setup, path => {
-			ProcessStartInfo parent = new(path) { UseShellExecute = true, Verb = "runas" };
-			using Process? launched = Process.Start(parent);
+			ProcessStartInfo start = new(path) { UseShellExecute = true, Verb = "runas" };
+			using Process? launched = Process.Start(start);
 			return launched != null;
 		}, ct);
 		if (!started) progress?.Report("安装授权已取消，当前程序继续运行。");

@@ -59,7 +59,7 @@ public sealed class VerifiedPackageClient(Uri origin, Func<CancellationToken,Tas
                 // are written. When the header is absent, the read loop below enforces the size.
                 if(response.Content.Headers.ContentLength is {} length && length!=file.Size)throw new InvalidDataException("下载文件大小与清单不一致。");
                 {
-                // CreateNewUpload would fail if the file already exists, so a path listed twice or
+                // FileMode.CreateNew fails if the file already exists, so a path listed twice or
                 // a planted file cannot be overwritten.
                 await using var input=await response.Content.ReadAsStreamAsync(transfer);await using var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None,64*1024,true);
                 var buffer=new byte[64*1024];long written=0;int read;
