@@ -12,22 +12,22 @@ public static class AircraftLoadPlanner
 
     public static Dictionary<string, string> Complete(IReadOnlyDictionary<string, string> input, AircraftProfile profile, double distanceNm, double bearing, bool mainland, DateTimeOffset now)
     {
-        var Settings = input.ToDictionary(x => x.Key, x => x.Value.Trim());
-        var auto = Fields(S(Settings, "autoFields"));
-        var manual = Fields(S(Settings, "manualFields"));
-        manual.RemoveWhere(key => S(Settings, key).Length == 0);
+        var draft = input.ToDictionary(x => x.Key, x => x.Value.Trim());
+        var auto = Fields(S(draft, "autoFields"));
+        var manual = Fields(S(draft, "manualFields"));
+        manual.RemoveWhere(key => S(draft, key).Length == 0);
         // A blank field is always filled. A listed auto field is recomputed unless the user marked
-        // it manual. Line 22 drops blank manual entries first, so clearing a field hands it back
+        // it manual. Blank manual entries were dropped above, so clearing a field hands it back
         // to auto.
-        bool ShouldAutoFill(string key) => S(Settings, key).Length == 0 || auto.Contains(key) && !manual.Contains(key);
+        bool ShouldAutoFill(string key) => S(draft, key).Length == 0 || auto.Contains(key) && !manual.Contains(key);
         var derived = Derived.Where(ShouldAutoFill).Concat(auto.Where(k => !Derived.Contains(k) && !manual.Contains(k))).ToHashSet(StringComparer.Ordinal);
-        // autoAircraft holds the profile id written at line 115, so a different id means the loads
+        // autoAircraft holds the profile id written at the end, so a different id means the loads
         // were sized for another type.
-        bool switchingAircraft = S(Settings, "autoAircraft").Length > 0 && !S(Settings, "autoAircraft").Equals(profile.Id, StringComparison.OrdinalIgnoreCase);
-        bool IsExceedingLimit(string key, double limit) => !double.TryParse(S(Settings, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var z) || !double.IsFinite(z) || z < 0 || z > limit;
+        bool switchingAircraft = S(draft, "autoAircraft").Length > 0 && !S(draft, "autoAircraft").Equals(profile.Id, StringComparison.OrdinalIgnoreCase);
+        bool IsExceedingLimit(string key, double limit) => !double.TryParse(S(draft, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var z) || !double.IsFinite(z) || z < 0 || z > limit;
         double ReadNonNegativeOrDefault(string key, double fallback)
         {
-            var s = S(Settings, key);
+            var s = S(draft, key);
             if (s.Length == 0) return fallback;
             if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) || !double.IsFinite(n) || n < 0) throw new InvalidOperationException(FieldLabel(key) + "必须填写有效的非负数字。");
             return n;
@@ -36,26 +36,26 @@ public static class AircraftLoadPlanner
         // A fresh random load is drawn only when switching aircraft or when the current value
         // fails to parse or exceeds the limit; otherwise the previous value is kept. With 180
         // seats, Next(99, 163) yields 99–162 passengers, because the upper bound is exclusive.
-        double Passengers = ShouldAutoFill("passengers") && (switchingAircraft || IsExceedingLimit("passengers", profile.Seats)) ? Random.Shared.Next((int)Math.Ceiling(profile.Seats * .55), (int)Math.Floor(profile.Seats * .9) + 1) : ReadNonNegativeOrDefault("passengers", 0);
+        double passengers = ShouldAutoFill("passengers") && (switchingAircraft || IsExceedingLimit("passengers", profile.Seats)) ? Random.Shared.Next((int)Math.Ceiling(profile.Seats * .55), (int)Math.Floor(profile.Seats * .9) + 1) : ReadNonNegativeOrDefault("passengers", 0);
         // Freighters get 50–80% of the smaller of the cargo and ZFW-minus-empty limits, floored to
         // 100 kg. Other aircraft get 4–15 kg per seat, and the integer division floors it to 100
         // kg. Max(1)/Max(2) keep the range valid at zero seats.
         double cargo = ShouldAutoFill("cargoKg") && (switchingAircraft || IsExceedingLimit("cargoKg", profile.MaxCargoKg)) ? profile.IsFreighter ? Math.Floor(Math.Min(profile.MaxCargoKg, profile.MaxZfwKg - profile.EmptyKg) * Random.Shared.Next(50, 81) / 100 / 100) * 100 : Math.Min(profile.MaxCargoKg, Random.Shared.Next(Math.Max(1, profile.Seats * 4), Math.Max(2, profile.Seats * 15)) / 100 * 100) : ReadNonNegativeOrDefault("cargoKg", 0);
-        if (ShouldAutoFill("passengers")) Passengers = Math.Clamp(Math.Floor(Passengers), 0, profile.Seats);
+        if (ShouldAutoFill("passengers")) passengers = Math.Clamp(Math.Floor(passengers), 0, profile.Seats);
         if (ShouldAutoFill("cargoKg")) cargo = Math.Clamp(cargo, 0, profile.MaxCargoKg);
-        ThrowIfViolated(Passengers != Math.Floor(Passengers), "旅客人数必须为整数。");
-        ThrowIfViolated(Passengers > profile.Seats, $"旅客人数 {Passengers:0} 超过座位上限 {profile.Seats} 人。");
+        ThrowIfViolated(passengers != Math.Floor(passengers), "旅客人数必须为整数。");
+        ThrowIfViolated(passengers > profile.Seats, $"旅客人数 {passengers:0} 超过座位上限 {profile.Seats} 人。");
         ThrowIfViolated(cargo > profile.MaxCargoKg, $"货物 {cargo:N0} kg 超过货舱规划上限 {profile.MaxCargoKg:N0} kg。");
         double cap = profile.MaxCargoKg;
         // Each passenger uses 15 kg of cargo-hold capacity for luggage, so 150 passengers take
         // 2,250 kg before any cargo.
-        double luggageAndCargo = Passengers * 15 + cargo;
+        double luggageAndCargo = passengers * 15 + cargo;
         double excess = luggageAndCargo - cap;
         // Auto cargo is trimmed first in 100 kg steps, then auto passengers in whole people.
         // Manual values are never changed here.
-        if (excess > 0 && ShouldAutoFill("cargoKg")) { cargo = Math.Max(0, cargo - Math.Ceiling(excess / 100) * 100); excess = Passengers * 15 + cargo - cap; }
-        if (excess > 0 && ShouldAutoFill("passengers")) Passengers = Math.Max(0, Passengers - Math.Ceiling(excess / 15));
-        ThrowIfViolated(Passengers * 15 + cargo > profile.MaxCargoKg + .01, "行李与额外货物合计超过货舱规划上限。");
+        if (excess > 0 && ShouldAutoFill("cargoKg")) { cargo = Math.Max(0, cargo - Math.Ceiling(excess / 100) * 100); excess = passengers * 15 + cargo - cap; }
+        if (excess > 0 && ShouldAutoFill("passengers")) passengers = Math.Max(0, passengers - Math.Ceiling(excess / 15));
+        ThrowIfViolated(passengers * 15 + cargo > profile.MaxCargoKg + .01, "行李与额外货物合计超过货舱规划上限。");
 
         double speed = ShouldAutoFill("speedKts") ? profile.CruiseKts : ReadNonNegativeOrDefault("speedKts", profile.CruiseKts);
         ThrowIfViolated(speed < 150 || speed > 550, "计划真空速应在 150–550 kt 范围内。");
@@ -69,17 +69,17 @@ public static class AircraftLoadPlanner
         // A fixed 0.18 h is added with a 0.2 h floor, so 450 nm at 450 kt gives 1.18 h.
         double enrouteHours = Math.Max(.2, distanceNm / speed + .18);
         double reserve = profile.Seats > 250 || profile.IsFreighter && profile.MaxTowKg > 100000 ? 2500 : 2000;
-        double taxi = profile.CruiseBurnKgHour * .10, trip = 0, block = 0, landing = 0, ZeroFuelWeightKg = 0, TakeoffWeightKg = 0, LandingWeightKg = 0;
+        double taxi = profile.CruiseBurnKgHour * .10, trip = 0, block = 0, landing = 0, zeroFuelWeightKg = 0, takeoffWeightKg = 0, landingWeightKg = 0;
         void ComputeFlightWeights()
         {
-            ZeroFuelWeightKg = profile.EmptyKg + Passengers * 95 + cargo;
+            zeroFuelWeightKg = profile.EmptyKg + passengers * 95 + cargo;
             // Block fuel and trip fuel depend on each other through mass, so this iterates 8 times
             // starting from the reserve. Manual fuel stays fixed while trip is still recomputed.
             block = ShouldAutoFill("fuelKg") ? reserve : ReadNonNegativeOrDefault("fuelKg", 0);
             for (int i = 0; i < 8; i++)
             {
                 // Average mass counts half of the fuel left after taxi.
-                double avgMass = ZeroFuelWeightKg + Math.Max(0, block - taxi) * .5;
+                double avgMass = zeroFuelWeightKg + Math.Max(0, block - taxi) * .5;
                 double massFactor = Math.Clamp(avgMass / profile.ReferenceCruiseKg, .7, 1.35);
                 // Sharklets cut burn by up to 4%, rising linearly from 150 nm to 1,150 nm.
                 double sharkletFactor = profile.Sharklets ? 1 - .04 * Math.Clamp((distanceNm - 150) / 1000, 0, 1) : 1;
@@ -88,14 +88,14 @@ public static class AircraftLoadPlanner
                 if (ShouldAutoFill("fuelKg")) block = Math.Ceiling((trip + taxi + reserve) / 100) * 100;
             }
             // With auto fuel this is the reserve plus the rounding. With manual fuel it can fall
-            // below 1,000 kg, which line 105 rejects.
+            // below 1,000 kg, which the landing fuel check below rejects.
             landing = block - taxi - trip;
-            TakeoffWeightKg = ZeroFuelWeightKg + block - taxi; LandingWeightKg = ZeroFuelWeightKg + landing;
+            takeoffWeightKg = zeroFuelWeightKg + block - taxi; landingWeightKg = zeroFuelWeightKg + landing;
         }
         bool TryShedLoad(double allowedZfw)
         {
-            // A 1 kg tolerance matches the final checks at lines 102–104.
-            double overweight = ZeroFuelWeightKg - allowedZfw;
+            // A 1 kg tolerance matches the final ZFW, TOW and LDW checks.
+            double overweight = zeroFuelWeightKg - allowedZfw;
             if (overweight <= 1) return false;
             if (ShouldAutoFill("cargoKg") && cargo > 0)
             {
@@ -103,9 +103,9 @@ public static class AircraftLoadPlanner
                 cargo -= reduction;
                 return true;
             }
-            if (ShouldAutoFill("passengers") && Passengers > 0)
+            if (ShouldAutoFill("passengers") && passengers > 0)
             {
-                Passengers = Math.Max(0, Passengers - Math.Ceiling(overweight / 95));
+                passengers = Math.Max(0, passengers - Math.Ceiling(overweight / 95));
                 return true;
             }
             return false;
@@ -121,36 +121,36 @@ public static class AircraftLoadPlanner
         // Recomputes so the reported weights reflect the last shed load.
         ComputeFlightWeights();
         ThrowIfViolated(block > profile.FuelCapacityKg, $"计划燃油 {block:N0} kg 超过油箱容量 {profile.FuelCapacityKg:N0} kg；请缩短航程或调整机型。");
-        ThrowIfViolated(ZeroFuelWeightKg > profile.MaxZfwKg + 1, $"零燃油重量 ZFW {ZeroFuelWeightKg:N0} kg 超过上限 {profile.MaxZfwKg:N0} kg。");
-        ThrowIfViolated(TakeoffWeightKg > profile.MaxTowKg + 1, $"起飞重量 TOW {TakeoffWeightKg:N0} kg 超过上限 {profile.MaxTowKg:N0} kg。");
-        ThrowIfViolated(LandingWeightKg > profile.MaxLdwKg + 1, $"着陆重量 LDW {LandingWeightKg:N0} kg 超过上限 {profile.MaxLdwKg:N0} kg。");
+        ThrowIfViolated(zeroFuelWeightKg > profile.MaxZfwKg + 1, $"零燃油重量 ZFW {zeroFuelWeightKg:N0} kg 超过上限 {profile.MaxZfwKg:N0} kg。");
+        ThrowIfViolated(takeoffWeightKg > profile.MaxTowKg + 1, $"起飞重量 TOW {takeoffWeightKg:N0} kg 超过上限 {profile.MaxTowKg:N0} kg。");
+        ThrowIfViolated(landingWeightKg > profile.MaxLdwKg + 1, $"着陆重量 LDW {landingWeightKg:N0} kg 超过上限 {profile.MaxLdwKg:N0} kg。");
         ThrowIfViolated(landing < 1000, $"预计落地余油仅 {landing:N0} kg，低于本规划器的 1000 kg 最小余油目标；请增加燃油。");
 
         // 15 min plus 1 min per 8 passengers (12 above 250 seats), plus 2 min per 5 t of fuel. For
         // example, 150 passengers and 8,000 kg give 15 + 19 + 4 = 38 min.
-        double minutes = 15 + Math.Ceiling(Passengers / (profile.Seats > 250 ? 12 : 8)) + Math.Ceiling(block / 5000) * 2;
-        long createdUnix = long.TryParse(S(Settings, "createdUtc"), out var parsedCreated) ? parsedCreated : now.ToUnixTimeSeconds();
+        double minutes = 15 + Math.Ceiling(passengers / (profile.Seats > 250 ? 12 : 8)) + Math.Ceiling(block / 5000) * 2;
+        long createdUnix = long.TryParse(S(draft, "createdUtc"), out var parsedCreated) ? parsedCreated : now.ToUnixTimeSeconds();
         long departure;
         // Counts from the later of created and now, then rounds up to a 300 s boundary.
         if (ShouldAutoFill("departureUtc")) departure = (long)Math.Ceiling((Math.Max(createdUnix, now.ToUnixTimeSeconds()) + minutes * 60) / 300) * 300;
-        else if (!long.TryParse(S(Settings, "departureUtc"), out departure) || departure <= 0) throw new InvalidOperationException("预计离位时间无效，请重新选择。");
+        else if (!long.TryParse(S(draft, "departureUtc"), out departure) || departure <= 0) throw new InvalidOperationException("预计离位时间无效，请重新选择。");
 
-        Settings["passengers"] = FormatNumber(Passengers); Settings["cargoKg"] = FormatNumber(cargo); Settings["fuelKg"] = FormatNumber(block); Settings["speedKts"] = FormatNumber(speed); Settings["cruise"] = FormatNumber(cruise);
-        Settings["departureUtc"] = departure.ToString(CultureInfo.InvariantCulture);
-        Settings["airframeVariant"] = profile.Id; Settings["autoAircraft"] = profile.Id; Settings["variantName"] = profile.Name; Settings["engine"] = profile.Engine;
-        Settings["sharklets"] = profile.Sharklets ? "true" : "false"; Settings["capacitySeats"] = profile.Seats.ToString();
-        Settings["maxCargoKg"] = FormatNumber(profile.MaxCargoKg); Settings["maxZfwKg"] = FormatNumber(profile.MaxZfwKg); Settings["maxTowKg"] = FormatNumber(profile.MaxTowKg); Settings["maxLdwKg"] = FormatNumber(profile.MaxLdwKg); Settings["fuelCapacityKg"] = FormatNumber(profile.FuelCapacityKg);
-        Settings["estimatedZfwKg"] = FormatNumber(ZeroFuelWeightKg); Settings["estimatedTowKg"] = FormatNumber(TakeoffWeightKg); Settings["estimatedLdwKg"] = FormatNumber(LandingWeightKg);
-        Settings["estimatedTaxiFuelKg"] = FormatNumber(taxi); Settings["estimatedTripFuelKg"] = FormatNumber(trip); Settings["estimatedLandingFuelKg"] = FormatNumber(landing);
-        Settings["estimatedDistanceNm"] = FormatNumber(distanceNm, "0.0"); Settings["estimatedEnrouteSeconds"] = ((long)Math.Ceiling(enrouteHours * 3600)).ToString();
+        draft["passengers"] = FormatNumber(passengers); draft["cargoKg"] = FormatNumber(cargo); draft["fuelKg"] = FormatNumber(block); draft["speedKts"] = FormatNumber(speed); draft["cruise"] = FormatNumber(cruise);
+        draft["departureUtc"] = departure.ToString(CultureInfo.InvariantCulture);
+        draft["airframeVariant"] = profile.Id; draft["autoAircraft"] = profile.Id; draft["variantName"] = profile.Name; draft["engine"] = profile.Engine;
+        draft["sharklets"] = profile.Sharklets ? "true" : "false"; draft["capacitySeats"] = profile.Seats.ToString();
+        draft["maxCargoKg"] = FormatNumber(profile.MaxCargoKg); draft["maxZfwKg"] = FormatNumber(profile.MaxZfwKg); draft["maxTowKg"] = FormatNumber(profile.MaxTowKg); draft["maxLdwKg"] = FormatNumber(profile.MaxLdwKg); draft["fuelCapacityKg"] = FormatNumber(profile.FuelCapacityKg);
+        draft["estimatedZfwKg"] = FormatNumber(zeroFuelWeightKg); draft["estimatedTowKg"] = FormatNumber(takeoffWeightKg); draft["estimatedLdwKg"] = FormatNumber(landingWeightKg);
+        draft["estimatedTaxiFuelKg"] = FormatNumber(taxi); draft["estimatedTripFuelKg"] = FormatNumber(trip); draft["estimatedLandingFuelKg"] = FormatNumber(landing);
+        draft["estimatedDistanceNm"] = FormatNumber(distanceNm, "0.0"); draft["estimatedEnrouteSeconds"] = ((long)Math.Ceiling(enrouteHours * 3600)).ToString();
         // Takeoff is assumed 1,200 s after departure.
-        Settings["estimatedTakeoffUtc"] = (departure + 1200).ToString(); Settings["estimatedArrivalUtc"] = (departure + 1200 + (long)Math.Ceiling(enrouteHours * 3600)).ToString();
-        Settings["cruiseRule"] = mainland ? (westbound ? "中国米制高度层 · 真航线角 000°–179°" : "中国米制高度层 · 真航线角 180°–359°") : "境外航线方向性高度建议；需核对沿途 FIR 和管制许可";
-        Settings["departureTimeNote"] = "预计离位时间按机型、人数和加油准备量估算，向上取整至 5 分钟。";
-        Settings["planningNote"] = "载荷按 " + profile.Name + " 的座位、货舱、ZFW/TOW/LDW 和油箱规划上限校验。油耗按航程、空速、重量和机翼构型作模拟规划估算，AUTO 仍使用约 2–2.5 吨落地余油目标，非认证性能或法定储备标准；实际风、绕飞、等待及机模运行会改变结果。来源：" + profile.Source;
+        draft["estimatedTakeoffUtc"] = (departure + 1200).ToString(); draft["estimatedArrivalUtc"] = (departure + 1200 + (long)Math.Ceiling(enrouteHours * 3600)).ToString();
+        draft["cruiseRule"] = mainland ? (westbound ? "中国米制高度层 · 真航线角 000°–179°" : "中国米制高度层 · 真航线角 180°–359°") : "境外航线方向性高度建议；需核对沿途 FIR 和管制许可";
+        draft["departureTimeNote"] = "预计离位时间按机型、人数和加油准备量估算，向上取整至 5 分钟。";
+        draft["planningNote"] = "载荷按 " + profile.Name + " 的座位、货舱、ZFW/TOW/LDW 和油箱规划上限校验。油耗按航程、空速、重量和机翼构型作模拟规划估算，AUTO 仍使用约 2–2.5 吨落地余油目标，非认证性能或法定储备标准；实际风、绕飞、等待及机模运行会改变结果。来源：" + profile.Source;
         // Saving the auto set lets the next call recompute exactly these fields.
-        Settings["autoFields"] = string.Join(',', derived.Order());
-        Settings["manualFields"] = string.Join(',', manual.Where(k => S(Settings, k).Length > 0).Order());
-        return Settings;
+        draft["autoFields"] = string.Join(',', derived.Order());
+        draft["manualFields"] = string.Join(',', manual.Where(k => S(draft, k).Length > 0).Order());
+        return draft;
     }
 }

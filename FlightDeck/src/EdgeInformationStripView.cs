@@ -143,8 +143,8 @@ public sealed class EdgeInformationStripView : FrameworkElement
         var scale = preferences.ScalePercent / 100.0;
         var font = preferences.FontPercent / 100.0 * scale;
         var regions = Regions();
-        Text(regions.Left, DisplayFields(preferences.Left), false, ref dc, pen, muted, accent, ink, font);
-        Text(regions.Right, DisplayFields(preferences.Right), true, ref dc, pen, muted, accent, ink, font);
+        Text(regions.Left, DisplayFields(preferences.Left), false, dc, pen, muted, accent, ink, font);
+        Text(regions.Right, DisplayFields(preferences.Right), true, dc, pen, muted, accent, ink, font);
 
         var centre = regions.Centre;
         if (vertical)
@@ -188,7 +188,7 @@ public sealed class EdgeInformationStripView : FrameworkElement
         dc.Pop(); dc.Pop(); dc.Pop();
     }
 
-    private void Text(Rect area, IReadOnlyList<string> fields, bool right, ref DrawingContext dc, Pen pen, Brush muted, Brush accent, Brush ink, double font)
+    private void Text(Rect area, IReadOnlyList<string> fields, bool right, DrawingContext dc, Pen pen, Brush muted, Brush accent, Brush ink, double font)
     {
         if (preview && fields.Count == 0) Label(dc, right ? "右侧 · 拖入字段" : "左侧 · 拖入字段", new(area.Left, area.Top + Math.Max(0, (area.Height - 14) / 2)), 10 * font, muted, area.Width);
         if (drop?.Right == right)
@@ -213,7 +213,7 @@ public sealed class EdgeInformationStripView : FrameworkElement
             // value sits 14*font below the caption.
             var baseline = row.Top + Math.Max(0, (row.Height - 31 * font) / 2); var width = Math.Max(1, row.Width - 4); var field = fields[index];
             Label(dc, EdgeInformation.Fields[field], new(row.Left + 2, baseline), 8.5 * font, muted, width);
-            Icon(field, new(row.Left + Math.Max(3, row.Width / 2 - 28 * font), baseline - .1 * font), ref dc, muted, font);
+            Icon(field, new(row.Left + Math.Max(3, row.Width / 2 - 28 * font), baseline - .1 * font), dc, muted, font);
             Label(dc, EdgeInformation.Format(field, snapshot.Information, DateTimeOffset.UtcNow), new(row.Left + 2, baseline + 14 * font), 13.5 * font, field=="phase" ? accent : ink, width, Values);
             // Separators are drawn only between cells, never before the first one.
             if (index > 0)
@@ -225,7 +225,7 @@ public sealed class EdgeInformationStripView : FrameworkElement
         }
     }
 
-    private void Icon(string field, Point point, ref DrawingContext dc, Brush muted, double font)
+    private void Icon(string field, Point point, DrawingContext dc, Brush muted, double font)
     {
         // Fields without their own glyph fall back to the clock icon.
         var icon = Icons.GetValueOrDefault(field, Icons["clock"]);
