@@ -38,8 +38,8 @@ public static partial class ChecklistSources
         if (model.Developer is not ("" or "iniBuilds")) return null;
         var a340 = model.Id == "a340300";
         if (!a340 && model.Id is not ("a359" or "a359ulr" or "a35k")) return null;
-        var package_id = a340 ? "inibuilds-aircraft-a340" : "inibuilds-aircraft-a350";
-        foreach (var package in FindPackages(folder, package_id))
+        var packageId = a340 ? "inibuilds-aircraft-a340" : "inibuilds-aircraft-a350";
+        foreach (var package in FindPackages(folder, packageId))
         {
             var airplane = Path.Combine(package, "SimObjects", "Airplanes", a340 ? "inibuilds-a340" : "A350");
             var presets = Path.Combine(airplane, "presets", "inibuilds");
@@ -149,7 +149,7 @@ public static partial class ChecklistSources
             {
                 var items = new List<ChecklistItem>();
                 AddBlock(page, items, 0);
-                Add(Text(page.Attribute("SubjectTT")?.Value, ref strings), items);
+                Add(Text(page.Attribute("SubjectTT")?.Value, strings), items);
             }
         }
         else throw new InvalidDataException("检查单 XML 格式暂不支持。");
@@ -167,11 +167,11 @@ public static partial class ChecklistSources
                 {
                     // The block header is added before its children, which keeps the nesting order
                     // in the flat list.
-                    items.Add(new ChecklistItem(id, Text(node.Attribute("SubjectTT")?.Value, ref strings), "", "", "SUBLISTHEADER"));
+                    items.Add(new ChecklistItem(id, Text(node.Attribute("SubjectTT")?.Value, strings), "", "", "SUBLISTHEADER"));
                     AddBlock(node, items, level + 1);
                 }
                 else if (node.Name == "Checkpoint" && node.Element("CheckpointDesc") is { } checkpoint)
-                    items.Add(new ChecklistItem(id, Text(checkpoint.Attribute("SubjectTT")?.Value, ref strings), "", Text(checkpoint.Attribute("ExpectationTT")?.Value, ref strings), "ITEM"));
+                    items.Add(new ChecklistItem(id, Text(checkpoint.Attribute("SubjectTT")?.Value, strings), "", Text(checkpoint.Attribute("ExpectationTT")?.Value, strings), "ITEM"));
                 else
                     throw new InvalidDataException("检查单引用或条件流程暂不支持。");
             }
@@ -193,7 +193,7 @@ public static partial class ChecklistSources
     /// Values starting with "TT:" (any case) are keys into the localization Strings table; other
     /// values are used as literal text.
     /// </summary>
-    private static string Text(string? value, ref JsonElement? strings)
+    private static string Text(string? value, JsonElement? strings)
     {
         if (value is null || !value.StartsWith("TT:", StringComparison.OrdinalIgnoreCase)) return Text(value);
         if (strings is { } table && table.TryGetProperty(value[3..], out var text) && text.ValueKind == JsonValueKind.String) return Text(text.GetString());

@@ -123,10 +123,10 @@ public static class ImportedFlightPlan {
         if (local.TryGetProperty("flightdeck_airframe_variant", out var variant)) result["flightdeck_airframe_variant"] = JsonNode.Parse(variant.GetRawText());
         // When the departure time was not edited, the generated schedule is shifted back to it. If
         // the original is 1000 and the generated est_out is 1600, every numeric time loses 600 s.
-        if (!HasChangedKeys("departureUtc") && long.TryParse(baseline.GetValueOrDefault("departureUtc"), out var original2) && long.TryParse(FlightPlanning.OfpField(local, "times", "est_out"), out var generated) && result["times"] is JsonObject schedule) {
+        if (!HasChangedKeys("departureUtc") && long.TryParse(baseline.GetValueOrDefault("departureUtc"), out var originalUtc) && long.TryParse(FlightPlanning.OfpField(local, "times", "est_out"), out var generated) && result["times"] is JsonObject schedule) {
             // Shift the generated schedule so that it keeps the original departure time.
             foreach (var key in new[] { "sched_out", "sched_off", "sched_on", "sched_in", "est_out", "est_off", "est_on", "est_in" })
-                if (long.TryParse(schedule[key]?.ToString(), out var seconds)) schedule[key] = (seconds + original2 - generated).ToString(CultureInfo.InvariantCulture);
+                if (long.TryParse(schedule[key]?.ToString(), out var seconds)) schedule[key] = (seconds + originalUtc - generated).ToString(CultureInfo.InvariantCulture);
         }
         return PayloadConsistency.Normalize(JsonSerializer.SerializeToElement(result)).Plan;
         // A section missing from the generated plan leaves the result untouched. With keys, only
@@ -144,7 +144,7 @@ public static class ImportedFlightPlan {
     public static JsonElement ForRelay(JsonElement plan) {
         var result = JsonNode.Parse(PayloadConsistency.Normalize(plan).Plan.GetRawText())!.AsObject();
         if (result["params"] is not JsonObject) result["params"] = new JsonObject();
-        result["params"]!["xml_file"] = "https://www.simbrief.com/api/xml.fetcher.php?client=FlightDeck-xml";
+        result["params"]!["xml_file"] = FlightPlanning.RelayXmlUrl;
         // Only managed plans get a request_id, and each call takes the next number in the
         // sequence.
         if (PayloadConsistency.Managed(plan)) result["params"]!["request_id"] = Interlocked.Increment(ref relayRequestSequence).ToString(CultureInfo.InvariantCulture);

@@ -212,7 +212,7 @@ public static class WaypointWeather
         now=DateTimeOffset.UtcNow;
         // An entry's Expires is checked again after the fetch, because a stale entry or an empty
         // entry left by a failed refresh lives only 90 seconds.
-        var observations=ids.Select(id=>cache.TryGetValue(id,out var old)&&old.Expires>now?old.Value:null).Where(v=>v is not null)!.Cast<WaypointObservation>();
+        var observations=ids.Select(id=>cache.TryGetValue(id,out var old)&&old.Expires>now?old.Value:null).Where(v=>v is not null).Cast<WaypointObservation>();
         var stale=ids.Where(id=>cache.TryGetValue(id,out var old)&&old.Stale).ToHashSet(StringComparer.Ordinal);
         var values=BuildEntries(points,observations).Select(entry=>stale.Contains(entry.StationIcao??"")?entry with{Source=entry.Source+" · 本次刷新未取得新数据，保留上次观测"}:entry).ToArray();
         return new{planKey,points=values,cacheStale=stale.Count>0,generatedUtc=now,
