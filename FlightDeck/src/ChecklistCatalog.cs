@@ -153,7 +153,7 @@ public static class ChecklistCatalog {
         }
         // The identity carries the file's SHA-256, so manual ticks saved for one file version
         // never apply to a changed file.
-        return new("flybywire-a32nx/" + digest, "FlyByWire A32NX · A320-251N", built);
+        return new(A32nx + "/" + digest, "FlyByWire A32NX · A320-251N", built);
     }
     static string Read(JsonElement item, string key, int maximum) {
         if (item.ValueKind != JsonValueKind.Object || !item.TryGetProperty(key, out var value)

@@ -64,7 +64,7 @@ internal static partial class PluginInventory
         // A folder chosen by hand replaces the settings files entirely.
         if (!string.IsNullOrWhiteSpace(selected))
         {
-            return CommunityFolders(selected!).ToArray();
+            return CommunityFolders(selected).ToArray();
         }
         configFiles ??= new[]
         {
@@ -85,10 +85,10 @@ internal static partial class PluginInventory
                 // pattern.
                 foreach (string line in text.Split('\n'))
                 {
-                    Match match = System.Text.RegularExpressions.Regex.Match(
+                    Match match = Regex.Match(
                         line,
                         "^\\s*InstalledPackagesPath\\s+\"([^\"]+)\"\\s*$",
-                        System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                        RegexOptions.CultureInvariant);
                     if (match.Success) roots.UnionWith(CommunityFolders(match.Groups[1].Value));
                 }
             }
@@ -262,7 +262,7 @@ internal static partial class PluginInventory
                     continue;
                 }
                 // The version comparison is skipped when the id has several providers, when the
-                // provider has the Readable flag, or when either version does not parse. So an
+                // provider is not readable, or when either version does not parse. So an
                 // unparsable version never counts as too low.
                 if (providerGroup.Length != 1 || !providerGroup[0].Readable
                     || !TryVersion(providerGroup[0].Version, out Version? availableVersion)
