@@ -234,14 +234,14 @@ public static class AircraftProfiles
                 "Embraer E175 LR 原厂规格表同列 BOW/MZFW/MTOW/MLW、9335 kg燃油及78座标准单舱参考；FSS官方产品含长短翼型，FAA/ICAO分别E75L/E75S，两个翼型未独立标定耗油及机模重量", "E75");
 
         // Horizon 787-9.
-        foreach (var box in new[] { ("GENX", "GEnx-1B"), ("TRENT", "Trent 1000") })
+        foreach (var powerplant in new[] { ("GENX", "GEnx-1B"), ("TRENT", "Trent 1000") })
         {
             // This loop runs twice, once per engine, so each engine gets one 787-9 entry and one
             // 787-10 entry. The four Ids end in GENX or TRENT.
-            Add("HORIZON_787_9", "Horizon Simulations", "787-9", "B789", box.Item1, box.Item2, "Raked Wingtips", 290, 128000, 25000, 181436, 254011, 192776, 101456, 480, 5600, 200000,
+            Add("HORIZON_787_9", "Horizon Simulations", "787-9", "B789", powerplant.Item1, powerplant.Item2, "Raked Wingtips", 290, 128000, 25000, 181436, 254011, 192776, 101456, 480, 5600, 200000,
                 "Boeing 787-9 基础规划参考，Horizon 官方产品目录；兼容性依安装版本，目录不承诺 MSFS2024 原生适配", "789", "H");
             // 787-10.
-            Add("MSFS_787_10", "Microsoft / Working Title", "787-10", "B78X", box.Item1, box.Item2, "Raked Wingtips", 330, 135500, 30000, 192776, 254011, 201848, 101522, 480, 6100, 215000,
+            Add("MSFS_787_10", "Microsoft / Working Title", "787-10", "B78X", powerplant.Item1, powerplant.Item2, "Raked Wingtips", 330, 135500, 30000, 192776, 254011, 201848, 101522, 480, 6100, 215000,
                 "Boeing 787 AC Rev P 2.1.3 同列重量与101522 kg基本可用燃油、330座参考；MSFS2024官方目录，使用空重为软件估值", "781", "H");
         }
 

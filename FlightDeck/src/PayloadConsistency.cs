@@ -227,14 +227,14 @@ public static class PayloadConsistency
         type = type.ToUpperInvariant();
         var profile = AircraftProfiles.Resolve(type, variant);
 
-        var obj = JsonNode.Parse(plan.GetRawText())!.AsObject();
+        var result = JsonNode.Parse(plan.GetRawText())!.AsObject();
         var changed = new List<string>();
         // The lb-to-kg factor is applied to every fuel value, so everything written below is in
         // kg. That is why units is set to kgs afterwards.
         var factor = Read(plan, "params", "units").StartsWith("lb", StringComparison.OrdinalIgnoreCase) ? 0.45359236999974810 : 1;
         JsonObject Section(string key)
         {
-            if (obj[key] is not JsonObject section) { section = new JsonObject(); obj[key] = section; }
+            if (result[key] is not JsonObject section) { section = new JsonObject(); result[key] = section; }
             return section;
         }
         void Set(string section, string key, object value)
@@ -249,8 +249,8 @@ public static class PayloadConsistency
         }
         void RemoveKeys(string section, string[] keys)
         {
-            if (obj[section] is JsonObject value) RemoveValue(section, value, keys);
-            else if (obj[section] is JsonArray values)
+            if (result[section] is JsonObject value) RemoveValue(section, value, keys);
+            else if (result[section] is JsonArray values)
                 for (var i = 0; i < values.Count; i++)
                     if (values[i] is JsonObject item) RemoveValue(section + "[" + i + "]", item, keys);
         }
@@ -262,11 +262,11 @@ public static class PayloadConsistency
         // added, removed or altered key is recorded.
         void ReplaceObject(string section, JsonObject value)
         {
-            var existing = obj[section] as JsonObject;
+            var existing = result[section] as JsonObject;
             var existingKeys = existing?.Select(x => x.Key) ?? Array.Empty<string>();
             foreach (var key in existingKeys.Concat(value.Select(x => x.Key)).Distinct())
                 if (existing?[key]?.ToJsonString() != value[key]?.ToJsonString()) changed.Add(section + "." + key);
-            obj[section] = value;
+            result[section] = value;
         }
         double Value(string section, string key)
         {
@@ -410,21 +410,21 @@ public static class PayloadConsistency
         RemoveKeys("alternate", ["cruise_altitude", "distance", "tas", "gs", "ete", "burn", "route_distance"]);
         if (compatible) RemoveKeys("atc", ["registration", "equip", "equipment", "pbn"]);
         foreach (var key in new[] { "tlr", "etops", "alternate_navlog", "takeoff_altn", "enroute_altn", "enroute_station", "fuel_extra", "impacts", "fms_downloads", "images", "links", "map_data", "prefile", "vatsim_prefile", "ivao_prefile", "pilotedge_prefile", "poscon_prefile", "apoc_prefile", "isfp_prefile", "skylite_prefile", "offset_data", "offset_length" })
-            if (obj.Remove(key)) changed.Add(key);
+            if (result.Remove(key)) changed.Add(key);
         ReplaceObject("api_params", new JsonObject
         {
             ["airline"] = Read(plan, "general", "icao_airline"), ["fltnum"] = Read(plan, "general", "flight_number"),
             ["orig"] = Read(plan, "origin", "icao_code"), ["dest"] = Read(plan, "destination", "icao_code"),
             ["type"] = type, ["pax"] = F(paxCount), ["cargo"] = F(freight), ["fuel"] = F(ramp)
         });
-        if (obj["flightdeck_local"]?.ToString() != "true") { obj["flightdeck_local"] = true; changed.Add("flightdeck_local"); }
-        if (obj["flightdeck_payload_version"]?.ToString() != Version.ToString(CultureInfo.InvariantCulture))
-        { obj["flightdeck_payload_version"] = Version; changed.Add("flightdeck_payload_version"); }
-        obj["flightdeck_airframe_variant"] = profile.Id;
+        if (result["flightdeck_local"]?.ToString() != "true") { result["flightdeck_local"] = true; changed.Add("flightdeck_local"); }
+        if (result["flightdeck_payload_version"]?.ToString() != Version.ToString(CultureInfo.InvariantCulture))
+        { result["flightdeck_payload_version"] = Version; changed.Add("flightdeck_payload_version"); }
+        result["flightdeck_airframe_variant"] = profile.Id;
 
         // The plan is serialized before rendering, so the document is built from normalized
         // values. It is serialized again after plan_html and files change.
-        var changedPlan = JsonSerializer.SerializeToElement(obj);
+        var changedPlan = JsonSerializer.SerializeToElement(result);
         var context = ImportedFlightPlan.Draft(changedPlan);
         context["planningNote"] = "受管计划字段已统一为所选机型的规划配置，重量和燃油为模拟规划估算。成本指数 CI 0 是软件明确规划默认值；巡航马赫数在计划空速和高度齐全时按 ISA 标准大气估算，非当前气象实测或厂家性能值。";
         var legs = DocumentLegs(changedPlan, fixes);
@@ -432,8 +432,8 @@ public static class PayloadConsistency
             ReadDistance(changedPlan), (int)Math.Ceiling(enrouteSeconds / 60.0), "", "", "");
         var text = FlightPlanning.LocalOfpDocument(changedPlan, document, context);
         if (Section("text")["plan_html"]?.ToString() != text) { Section("text")["plan_html"] = text; changed.Add("text.plan_html"); }
-        if (obj.Remove("files")) changed.Add("files");
-        changedPlan = JsonSerializer.SerializeToElement(obj);
+        if (result.Remove("files")) changed.Add("files");
+        changedPlan = JsonSerializer.SerializeToElement(result);
         // Changed paths are de-duplicated and sorted ordinally, so equal inputs report the same
         // list.
         return new(changedPlan, changed.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray(), true);
