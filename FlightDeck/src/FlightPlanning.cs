@@ -24,9 +24,9 @@ public sealed class FlightPlanning
 			bool Dec(string key, out double value) => double.TryParse(row.GetValueOrDefault(key), NumberStyles.Float, CultureInfo.InvariantCulture, out value) && double.IsFinite(value);
 			var desig = Rwy(row.GetValueOrDefault("runway_identifier", ""));
 			if (!Regex.IsMatch(desig, "^(0[1-9]|[12][0-9]|3[0-6])[LRC]?$") || !Dec("runway_latitude", out double lat) || !Dec("runway_longitude", out double lon) || !Dec("runway_true_bearing", out double bearing) || !Dec("landing_threshold_elevation", out double elevation) || !MapPosition.Valid(lat, lon) || bearing < 0 || bearing > 360 || elevation < -2000 || elevation > 20000) continue;
-			double cg = Dec("threshold_crossing_height", out double height) && height is >= 10 and <= 120 ? height : 50;
+			double crossing = Dec("threshold_crossing_height", out double height) && height is >= 10 and <= 120 ? height : 50;
 			Dec("runway_length", out double length); Dec("runway_width", out double width); Dec("displaced_threshold_distance", out double displaced);
-			result.Add(new(airport, desig, lat, lon, bearing % 360, elevation, cg, length, width, displaced));
+			result.Add(new(airport, desig, lat, lon, bearing % 360, elevation, crossing, length, width, displaced));
 		}
 		return result;
 	}
@@ -190,11 +190,11 @@ public sealed class FlightPlanning
 		{
 			using var db = new SqliteRead(Database);
 			string dep = D(draft, "departure"), arr = D(draft, "arrival");
-			var da = Airport(db, dep); var aa = Airport(db, arr);
-			if (da is null) errors.Add("出发机场不存在：" + dep);
-			if (aa is null) errors.Add("到达机场不存在：" + arr);
+			var departureAirport = Airport(db, dep); var arrivalAirport = Airport(db, arr);
+			if (departureAirport is null) errors.Add("出发机场不存在：" + dep);
+			if (arrivalAirport is null) errors.Add("到达机场不存在：" + arr);
 			if (dep == arr) errors.Add("出发与到达机场不能相同。");
-			if (da is null || aa is null) return Publish(new(false, airac, Database, errors, notes, legs, 0, 0, dep, arr, D(draft, "route")));
+			if (departureAirport is null || arrivalAirport is null) return Publish(new(false, airac, Database, errors, notes, legs, 0, 0, dep, arr, D(draft, "route")));
 			foreach (var key in new[] { "alternate" })
 			{
 				if (D(draft, key).Length > 0 && Airport(db, D(draft, key)) is null) errors.Add("备降机场不存在：" + D(draft, key));
@@ -235,7 +235,7 @@ public sealed class FlightPlanning
 				var rwy = D(draft, key); if (rwy.Length == 0) continue;
 				if (db.Query($"SELECT runway_identifier FROM tbl_pg_runways WHERE airport_identifier={SqliteRead.Value(airport)} AND runway_identifier IN ({SqliteRead.Value(rwy)},{SqliteRead.Value("RW" + rwy)}) LIMIT 1").Count == 0) errors.Add("跑道不存在：" + airport + " " + rwy);
 			}
-			points.Add(da);
+			points.Add(departureAirport);
 			var words = D(draft, "route").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
 			if (words.Length > 500) errors.Add("航路超过 500 个词元。");
 			for (int it = 0; it < Math.Min(words.Length, 500); it++)
@@ -266,7 +266,7 @@ public sealed class FlightPlanning
 					else if (!errors.Any(x => x.Contains(token))) errors.Add("未找到航点或航路：" + token);
 				}
 			}
-			points.Add(aa);
+			points.Add(arrivalAirport);
 			double total = 0;
 			for (int i = 0; i < points.Count; i++)
 			{
@@ -317,13 +317,13 @@ public sealed class FlightPlanning
 	}
 	public XDocument BuildPlnXml(IReadOnlyDictionary<string, string> draft)
 	{
-		var c = Check(draft); if (!c.Valid) throw new InvalidOperationException(string.Join("\n", c.Errors));
-		var a = c.Legs[0].Point;
-		var b = c.Legs[^1].Point;
+		var check = Check(draft); if (!check.Valid) throw new InvalidOperationException(string.Join("\n", check.Errors));
+		var origin = check.Legs[0].Point;
+		var destination = check.Legs[^1].Point;
 		var root = new XElement("FlightPlan.FlightPlan",
-			new XElement("DepartureID", a.Ident),
-			new XElement("DestinationID", b.Ident),
-			new XElement("Title", a.Ident + " - " + b.Ident),
+			new XElement("DepartureID", origin.Ident),
+			new XElement("DestinationID", destination.Ident),
+			new XElement("Title", origin.Ident + " - " + destination.Ident),
 			new XElement("Descr", "QUAVANO EFB flight plan"),
 			new XElement("FPType", "IFR"),
 			new XElement("CruisingAlt", D(draft, "cruise")),
@@ -343,7 +343,7 @@ public sealed class FlightPlanning
 		}
 		var departureDetails = Details("DepartureDetails", D(draft, "runway"), D(draft, "sid"), "DepartureFP");
 		if (departureDetails.HasElements) root.Add(departureDetails);
-		foreach (var leg in c.Legs.Skip(1).SkipLast(1))
+		foreach (var leg in check.Legs.Skip(1).SkipLast(1))
 		{
 			var p = leg.Point;
 			var icao = new XElement("ICAO", new XElement("ICAOIdent", p.Ident));
@@ -357,27 +357,27 @@ public sealed class FlightPlanning
 	}
 	public JsonElement BuildOfpJson(IReadOnlyDictionary<string, string> draft)
 	{
-		var c = Check(draft);
-		if (!c.Valid) throw new InvalidOperationException(string.Join("\n", c.Errors));
+		var check = Check(draft);
+		if (!check.Valid) throw new InvalidOperationException(string.Join("\n", check.Errors));
 		double Amount(string key) => double.TryParse(D(draft, key), out var v) ? v : 0;
 		double Empty() => AircraftProfiles.Resolve(D(draft, "aircraft"), D(draft, "airframeVariant")).EmptyKg;
 		object AirportObject(NavPoint p) => new { icao = p.Ident, name = p.Name, lat = p.Latitude, lon = p.Longitude };
 		return JsonSerializer.SerializeToElement(new
 		{
 			ofp = true,
-			origin = AirportObject(c.Legs[0].Point),
-			destination = AirportObject(c.Legs[^1].Point),
+			origin = AirportObject(check.Legs[0].Point),
+			destination = AirportObject(check.Legs[^1].Point),
 			aircraft = new { type = D(draft, "aircraft"), name = D(draft, "aircraft") },
-			plan = new { airline = D(draft, "airline"), flight = D(draft, "flightNo"), route = D(draft, "route"), distance = c.DistanceNm, cruise = D(draft, "cruise") },
+			plan = new { airline = D(draft, "airline"), flight = D(draft, "flightNo"), route = D(draft, "route"), distance = check.DistanceNm, cruise = D(draft, "cruise") },
 			times = new
 			{
 				out_utc = long.TryParse(D(draft, "departureUtc"), out var departure) ? departure : 0,
 				off_utc = long.TryParse(D(draft, "departureUtc"), out var offBlocks) ? offBlocks + 1200 : 0,
-				on_utc = long.TryParse(D(draft, "departureUtc"), out var offBlocksOn) ? offBlocksOn + 1200 + c.Minutes * 60 + 660 : 0,
-				in_utc = long.TryParse(D(draft, "departureUtc"), out var offBlocksIn) ? offBlocksIn + 1680 + c.Minutes * 60 + 660 : 0,
-				enroute = c.Minutes * 60 + 660
+				on_utc = long.TryParse(D(draft, "departureUtc"), out var offBlocksOn) ? offBlocksOn + 1200 + check.Minutes * 60 + 660 : 0,
+				in_utc = long.TryParse(D(draft, "departureUtc"), out var offBlocksIn) ? offBlocksIn + 1680 + check.Minutes * 60 + 660 : 0,
+				enroute = check.Minutes * 60 + 660
 			},
-			legs = c.Legs.Select(x => new { fix = x.Point.Ident, lat = x.Point.Latitude, lon = x.Point.Longitude, airway = x.Point.Airway }),
+			legs = check.Legs.Select(x => new { fix = x.Point.Ident, lat = x.Point.Latitude, lon = x.Point.Longitude, airway = x.Point.Airway }),
 			weights = new { pax_count = D(draft, "passengers"), cargo = D(draft, "cargoKg"), est_zfw = Empty() + Amount("passengers") * 95 + Amount("cargoKg"), est_tow = Empty() + Amount("passengers") * 95 + Amount("cargoKg") + Amount("fuelKg") - Amount("estimatedTaxiFuelKg"), est_ldw = Empty() + Amount("passengers") * 95 + Amount("cargoKg") + Amount("estimatedLandingFuelKg") },
 			fuel = new { plan_ramp = D(draft, "fuelKg"), taxi = Amount("estimatedTaxiFuelKg"), enroute_burn = Amount("estimatedTripFuelKg"), reserve = Amount("estimatedLandingFuelKg") }
 		});
@@ -532,7 +532,7 @@ public sealed class FlightPlanning
 		estimate["autoFields"] = string.Join(',', auto.Order());
 		estimate["distanceBasis"] = detailedRoute ? "已校验航路" : "机场大圆航程 + 8% 规划余量";
 		estimate["planningNote"] += " 航程依据：" + estimate["distanceBasis"] + "；机型发动机耗油未单独标定，CFM/IAE并非精确性能值。货物同时受保守货物规划上限和零燃油重量预算约束；除来源明确的型号外，不宣称各货舱结构认证限制。";
-		return estimate!;
+		return estimate;
 	}
 	public async Task GenerateRoutes(IReadOnlyDictionary<string, string> draft, JsonElement? imported)
 	{
@@ -802,23 +802,23 @@ public sealed class FlightPlanning
 	{
 		draft = Complete(draft);
 		var profile = AircraftProfiles.Resolve(D(draft, "aircraft"), D(draft, "airframeVariant"));
-		var c = Check(draft);
-		if (!c.Valid) throw new InvalidOperationException(string.Join("\n", c.Errors));
+		var check = Check(draft);
+		if (!check.Valid) throw new InvalidOperationException(string.Join("\n", check.Errors));
 		var ofp = BuildOfpJson(draft);
 		string template = Path.Combine(root, "simbrief-template.json");
-		JsonObject obj = new();
+		JsonObject payload = new();
 		if (File.Exists(template))
 		{
 			var stored = JsonNode.Parse(File.ReadAllText(template))!.AsObject();
 			foreach (var key in new[] { "fetch", "params" })
-				if (stored[key] is JsonObject section) obj[key] = section.DeepClone();
+				if (stored[key] is JsonObject section) payload[key] = section.DeepClone();
 		}
-		JsonObject Section(string key) { if (obj[key] is not JsonObject) obj[key] = new JsonObject(); return obj[key]!.AsObject(); }
+		JsonObject Section(string key) { if (payload[key] is not JsonObject) payload[key] = new JsonObject(); return payload[key]!.AsObject(); }
 		void Set(string section, string key, object? value) => Section(section)[key] = JsonSerializer.SerializeToNode(value);
 		double Layer(string key) => double.TryParse(D(draft, key), out var v) ? v : 0;
 		long generated = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 		long departure = long.TryParse(D(draft, "departureUtc"), out var d) ? d : generated + 900;
-		long enroute = long.TryParse(D(draft, "estimatedEnrouteSeconds"), out var ete) && ete > 0 ? ete : c.Minutes * 60 + 660;
+		long enroute = long.TryParse(D(draft, "estimatedEnrouteSeconds"), out var ete) && ete > 0 ? ete : check.Minutes * 60 + 660;
 		double topOfDescentFuel = Layer("fuelKg");
 		Set("params", "request_id", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
 		Set("params", "time_generated", generated.ToString());
@@ -835,13 +835,13 @@ public sealed class FlightPlanning
 		Set("aircraft", "name", profile.Name);
 		Set("aircraft", "engines", profile.Engine);
 		Set("aircraft", "max_fuel", profile.FuelCapacityKg);
-		obj["flightdeck_airframe_variant"] = profile.Id;
+		payload["flightdeck_airframe_variant"] = profile.Id;
 		Set("fetch", "status", "Success");
 		Set("fetch", "time", "0.001");
 		Set("params", "airac", Cycle);
-		var a = c.Legs[0].Point; var b = c.Legs[^1].Point;
-		Set("origin", "icao_region", a.Ident[..2]);
-		Set("destination", "icao_region", b.Ident[..2]);
+		var origin = check.Legs[0].Point; var destination = check.Legs[^1].Point;
+		Set("origin", "icao_region", origin.Ident[..2]);
+		Set("destination", "icao_region", destination.Ident[..2]);
 		Set("origin", "plan_rwy", D(draft, "runway")); Set("destination", "plan_rwy", D(draft, "arrivalRunway"));
 		Set("origin", "metar", "");
 		Set("destination", "metar", "");
@@ -858,8 +858,8 @@ public sealed class FlightPlanning
 		Set("aircraft", "icaocode", D(draft, "aircraft"));
 		Set("aircraft", "base_type", D(draft, "aircraft"));
 		Set("general", "initial_altitude", D(draft, "cruise"));
-		Set("general", "air_distance", c.DistanceNm.ToString(CultureInfo.InvariantCulture));
-		Set("general", "route_distance", c.DistanceNm.ToString(CultureInfo.InvariantCulture));
+		Set("general", "air_distance", check.DistanceNm.ToString(CultureInfo.InvariantCulture));
+		Set("general", "route_distance", check.DistanceNm.ToString(CultureInfo.InvariantCulture));
 		Set("atc", "callsign", callsign + flightNo);
 		Set("atc", "route", "N" + ((int)(Layer("speedKts") > 0 ? Layer("speedKts") : 450)).ToString("0000") + "F" + ((int)(Layer("cruise") / 100)).ToString("000") + " " + route);
 		Set("atc", "route_ifps", route); Set("atc", "flightplan_text", "");
@@ -867,7 +867,7 @@ public sealed class FlightPlanning
 		foreach (var key in new[] { "fir_orig", "fir_dest", "fir_altn", "fir_etops", "fir_enroute" }) Set("atc", key, "");
 		Set("atc", "initial_alt", ((int)(Layer("cruise") / 100)).ToString()); Set("atc", "initial_alt_unit", "F");
 		Set("atc", "flight_rules", "I"); Set("atc", "aircraft", D(draft, "aircraft"));
-		Set("api_params", "airline", callsign); Set("api_params", "fltnum", flightNo); Set("api_params", "orig", a.Ident); Set("api_params", "dest", b.Ident); Set("api_params", "type", D(draft, "aircraft"));
+		Set("api_params", "airline", callsign); Set("api_params", "fltnum", flightNo); Set("api_params", "orig", origin.Ident); Set("api_params", "dest", destination.Ident); Set("api_params", "type", D(draft, "aircraft"));
 		foreach (var key in new[] { "sched_out", "est_out" }) Set("times", key, departure.ToString());
 		foreach (var key in new[] { "sched_in", "est_in" }) Set("times", key, (departure + 1200 + enroute + 480).ToString());
 		Set("times", "est_off", (departure + 1200).ToString()); Set("times", "est_on", (departure + 1200 + enroute).ToString()); Set("times", "est_time_enroute", enroute.ToString());
@@ -893,11 +893,11 @@ public sealed class FlightPlanning
 			Section(section)["atis"] = new JsonArray();
 			Section(section)["notam"] = new JsonArray();
 		}
-		PopulateAirport("origin", a); PopulateAirport("destination", b);
+		PopulateAirport("origin", origin); PopulateAirport("destination", destination);
 		var alternate = Airport(db, D(draft, "alternate"));
-		if (alternate is null) obj["alternate"] = new JsonArray();
-		else { var existing = obj["alternate"] as JsonArray; obj["alternate"] = (existing is not null ? existing.FirstOrDefault()?.DeepClone() : obj["alternate"]?.DeepClone()) as JsonObject ?? new JsonObject(); PopulateAirport("alternate", alternate); if (Section("alternate")["plan_rwy"] is null) Set("alternate", "plan_rwy", ""); }
-		var fixTemplate = (obj["navlog"] as JsonArray) is { Count: > 0 } oldArray ? oldArray[0] as JsonObject : null;
+		if (alternate is null) payload["alternate"] = new JsonArray();
+		else { var existing = payload["alternate"] as JsonArray; payload["alternate"] = (existing is not null ? existing.FirstOrDefault()?.DeepClone() : payload["alternate"]?.DeepClone()) as JsonObject ?? new JsonObject(); PopulateAirport("alternate", alternate); if (Section("alternate")["plan_rwy"] is null) Set("alternate", "plan_rwy", ""); }
+		var fixTemplate = (payload["navlog"] as JsonArray) is { Count: > 0 } oldArray ? oldArray[0] as JsonObject : null;
 		JsonObject Fix(PlannedLeg leg)
 		{
 			var f = fixTemplate?.DeepClone().AsObject() ?? new JsonObject();
@@ -913,11 +913,11 @@ public sealed class FlightPlanning
 			V("true_airspeed", D(draft, "speedKts")); V("groundspeed", D(draft, "speedKts")); V("time_leg", Math.Round(leg.DistanceNm / Math.Max(1, Layer("speedKts")) * 3600));
 			return f;
 		}
-		obj["navlog"] = new JsonArray(c.Legs.Skip(1).Select(Fix).Cast<JsonNode>().ToArray());
-		obj["text"] = new JsonObject { ["plan_html"] = LocalOfpDocument(JsonSerializer.SerializeToElement(obj), c, draft) };
-		obj["files"] = new JsonObject();
-		obj["notams"] = new JsonArray(); obj["sigmets"] = new JsonArray(); obj["flightdeck_local"] = true;
-		return PayloadConsistency.Normalize(JsonSerializer.SerializeToElement(obj)).Plan;
+		payload["navlog"] = new JsonArray(check.Legs.Skip(1).Select(Fix).Cast<JsonNode>().ToArray());
+		payload["text"] = new JsonObject { ["plan_html"] = LocalOfpDocument(JsonSerializer.SerializeToElement(payload), check, draft) };
+		payload["files"] = new JsonObject();
+		payload["notams"] = new JsonArray(); payload["sigmets"] = new JsonArray(); payload["flightdeck_local"] = true;
+		return PayloadConsistency.Normalize(JsonSerializer.SerializeToElement(payload)).Plan;
 	}
 	public static string SimBriefJsonV1(string xml, string xmlFile = "")
 	{
