@@ -572,11 +572,11 @@ public sealed class FlightPlanning
 		catch (Exception x) { note = "公开航路查询不可用：" + x.GetType().Name + "。已使用本机导航库生成模拟建议。"; }
 		if (generation != routeGeneration) return;
 		using var db = new SqliteRead(Database);
-		var da = Airport(db, dep) ?? throw new InvalidOperationException("出发机场不在当前导航库。");
-		var aa = Airport(db, arr) ?? throw new InvalidOperationException("到达机场不在当前导航库。");
+		var departureAirport = Airport(db, dep) ?? throw new InvalidOperationException("出发机场不在当前导航库。");
+		var arrivalAirport = Airport(db, arr) ?? throw new InvalidOperationException("到达机场不在当前导航库。");
 		for (int i = 0; i < 3 && candidates.Count < 3; i++)
 		{
-			string r = AirwayRoute(db, da, aa, i, candidates);
+			string r = AirwayRoute(db, departureAirport, arrivalAirport, i, candidates);
 			if (r.Length > 0) Add(r, i == 0 ? "导航库 · 最短航路" : "导航库 · 备选走向", "QUAVANO EFB 模拟建议 · AIRAC " + Cycle, "", true);
 		}
 		if (candidates.Count < 3) Add("DCT", "直接航段", "QUAVANO EFB 模拟建议 · 不代表管制许可", "", true);
@@ -672,7 +672,7 @@ public sealed class FlightPlanning
 			airports.Add(new { id = r["id"], name = r["name"], lat = N(r, "lat"), lon = N(r, "lon"), type = "vor", frequency = r["frequency"] });
 		var segments = new List<object>();
 		if (ifr) foreach (var r in db.Query("SELECT * FROM (SELECT route_identifier id,seqno,waypoint_description_code description,LEAD(seqno) OVER a nextSeq,waypoint_identifier fix,waypoint_latitude lat,waypoint_longitude lon,LEAD(waypoint_identifier) OVER a nextFix,LEAD(waypoint_latitude) OVER a lat2,LEAD(waypoint_longitude) OVER a lon2 FROM tbl_er_enroute_airways WINDOW a AS (PARTITION BY area_code,route_identifier,route_identifier_postfix ORDER BY CAST(seqno AS INTEGER))) WHERE SUBSTR(description,2,1)<>'E' AND CAST(nextSeq AS INTEGER)-CAST(seqno AS INTEGER) BETWEEN 1 AND 10 AND " + Box("lat", "lon") + " AND " + Box("lat2", "lon2") + " LIMIT 2001"))
-			if (r["lat2"].Length > 0) { double a = N(r, "lat"), o = N(r, "lon"), b = N(r, "lat2"), p = N(r, "lon2"); if (Distance(new("", "", a, o, "Intersection", "", ""), new("", "", b, p, "Intersection", "", "")) <= 300) segments.Add(new { id = r["id"], from = r["fix"], to = r["nextFix"], fromLat = a, fromLon = o, toLat = b, toLon = p }); }
+			if (r["lat2"].Length > 0) { double lat1 = N(r, "lat"), lon1 = N(r, "lon"), lat2 = N(r, "lat2"), lon2 = N(r, "lon2"); if (Distance(new("", "", lat1, lon1, "Intersection", "", ""), new("", "", lat2, lon2, "Intersection", "", "")) <= 300) segments.Add(new { id = r["id"], from = r["fix"], to = r["nextFix"], fromLat = lat1, fromLon = lon1, toLat = lat2, toLon = lon2 }); }
 		return new { airac = Cycle, airports, segments, truncated = airports.Count >= 401 || segments.Count >= 2000 };
 	}
 	static string Q(JsonElement q, string key) => q.ValueKind == JsonValueKind.Object && q.TryGetProperty(key, out var value) ? value.ToString().Trim().ToUpperInvariant() : "";
@@ -719,17 +719,16 @@ public sealed class FlightPlanning
 		string rwy = Q(query, "runway"), fix = Q(query, "connectionFix").Split('@')[0];
 		if (rwy.Length == 0) rwy = longest;
 		bool valid = runwaysRaw.Any(r => Rwy(r["runway_identifier"]) == Rwy(rwy));
-		ProcedureChoice[] Cat(string table, bool sid)
+		ProcedureChoice[] Choices(string table, bool sid)
 		{
-			var rows = db.Query("SELECT * FROM " + table + filter + " ORDER BY procedure_identifier,route_type,transition_identifier,CAST(seqno AS INTEGER)").GroupBy(r => r["procedure_identifier"]).Select(g =>
+			return db.Query("SELECT * FROM " + table + filter + " ORDER BY procedure_identifier,route_type,transition_identifier,CAST(seqno AS INTEGER)").GroupBy(r => r["procedure_identifier"]).Select(g =>
 				{
 					var all = g.ToList(); bool ok = valid && Connects(all, rwy, fix, query, sid);
 					return new ProcedureChoice(g.Key, g.Key, ok, ok ? "匹配跑道 " + Rwy(rwy) + " 与航路点 " + fix + "；需按 ATC 和航图核对约束。" : "可手动选择；尚未确认跑道及航路衔接。");
 				}).OrderByDescending(r => r.Recommended).ThenBy(r => r.Value).ToArray();
-			return rows;
 		}
-		var sid = Cat("tbl_pd_sids", true);
-		var star = Cat("tbl_pe_stars", false);
+		var sid = Choices("tbl_pd_sids", true);
+		var star = Choices("tbl_pe_stars", false);
 		return new { runways = runways.Select(r => r.Value).ToArray(), sid = sid.Select(x => x.Value).ToArray(), star = star.Select(x => x.Value).ToArray(), options = new { runways, sid, star }, note = "推荐基于导航库长度或跑道/航点衔接，并非实时管制许可。" };
 	}
 	public object ProcedurePreview(JsonElement query)
@@ -742,16 +741,16 @@ public sealed class FlightPlanning
 		{
 			var runways = db.Query("SELECT * FROM tbl_pg_runways WHERE airport_identifier=" + SqliteRead.Value(airport));
 			var target = runways.FirstOrDefault(r => Rwy(r["runway_identifier"]) == Rwy(value)) ?? throw new InvalidOperationException("跑道不属于当前机场。");
-			var a = new ProcedurePoint(target["runway_identifier"], N(target, "runway_latitude"), N(target, "runway_longitude"));
+			var threshold = new ProcedurePoint(target["runway_identifier"], N(target, "runway_latitude"), N(target, "runway_longitude"));
 			string digit = Rwy(value);
 			if (!int.TryParse(new string(digit.TakeWhile(char.IsDigit).ToArray()), out var number)) throw new InvalidOperationException("无效跑道编号。");
 			string suffix = new string(digit.SkipWhile(char.IsDigit).ToArray());
 			string opposite = ((number + 17) % 36 + 1).ToString("00") + (suffix == "L" ? "R" : suffix == "R" ? "L" : suffix);
-			var m = runways.FirstOrDefault(r => Rwy(r["runway_identifier"]) == opposite);
-			ProcedurePoint b;
-			if (m is not null) b = new(m["runway_identifier"], N(m, "runway_latitude"), N(m, "runway_longitude"));
-			else { double m1=N(target,"runway_length")*.3048/1852; double bearing=N(target,"runway_true_bearing")*Math.PI/180; b=new("跑道末端示意",a.Lat+m1*Math.Cos(bearing)/60,a.Lon+m1*Math.Sin(bearing)/(60*Math.Cos(a.Lat*Math.PI/180))); }
-			segments.Add([a,b]); first.AddRange(segments[0]);
+			var reciprocal = runways.FirstOrDefault(r => Rwy(r["runway_identifier"]) == opposite);
+			ProcedurePoint end;
+			if (reciprocal is not null) end = new(reciprocal["runway_identifier"], N(reciprocal, "runway_latitude"), N(reciprocal, "runway_longitude"));
+			else { double lengthNm=N(target,"runway_length")*.3048/1852; double bearing=N(target,"runway_true_bearing")*Math.PI/180; end=new("跑道末端示意",threshold.Lat+lengthNm*Math.Cos(bearing)/60,threshold.Lon+lengthNm*Math.Sin(bearing)/(60*Math.Cos(threshold.Lat*Math.PI/180))); }
+			segments.Add([threshold,end]); first.AddRange(segments[0]);
 		}
 		else
 		{
