@@ -397,15 +397,15 @@ internal sealed class StoreLensPlate : Grid
         }
         if (!liquid)
             ClearShader();
-        var luminance2 = context.Native ? .12 : luminance;
+        var tintLuminance = context.Native ? .12 : luminance;
         // Tint alpha steps by background brightness: 0.22 for native, 0.15 for groups, 0.18 for
         // white-preferring plates on lighter backgrounds, 0.12 in the 0.16–0.22 band, and 0.025
         // otherwise. Selected plates get at least 0.12.
         var fill = context.Native ? .22
-            : Group ? .15 : achromatic && luminance2 > .16 ? .18
-            : luminance2 > .16 && luminance2 <= .22 ? .12 : .025;
+            : Group ? .15 : achromatic && tintLuminance > .16 ? .18
+            : tintLuminance > .16 && tintLuminance <= .22 ? .12 : .025;
         if (Selected) fill = Math.Max(fill, .12);
-        var color = !achromatic && !context.Native && luminance2 > .2
+        var color = !achromatic && !context.Native && tintLuminance > .2
             ? Color.FromRgb(235, 247, 255) : Color.FromRgb(5, 18, 31);
         // For example, fill 0.12 gives alpha Round(30.6) = 31.
         color.A = (byte)Math.Round(fill * 255);
